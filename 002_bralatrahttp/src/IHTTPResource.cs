@@ -1,0 +1,7 @@
+namespace bralatra.http
+{
+    public interface IHTTPResource
+    {
+        HttpResponse GetResponse(HttpRequest httpRequest);
+    }
+}

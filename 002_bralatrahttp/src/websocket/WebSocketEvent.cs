@@ -1,0 +1,12 @@
+namespace bralatra.http.websocket
+{
+    public enum WebSocketEventType
+    {
+        OPEN,
+        CLOSE,
+        MESSAGE,
+        ERROR
+    }
+    
+    public delegate void WebSocketEventDelegate(WebSocket sender, WebSocketEventArgs e);
+}

@@ -1,0 +1,4 @@
+namespace bralatra.build
+{
+    public delegate void CommandExitedDelegate(CommandStep commandStep,CIJob job,int exitCode);
+}

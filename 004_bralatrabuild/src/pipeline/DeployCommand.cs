@@ -1,0 +1,83 @@
+using System;
+using System.IO;
+using bralatra.build.commands;
+using bralatra.build.repositories;
+using bralatra.build.support.dotnet;
+
+namespace bralatra.build.pipeline
+{
+    public static class DeployCommand
+    {
+
+        public static void Deploy(Stage stage, params string[] arguments)
+        {
+            stage.CommandEnvironment.Logger.Log(StageJobLogLevel.DEBUGLOG,"stage command: deploy not yet implemented");
+        }
+
+        
+
+
+        /// <summary>
+        /// create a releaase for target repository
+        /// </summary>
+        public static void Release(Stage stage, params string[] arguments)
+        {
+            
+
+            Repository repo = stage.CommandEnvironment.CIJob.Repository;
+            
+            if (repo != null)
+            {
+
+                // Throws FormatException if RELEASE_VERSION is set but not a valid version; unset
+                // gives null and skips releasing.
+                var ci_release_version = (semver.SemVersion) stage.CommandEnvironment.Get("RELEASE_VERSION");
+
+                // Prerelease versions never produce a release.
+                if (ci_release_version?.IsRelease == true)
+                {
+                    var giteaRelease = repo.GetRelease(ci_release_version.ToString());
+
+                    // An existing release with this tag makes the command a no-op, so reruns do
+                    // not duplicate it.
+                    if (giteaRelease != null)
+                    {
+                        stage.CommandEnvironment.Logger.Log(StageJobLogLevel.DEBUGLOG,$"source repository already has release {ci_release_version}");
+                        return;
+                    }
+
+                    string body = $"automatic release by ln.build.server";
+                    
+                    // create release
+                    string ref_sha = stage.CommandEnvironment.Get("REPO_REF");
+
+                    // Without REPO_REF no target commit is known, so nothing is created.
+                    if (ref_sha == null)
+                    {
+                        stage.CommandEnvironment.Logger.Log(StageJobLogLevel.DEBUGLOG, $"release: no source repository reference found. can't create release!");
+                        return;
+                    }
+                    
+                    
+                    giteaRelease = repo.CreateRelease(ci_release_version, $"CI Release {ci_release_version.ToString()}", body, ref_sha);
+                    
+                    // create attachment
+                    
+                    var var_ReleaseArtefacts = stage.CommandEnvironment.Get("RELEASE_ARTEFACTS","");
+                    
+                    // Artefacts are a colon-separated list; an empty variable yields one empty
+                    // entry.
+                    foreach (var release in var_ReleaseArtefacts.Split(':'))
+                    {
+                        giteaRelease.CreateOrReplaceAttachment(release, Path.GetFileName(release));
+                    }
+                }
+
+            }
+            else
+            {
+                stage.CommandEnvironment.Logger.Log(StageJobLogLevel.DEBUGLOG, $"release: no repository interface attached to CIJob");
+            }
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using System;
+
+namespace bralatra.ethercat.controller.remote
+{
+    /// <summary>
+    /// ERROR and LOAD100 share bit 15, so the two LEDs cannot be told apart.
+    /// </summary>
+    [Flags]
+    public enum StupidLEDs
+    {
+        NONE = 0,
+        ERROR = 1<<15,
+        RUN = 1<<1,
+        LOAD25 = 1<<2,
+        LOAD50 = 1<<3,
+        LOAD75 = 1<<4,
+        LOAD100 = 1<<15,
+        /// <summary>
+        /// -1 sets every bit.
+        /// </summary>
+        ALL = -1
+    }
+
+    
+
+    public enum FeederOperation
+    {
+        NONE = 0,
+        LEFT = 1,
+        RIGHT = 2,
+        TORQUE
+    }
+}

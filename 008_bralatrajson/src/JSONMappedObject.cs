@@ -1,0 +1,94 @@
+using System.IO;
+using bralatra.json.mapping;
+
+namespace bralatra.json
+{
+    /// <summary>
+    /// Base for objects whose fields are filled from a JSON file and refilled when that file is
+    /// changed or created.
+    /// </summary>
+    public abstract class JSONMappedObject
+    {
+
+        private FileSystemWatcher watcher;
+        private string jsonFileName;
+        /// <summary>
+        /// Target of the mapping: this object itself, or the object passed to the two-argument
+        /// constructor.
+        /// </summary>
+        private object o;
+
+
+
+
+        public JSONMappedObject()
+        {
+
+        }
+
+
+        public JSONMappedObject(string jsonFile)
+        {
+            jsonFileName = jsonFile;
+            o = this;
+
+            watcher = new FileSystemWatcher(Path.GetDirectoryName(Path.GetFullPath(jsonFile)));
+            watcher.Filter = Path.GetFileName(jsonFile);
+
+            watcher.Changed += (s, e) =>
+            {
+                mapJSON();
+            };
+
+            watcher.Created += (s, e) =>
+            {
+                mapJSON();
+            };
+
+            // Events start before the first load, so a change that lands during the initial read
+            // still triggers a reload.
+            watcher.EnableRaisingEvents = true;
+
+            mapJSON();
+        }
+
+        public JSONMappedObject(string jsonFile, object o)
+        {
+            jsonFileName = jsonFile;
+            this.o = o;
+
+            watcher = new FileSystemWatcher(Path.GetDirectoryName(Path.GetFullPath(jsonFile)));
+            watcher.Filter = Path.GetFileName(jsonFile);
+
+            watcher.Changed += (s, e) =>
+            {
+                mapJSON();
+            };
+
+            watcher.Created += (s, e) =>
+            {
+                mapJSON();
+            };
+
+            watcher.EnableRaisingEvents = true;
+
+            mapJSON();
+        }
+
+
+        /// <summary>
+        /// A missing file or a top-level value that is not an object leaves the target unchanged.
+        /// </summary>
+        private void mapJSON()
+        {
+            if (File.Exists(jsonFileName))
+            {
+                if (JSONParser.ParseFile(jsonFileName) is JSONObject jsonObject)
+                {
+                    JSONMapper mapper = new JSONMapper();
+                    mapper.Apply(jsonObject, o);
+                }
+            }
+        }
+    }
+}

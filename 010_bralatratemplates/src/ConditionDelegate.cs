@@ -1,0 +1,4 @@
+namespace bralatra.templates
+{
+    internal delegate bool ConditionDelegate(char ch);
+}

@@ -1,0 +1,7 @@
+namespace bralatra.templates
+{
+    public interface TemplateProvider
+    {
+        Template FindTemplate(string templatePath);
+    }
+}
