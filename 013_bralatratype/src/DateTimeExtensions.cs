@@ -9,7 +9,7 @@ namespace bralatra.type
 		/// </summary>
 		public static DateTime EPOCH = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
-		public static DateTime FromUnixTimeSeconds(double seconds)
+		public static DateTime FromUnixTimeSeconds(this double seconds)
         {
 			return EPOCH.AddSeconds(seconds);
 		}

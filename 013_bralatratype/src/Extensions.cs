@@ -361,6 +361,12 @@ namespace bralatra.type
 			return b;
 		}
 
+		public static T[] Slice<T>(this T[] me) => Slice(me, 0);
+
+		public static bool AreEqual<T>(this T[] me, T[] other) => (me.Length == other.Length) && me.SequenceEqual(other);
+
+		public static object To(this object value, Type targetType) => Cast.To(value, targetType);
+
 		public static T[] Slice<T>(this T[] me, int offset)
         {
 			
@@ -404,7 +410,7 @@ namespace bralatra.type
 		/// Expects an even number of hex digits with no separators. An odd length throws on the
 		/// final Substring call.
 		/// </summary>
-		public static byte[] BytesFromHexString(string hexString)
+		public static byte[] BytesFromHexString(this string hexString)
         {
 			int hexStringLength = hexString.Length;
 			

@@ -19,7 +19,7 @@ namespace bralatra.templates.script {
 			foreach (var name in scriptContext.ScriptObjectNames)
 				engine.SetValue(name, scriptContext.GetScriptObject(name));
 				
-			var result = engine.Eval.Call(null, new JsValue[] { ExpressionText });
+			var result = engine.Evaluate(ExpressionText);
 
 			return result.ToObject();
 		}
