@@ -36,7 +36,7 @@ namespace bralatra.ethercat.service
 
         public EthercatService( string interfaceName )
         {
-
+            EthercatInterfaceName = interfaceName;
         }
 
 

@@ -33,7 +33,7 @@ namespace bralatra.ethercat.service
             {
                 ethercatService.ECMaster.OnStateChange += (ECMaster ECMaster, ECSlaveState newState) =>
                 {
-                    if (newState == ECSlaveState.OP)
+                    if (newState == ECSlaveState.OPERATIONAL)
                     {
                         SDOValue sdoEnable;
                         if (ECMaster.GetSDOValue(1, 0x2022, 32, out sdoEnable))
@@ -52,7 +52,7 @@ namespace bralatra.ethercat.service
                     Logging.Log(LogLevel.DEBUG, "ControllerState=={0}", state);
 
                     SDOValue sdoEnable;
-                    if (state == ControllerStates.Operational)
+                    if (state == ControllerStates.OPERATIONAL)
                     {
                         if (controller.ECMaster.GetSDOValue(1, 0x2022, 32, out sdoEnable))
                         {

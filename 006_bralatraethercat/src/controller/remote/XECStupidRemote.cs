@@ -10,6 +10,7 @@ namespace bralatra.ethercat.controller.remote
     {
         NONE = 0,
         ERROR = 1<<15,
+        READY = 1<<0,
         RUN = 1<<1,
         LOAD25 = 1<<2,
         LOAD50 = 1<<3,

@@ -54,7 +54,7 @@ namespace bralatra.ethercat.service.api.v1
             try
             {
                 JSONArray driveControllerArray = new JSONArray();
-                foreach (drives.DriveController driveController in controller.ECMaster.DriveControllers)
+                foreach (var driveController in controller.ECMaster.DriveControllers)
                 {
                     JSONObject driveControllerObject = new JSONObject()
                         .Add("DriveState", driveController.DriveState.ToString())

@@ -325,7 +325,7 @@ namespace bralatra.ethercat.service.api.v1
                 {
                     if (EthercatService.ECMaster.GetSlave(addr.Slave, out ECSlave slave) )
                     {
-                        if (slave.GetDescriptor(addr.Index, ref sdoDescriptor) )
+                        if (slave.GetDescriptor(addr.Index, out sdoDescriptor) )
                         {
                             subscribedSDOs.Add(sdoDescriptor);
                             Logging.Log("EthercatWebSocket: subscribed: {0}", addr);
@@ -345,7 +345,7 @@ namespace bralatra.ethercat.service.api.v1
                 foreach (SDOAddr addr in addresses)
                 {
                     if (EthercatService.ECMaster.GetSlave(addr.Slave, out ECSlave slave) &&
-                       slave.GetDescriptor(addr.Index, ref sdoDescriptor) )
+                       slave.GetDescriptor(addr.Index, out sdoDescriptor) )
                     {
                         subscribedSDOs.Remove(sdoDescriptor);
                         Logging.Log("EthercatWebSocket: unsubscribed: {0}", addr);
@@ -385,9 +385,9 @@ namespace bralatra.ethercat.service.api.v1
                                 {
                                     if (sdoValue.SubIndex <= maxSubIndex)
                                     {
-                                        if (sdoValue.GetRawValue(ref raw))
+                                        if (sdoValue.GetRawValue(out raw))
                                         {
-                                            ECDataTypeConverter.FromEthercat(sdoValue.DataType, raw, ref nativeValue);
+                                            ECDataTypeConverter.FromEthercat(sdoValue.DataType, raw, out nativeValue);
                                             jsSDOValue.Add("Value", nativeValue);
                                             if (sdoDescriptor.MaxSubIndex > 0 && sdoValue.SubIndex == 0)
                                                 maxSubIndex = raw[0];
