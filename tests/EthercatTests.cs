@@ -1,0 +1,293 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.WebSockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+using bralatra.ethercat;
+
+namespace bralatra.tests
+{
+    /// <summary>
+    /// The EtherCAT service as Program.Main starts it (`-i sim0 --serial-remote PTY`), on the bus of
+    /// the stand-in lib/libecmbind.so, with a pseudo-terminal as the serial remote panel. Port 7676
+    /// is fixed, so every test that uses it is in this class.
+    /// </summary>
+    public class EthercatFixture : IDisposable
+    {
+        [DllImport("libc")] static extern int posix_openpt(int flags);
+        [DllImport("libc")] static extern int grantpt(int fd);
+        [DllImport("libc")] static extern int unlockpt(int fd);
+        [DllImport("libc")] static extern IntPtr ptsname(int fd);
+        [DllImport("libc")] static extern nint read(int fd, byte[] buffer, nint count);
+        [DllImport("libc")] static extern nint write(int fd, byte[] buffer, nint count);
+        [DllImport("libc")] static extern int close(int fd);
+
+        public readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:7676"), Timeout = TimeSpan.FromSeconds(10) };
+        readonly int panel = posix_openpt(0x102); // O_RDWR | O_NOCTTY
+        readonly StringBuilder panelOutput = new StringBuilder();
+        volatile bool closed;
+
+        public EthercatFixture()
+        {
+            grantpt(panel);
+            unlockpt(panel);
+            string pts = Marshal.PtrToStringAnsi(ptsname(panel));
+            new Thread(() =>
+            {
+                byte[] buffer = new byte[256];
+                while (!closed)
+                {
+                    nint n = read(panel, buffer, buffer.Length);
+                    if (n > 0) lock (panelOutput) panelOutput.Append(Encoding.ASCII.GetString(buffer, 0, (int)n));
+                    else Thread.Sleep(20);
+                }
+            }) { IsBackground = true }.Start();
+            typeof(bralatra.ethercat.service.EthercatService).Assembly.GetType("bralatra.ethercat.service.Program")
+                .GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic)
+                .Invoke(null, new object[] { new[] { "-i", "sim0", "--serial-remote", pts } });
+            EthercatTests.Until(() => Get("/api/v1/master/state")?["bus_state"]?.ToString() == "OPERATIONAL", "bus OPERATIONAL");
+        }
+
+        public JsonNode Get(string path)
+        {
+            try { return JsonNode.Parse(Http.GetStringAsync(path).Result); }
+            catch (AggregateException) { return null; }
+        }
+
+        public void PanelSends(string line) => write(panel, Encoding.ASCII.GetBytes(line + "\r\n"), line.Length + 2);
+
+        /// <summary>What the service wrote to the panel since the last call.</summary>
+        public string PanelReceived()
+        {
+            lock (panelOutput)
+            {
+                string s = panelOutput.ToString();
+                panelOutput.Clear();
+                return s;
+            }
+        }
+
+        public void Dispose()
+        {
+            Http.PostAsync("/api/v1/master/action", new FormUrlEncodedContent(new Dictionary<string, string> { ["action"] = "stop" })).Wait();
+            Http.Dispose();
+            closed = true;
+            close(panel);
+        }
+    }
+
+    public class EthercatTests : IClassFixture<EthercatFixture>
+    {
+        readonly EthercatFixture service;
+        public EthercatTests(EthercatFixture service) => this.service = service;
+
+        public static void Until(Func<bool> condition, string what, int seconds = 10)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < end, "timed out waiting for " + what);
+                Thread.Sleep(50);
+            }
+        }
+
+        static CancellationToken Timeout() => new CancellationTokenSource(TimeSpan.FromSeconds(10)).Token;
+
+        static async Task<ClientWebSocket> Open(string path)
+        {
+            ClientWebSocket ws = new ClientWebSocket();
+            await ws.ConnectAsync(new Uri("ws://127.0.0.1:7676" + path), Timeout());
+            return ws;
+        }
+
+        static Task Send(ClientWebSocket ws, string json) => ws.SendAsync(Encoding.UTF8.GetBytes(json), WebSocketMessageType.Text, true, Timeout());
+
+        /// <summary>Reads messages until one of the event matches; fails after 10 s.</summary>
+        static async Task<JsonNode> Next(ClientWebSocket ws, string eventName, Func<JsonNode, bool> match = null)
+        {
+            CancellationToken timeout = Timeout();
+            byte[] buffer = new byte[1 << 16];
+            while (true)
+            {
+                StringBuilder text = new StringBuilder();
+                WebSocketReceiveResult result;
+                do
+                {
+                    result = await ws.ReceiveAsync(buffer, timeout);
+                    text.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                } while (!result.EndOfMessage);
+                JsonNode message = JsonNode.Parse(text.ToString());
+                if (message["event"].ToString() == eventName && (match?.Invoke(message["value"]) ?? true))
+                    return message["value"];
+            }
+        }
+
+        static Task Action(ClientWebSocket controller, string method) => Send(controller, "{\"event\":\"action\",\"value\":{\"method\":\"" + method + "\",\"arguments\":[]}}");
+        static Task Set(ClientWebSocket controller, string name, string value) => Send(controller, "{\"event\":\"set\",\"value\":{\"name\":\"" + name + "\",\"value\":" + value + "}}");
+        static Func<JsonNode, bool> State(string state) => u => u["State"].ToString() == state;
+
+        /// <summary>Brings the controller to READY whatever an earlier test left.</summary>
+        static async Task Ready(ClientWebSocket controller, bool remoteWatchdog)
+        {
+            await Set(controller, "DisableRemoteWatchdog", remoteWatchdog ? "false" : "true");
+            await Action(controller, "ClearFaults");
+            await Action(controller, "DisableDrives");
+            await Next(controller, "update", State("READY"));
+        }
+
+        HttpResponseMessage Action(string action) => service.Http.PostAsync("/api/v1/master/action", new FormUrlEncodedContent(new Dictionary<string, string> { ["action"] = action })).Result;
+
+        [Fact]
+        public async Task BusComesUpWithDrivesAndControllerCycles()
+        {
+            JsonNode state = service.Get("/api/v1/master/state");
+            Assert.Equal("OPERATIONAL", state["bus_state"].ToString());
+            Assert.Equal("1:OPERATIONAL 2:OPERATIONAL", string.Join(" ", state["slaves"].AsArray().Select(s => s["id"] + ":" + s["state"])));
+            using ClientWebSocket controller = await Open("/api/v1/sockets/controller");
+            JsonNode update = await Next(controller, "update");
+            Assert.Equal(2, update["Drives"].AsArray().Count);
+            Assert.All(update["Drives"].AsArray(), d => Assert.Equal("SPEED", d["DriveMode"].ToString()));
+            long cycles = (long)update["CycleCounter"];
+            await Next(controller, "update", u => (long)u["CycleCounter"] > cycles);
+        }
+
+        [Fact]
+        public void RestApi()
+        {
+            Assert.Equal("2", service.Http.GetStringAsync("/api/v1/slaves").Result.Trim());
+            JsonNode sdo = service.Get("/api/v1/slaves/1/sdo");
+            Assert.Contains(sdo.AsArray(), d => (int)d["index"] == 0x6041 && d["datatype"].ToString() == "UINT" && d["name"].ToString() == "Statusword");
+            Assert.Contains(sdo.AsArray(), d => (int)d["index"] == 0x2022 && d["objectcode"].ToString() == "RECORD");
+            Assert.Equal(HttpStatusCode.NoContent, service.Http.GetAsync("/api/v1/slaves/3/sdo").Result.StatusCode);
+            Assert.Contains("OPERATIONAL", service.Http.GetStringAsync("/api/v1/slaves/2/state").Result);
+            Assert.Equal("OPERATIONAL", service.Get("/api/v1/master/state")["bus_state"].ToString());
+            // both drives' CiA 402 objects, and slave 1's enable outputs that Program maps in PRE_OP
+            JsonNode pdos = service.Get("/api/v1/master/pdomap");
+            Assert.Equal(30, pdos.AsArray().Count);
+            Assert.Contains(pdos.AsArray(), p => (int)p["SDOValue"]["Descriptor"]["Index"] == 0x2022 && (int)p["SDOValue"]["SubIndex"] == 32 && (int)p["BitLength"] == 8);
+            Assert.Equal(pdos.AsArray().Count, pdos.AsArray().Select(p => (int)p["AddressOffset"]).Distinct().Count());
+            HttpResponseMessage bad = Action("restart");
+            Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
+            Assert.Contains("restart", bad.Content.ReadAsStringAsync().Result);
+            Assert.Equal(HttpStatusCode.NoContent, Action("stop").StatusCode);
+            Assert.Equal(HttpStatusCode.NoContent, Action("start").StatusCode);
+            Until(() => service.Get("/api/v1/master/state")?["bus_state"]?.ToString() == "OPERATIONAL", "bus OPERATIONAL again");
+        }
+
+        [Fact]
+        public async Task EthercatSocketSendsProcessDataAndSubscribedObjects()
+        {
+            using ClientWebSocket ws = await Open("/api/v1/socket");
+            JsonNode pdo = await Next(ws, "pdo");
+            Assert.Contains(pdo.AsArray(), p => (int)p["Descriptor"]["Index"] == 0x6041 && p["Value"] != null);
+            JsonNode state = await Next(ws, "state");
+            Assert.Equal("OPERATIONAL", state["state"].ToString());
+            Assert.Equal(2, state["slaves"].AsArray().Count);
+
+            await Send(ws, "{\"event\":\"subscribe\",\"value\":[{\"Slave\":1,\"Index\":8226,\"SubIndex\":0}]}");
+            Func<JsonNode, JsonNode> output1 = v => v.AsArray().FirstOrDefault(d => (int)d["Index"] == 0x2022)?["Values"][1];
+            JsonNode before = output1(await Next(ws, "sdo", v => output1(v) != null));
+            Assert.Equal("Output 1", before["Name"].ToString());
+            int value = (int)before["Value"] ^ 0x5A;
+            await Send(ws, "{\"event\":\"sdowrite\",\"value\":{\"Slave\":1,\"Index\":8226,\"SubIndex\":1,\"Value\":" + value + "}}");
+            await Next(ws, "sdo", v => (int?)output1(v)?["Value"] == value);
+
+            await Send(ws, "{\"event\":\"unsubscribe\",\"value\":[{\"Slave\":1,\"Index\":8226,\"SubIndex\":0}]}");
+            await Next(ws, "sdo", v => v.AsArray().Count == 0);
+        }
+
+        [Fact]
+        public async Task ControllerSocketEnablesDrives()
+        {
+            using ClientWebSocket controller = await Open("/api/v1/sockets/controller");
+            await Next(controller, "update");
+            await Ready(controller, remoteWatchdog: false);
+            await Next(controller, "update", u => (bool)u["DisableRemoteWatchdog"]);
+            await Action(controller, "EnableDrives");
+            JsonNode update = await Next(controller, "update", State("OPERATIONAL"));
+            Assert.All(update["Drives"].AsArray(), d => Assert.Equal("OPERATION_ENABLED", d["OEMState"].ToString()));
+            // Program switches slave 1's enable output on when the controller is OPERATIONAL
+            using ClientWebSocket ws = await Open("/api/v1/socket");
+            await Next(ws, "pdo", v => v.AsArray().Any(p => (int)p["Descriptor"]["Index"] == 0x2022 && (int)p["SubIndex"] == 32 && (int)p["Value"] == 1));
+            await Action(controller, "DisableDrives");
+            await Next(controller, "update", State("READY"));
+        }
+
+        [Fact]
+        public async Task SerialRemoteEnablesDrivesByItsLines()
+        {
+            using ClientWebSocket controller = await Open("/api/v1/sockets/controller");
+            using (new Timer(_ => { service.PanelSends("A28000"); service.PanelSends("A04000"); }, null, 0, 100))
+            {
+                await Ready(controller, remoteWatchdog: true);
+                service.PanelSends("BP0000");
+                JsonNode update = await Next(controller, "update", u => u["State"].ToString() == "OPERATIONAL" && Math.Abs((double)u["Drives"][0]["TargetValue"] - 0.5) < 0.01);
+                service.PanelReceived();
+                Until(() => service.PanelReceived().Contains("LS0002\r\n"), "RUN LED");
+                service.PanelSends("BD0003");
+                await Next(controller, "update", u => Math.Abs((double)u["Drives"][1]["TargetValue"] - 0.25) < 0.01);
+                service.PanelSends("BP0001");
+                await Next(controller, "update", State("READY"));
+                Until(() => service.PanelReceived().Contains("LS0001\r\n"), "READY LED");
+            }
+            // without the panel's heartbeat the controller faults
+            await Next(controller, "update", State("FAULT"));
+            Until(() => service.PanelReceived().Contains("LS8000\r\n"), "ERROR LED");
+        }
+
+        [Fact]
+        public void SpaIsServedAtRoot()
+        {
+            HttpResponseMessage response = service.Http.GetAsync("/").Result;
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("/api/v1/sockets/controller", response.Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
+        public async Task BusRestartFaultsEnabledDrivesUntilCleared()
+        {
+            using ClientWebSocket controller = await Open("/api/v1/sockets/controller");
+            await Ready(controller, remoteWatchdog: false);
+            await Action(controller, "EnableDrives");
+            await Next(controller, "update", State("OPERATIONAL"));
+            Assert.Equal(HttpStatusCode.NoContent, Action("stop").StatusCode);
+            Assert.Equal(HttpStatusCode.NoContent, Action("start").StatusCode);
+            JsonNode update = await Next(controller, "update", u => u["State"].ToString() == "FAULT" && u["Drives"].AsArray().All(d => d["OEMState"].ToString() == "FAULT"));
+            await Action(controller, "EnableDrives");
+            await Action(controller, "ClearFaults");
+            update = await Next(controller, "update", State("READY"));
+            Assert.All(update["Drives"].AsArray(), d => Assert.Equal("READY_TO_SWITCH_ON", d["OEMState"].ToString()));
+        }
+    }
+
+    public class ECDataTypeConverterTests
+    {
+        [Fact]
+        public void DataTypesConvertToAndFromTheBus()
+        {
+            // values as the sdowrite event brings them (JSON numbers are long)
+            foreach (var (type, value, bytes) in new (ECDataTypes, object, string)[] {
+                (ECDataTypes.SINT, -1L, "FF"), (ECDataTypes.INT, -2L, "FEFF"), (ECDataTypes.DINT, -3L, "FDFFFFFF"),
+                (ECDataTypes.USINT, 200L, "C8"), (ECDataTypes.UINT, 0x8086L, "8680"), (ECDataTypes.UDINT, 3000L, "B80B0000"),
+                (ECDataTypes.REAL, 1.5, "0000C03F"), (ECDataTypes.VISIBLE_STRING, "drive", "6472697665"), (ECDataTypes.NONE, "0a0B", "0A0B") })
+            {
+                Assert.True(ECDataTypeConverter.ToEthercat(type, value, out byte[] raw), type.ToString());
+                Assert.Equal(bytes, Convert.ToHexString(raw));
+                Assert.True(ECDataTypeConverter.FromEthercat(type, raw, out object back));
+                Assert.Equal(value.ToString(), back.ToString(), ignoreCase: true);
+            }
+            Assert.Equal(typeof(ushort), ECDataTypeConverter.FromEthercat(ECDataTypes.UINT, new byte[] { 0x27, 0x02 }).GetType());
+            Assert.False(ECDataTypeConverter.ToEthercat(ECDataTypes.USINT, 300L, out _));
+            Assert.False(ECDataTypeConverter.FromEthercat(ECDataTypes.DINT, new byte[] { 1, 2 }, out _));
+            Assert.False(ECDataTypeConverter.FromEthercat(ECDataTypes.BOOL, new byte[] { 1 }, out _));
+        }
+    }
+}
