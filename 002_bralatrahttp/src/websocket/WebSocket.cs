@@ -29,4 +29,9 @@ namespace bralatra.http.websocket
         ERROR
     }
 
+    // SKELETON (to be implemented)
+    public class WebSocket
+    {
+    }
+
 }

@@ -9,4 +9,9 @@ namespace bralatra.http.websocket
     }
     
     public delegate void WebSocketEventDelegate(WebSocket sender, WebSocketEventArgs e);
+
+    // SKELETON (to be implemented)
+    public class WebSocketEventArgs : System.EventArgs
+    {
+    }
 }
