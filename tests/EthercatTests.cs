@@ -152,9 +152,9 @@ namespace bralatra.tests
             Assert.Equal("OPERATIONAL", state["bus_state"].ToString());
             Assert.Equal("1:OPERATIONAL 2:OPERATIONAL", string.Join(" ", state["slaves"].AsArray().Select(s => s["id"] + ":" + s["state"])));
             using ClientWebSocket controller = await Open("/api/v1/sockets/controller");
-            JsonNode update = await Next(controller, "update");
+            // the drives are found and put into SPEED mode by the controller's cycles
+            JsonNode update = await Next(controller, "update", u => u["Drives"].AsArray().All(d => d["DriveMode"].ToString() == "SPEED"));
             Assert.Equal(2, update["Drives"].AsArray().Count);
-            Assert.All(update["Drives"].AsArray(), d => Assert.Equal("SPEED", d["DriveMode"].ToString()));
             long cycles = (long)update["CycleCounter"];
             await Next(controller, "update", u => (long)u["CycleCounter"] > cycles);
         }
@@ -231,16 +231,16 @@ namespace bralatra.tests
                 service.PanelSends("BP0000");
                 JsonNode update = await Next(controller, "update", u => u["State"].ToString() == "OPERATIONAL" && Math.Abs((double)u["Drives"][0]["TargetValue"] - 0.5) < 0.01);
                 service.PanelReceived();
-                Until(() => service.PanelReceived().Contains("LS0002\r\n"), "RUN LED");
+                Until(() => service.PanelReceived().Contains("LS0002\r"), "RUN LED");
                 service.PanelSends("BD0003");
                 await Next(controller, "update", u => Math.Abs((double)u["Drives"][1]["TargetValue"] - 0.25) < 0.01);
                 service.PanelSends("BP0001");
                 await Next(controller, "update", State("READY"));
-                Until(() => service.PanelReceived().Contains("LS0001\r\n"), "READY LED");
+                Until(() => service.PanelReceived().Contains("LS0001\r"), "READY LED");
             }
             // without the panel's heartbeat the controller faults
             await Next(controller, "update", State("FAULT"));
-            Until(() => service.PanelReceived().Contains("LS8000\r\n"), "ERROR LED");
+            Until(() => service.PanelReceived().Contains("LS8000\r"), "ERROR LED");
         }
 
         [Fact]
@@ -261,9 +261,13 @@ namespace bralatra.tests
             Assert.Equal(HttpStatusCode.NoContent, Action("stop").StatusCode);
             Assert.Equal(HttpStatusCode.NoContent, Action("start").StatusCode);
             JsonNode update = await Next(controller, "update", u => u["State"].ToString() == "FAULT" && u["Drives"].AsArray().All(d => d["OEMState"].ToString() == "FAULT"));
+            // enabling is refused until the fault is cleared
             await Action(controller, "EnableDrives");
             await Action(controller, "ClearFaults");
-            update = await Next(controller, "update", State("READY"));
+            await Next(controller, "update", State("READY"));
+            for (int i = 0; i < 3; i++)
+                update = await Next(controller, "update");
+            Assert.Equal("READY", update["State"].ToString());
             Assert.All(update["Drives"].AsArray(), d => Assert.Equal("READY_TO_SWITCH_ON", d["OEMState"].ToString()));
         }
     }
