@@ -56,8 +56,11 @@ namespace bralatra.http
             {
                 listener.AcceptMany((connection) => new Thread(() => Serve(connection)).Start());
             }
-            catch (Exception) when (!listener.IsOpen)
+            catch (Exception e)
             {
+                // Stop closes the listener, which ends AcceptMany with an exception.
+                if (listener.IsOpen)
+                    Logging.Log(e);
             }
         }
 

@@ -1,0 +1,117 @@
+using System;
+using System.IO;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using Xunit;
+using bralatra.http;
+using bralatra.http.exceptions;
+using bralatra.http.router;
+using bralatra.templates.html;
+using bralatra.templates.http;
+using bralatra.type;
+
+namespace bralatra.tests
+{
+    public class HttpTests : IDisposable
+    {
+        const int Port = 17601;
+        readonly string root = Directory.CreateTempSubdirectory("bralatra-http").FullName;
+        readonly SimpleRouter router = new SimpleRouter();
+        readonly HTTPServer server;
+        readonly HttpClient client = new HttpClient() { BaseAddress = new Uri("http://127.0.0.1:" + Port) };
+
+        public HttpTests()
+        {
+            server = new HTTPServer(new LoggingRouter(router));
+            server.AddEndpoint(new Endpoint(IPv6.Parse("127.0.0.1"), Port));
+            server.Start();
+        }
+
+        public void Dispose()
+        {
+            server.Stop();
+            client.Dispose();
+            Directory.Delete(root, true);
+        }
+
+        string Get(string path, out int status)
+        {
+            HttpResponseMessage response = client.GetAsync(path).Result;
+            status = (int)response.StatusCode;
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
+        [Fact]
+        public void StaticRouterServesFilesAndIndexesInsideItsRoot()
+        {
+            Directory.CreateDirectory(Path.Combine(root, "www", "sub"));
+            File.WriteAllText(Path.Combine(root, "www", "style.css"), "body{}");
+            File.WriteAllText(Path.Combine(root, "www", "sub", "spa.html"), "<p>spa</p>");
+            File.WriteAllText(Path.Combine(root, "secret.txt"), "secret");
+            StaticRouter staticRouter = new StaticRouter(Path.Combine(root, "www"));
+            staticRouter.AddIndex("spa.html");
+            router.AddSimpleRoute("/*", staticRouter);
+
+            HttpResponseMessage css = client.GetAsync("/style.css").Result;
+            Assert.Equal("body{}", css.Content.ReadAsStringAsync().Result);
+            Assert.Equal("text/css", css.Content.Headers.ContentType.MediaType);
+            Assert.Equal("<p>spa</p>", Get("/sub/", out int status));
+            Get("/missing.css", out status);
+            Assert.Equal(404, status);
+            Assert.Null(staticRouter.Route(new HttpRoutingContext("/../secret.txt"), null));
+            Assert.Null(staticRouter.Route(new HttpRoutingContext("/"), null));
+        }
+
+        [Fact]
+        public void RoutesCaptureValuesAndFallThroughToTheNextRoute()
+        {
+            router.AddSimpleRoute("/builds/*", (context, request) => context.Path.EndsWith(".json") ? new HttpResponse(request).Content("file " + context.Path) : null);
+            router.AddSimpleRoute("/builds/:buildid", (context, request) => new HttpResponse(request).Content("build " + context.RouteValues["buildid"]));
+            router.AddSimpleRoute("/fail/http", (context, request) => throw new MethodNotAllowedException());
+            router.AddSimpleRoute("/fail/other", (context, request) => throw new InvalidOperationException());
+
+            Assert.Equal("file /42/build.json", Get("/builds/42/build.json", out int status));
+            Assert.Equal("build 42", Get("/builds/42?x=1", out status));
+            Get("/builds/42/other", out status);
+            Assert.Equal(404, status);
+            Get("/fail/http", out status);
+            Assert.Equal(405, status);
+            Get("/fail/other", out status);
+            Assert.Equal(500, status);
+        }
+
+        [Fact]
+        public void KeepAliveServesTwoRequestsAndReadsThePostBody()
+        {
+            router.AddSimpleRoute("/echo", (context, request) => new HttpResponse(request).Content(request.Method + ":" + request.ContentReader.ReadToEnd()));
+
+            using TcpClient tcpClient = new TcpClient("127.0.0.1", Port);
+            NetworkStream stream = tcpClient.GetStream();
+            byte[] requests = Encoding.ASCII.GetBytes("POST /echo HTTP/1.1\r\nHost: x\r\nContent-Length: 5\r\n\r\nhelloGET /echo HTTP/1.1\r\nHost: x\r\n\r\n");
+            stream.Write(requests);
+            stream.ReadTimeout = 10000;
+            StringBuilder received = new StringBuilder();
+            byte[] buffer = new byte[4096];
+            while (!received.ToString().EndsWith("GET:"))
+                received.Append(Encoding.ASCII.GetString(buffer, 0, stream.Read(buffer)));
+
+            Assert.Contains("HTTP/1.1 200 OK", received.ToString());
+            Assert.Contains("POST:hello", received.ToString());
+        }
+
+        [Fact]
+        public void TemplateRouterRendersItsPageAndFallsBackToTheDefault()
+        {
+            File.WriteAllText(Path.Combine(root, "index.html"), "<html><body><h1>{{ request.Path }}</h1></body></html>");
+            File.WriteAllText(Path.Combine(root, "other.html"), "<html><body><p v-if=\"1 + 1 == 2\">other</p></body></html>");
+            TemplateRouter templateRouter = new TemplateRouter(new FileSystemTemplateSource(root, false));
+            templateRouter.DefaultTemplatePath = "index.html";
+            router.AddSimpleRoute("/pages/*", templateRouter);
+
+            Assert.Contains("<p>other</p>", Get("/pages/other.html", out int status));
+            Assert.Contains("<h1>/pages/unknown</h1>", Get("/pages/unknown", out status));
+            Assert.Equal(200, status);
+        }
+    }
+}
