@@ -10,8 +10,18 @@ namespace bralatra.http.websocket
     
     public delegate void WebSocketEventDelegate(WebSocket sender, WebSocketEventArgs e);
 
-    // SKELETON (to be implemented)
     public class WebSocketEventArgs : System.EventArgs
     {
+        public WebSocketEventType EventType { get; }
+        /// <summary>
+        /// The text of a MESSAGE, the reason of an ERROR, null otherwise.
+        /// </summary>
+        public string Text { get; }
+
+        public WebSocketEventArgs(WebSocketEventType eventType, string text)
+        {
+            EventType = eventType;
+            Text = text;
+        }
     }
 }
