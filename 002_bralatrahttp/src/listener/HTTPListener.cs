@@ -30,8 +30,10 @@ namespace bralatra.http.listener
         {
             if (tcpListener != null)
             {
-                tcpListener.Stop();
+                // Marked closed before it stops, so the failing Accept sees IsOpen false.
+                TcpListener stopped = tcpListener;
                 tcpListener = null;
+                stopped.Stop();
             }
         }
 

@@ -29,7 +29,7 @@ namespace bralatra.http.websocket
             StatusCode = 101;
             SetHeader("Upgrade", "websocket");
             SetHeader("Connection", "Upgrade");
-            SetHeader("Sec-WebSocket-Accept", Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(HttpRequest.GetRequestHeader("Sec-WebSocket-Key") + "258EAFA5-E914-47DA-95CA-C5AB0DC11B65"))));
+            SetHeader("Sec-WebSocket-Accept", Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(HttpRequest.GetRequestHeader("Sec-WebSocket-Key") + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11"))));
             Connection.SendResponse(stream, this);
 
             webSocket = new WebSocket(stream);
