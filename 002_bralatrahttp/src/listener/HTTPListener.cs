@@ -30,10 +30,8 @@ namespace bralatra.http.listener
         {
             if (tcpListener != null)
             {
-                // Marked closed before it stops, so the failing Accept sees IsOpen false.
-                TcpListener stopped = tcpListener;
+                tcpListener.Stop();
                 tcpListener = null;
-                stopped.Stop();
             }
         }
 
