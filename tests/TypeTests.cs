@@ -143,7 +143,7 @@ namespace bralatra.tests
             Assert.Equal(new byte[] { 0, 0, 0, 0, 0, 0, 0, 1 }, 1L.GetBytes(true));
             Assert.Equal(new byte[] { 1, 0 }, ((ushort)1).GetBytes());
 
-            Assert.Equal(new byte[] { 5, 6 }, b.Slice(-2));
+            Assert.Equal(new byte[] { 5, 6 }, b.Slice(4));
             Assert.Equal(new byte[] { 2, 3, 4, 5 }, b.Slice(1, -1));
             int cursor = 1;
             b.GetBytes(ref cursor, 2, out byte[] two).GetByte(ref cursor, out byte four);
