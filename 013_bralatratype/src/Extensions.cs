@@ -293,14 +293,14 @@ namespace bralatra.type
         }
 		
 		/// <summary>
-		/// The bigEndian argument is ignored; the slice is always read big-endian. For example, 00
-		/// 00 00 2A gives 42.
+		/// Reads the slice in the order bigEndian names. For example, 00 00 00 2A read big-endian
+		/// gives 42.
 		/// </summary>
 		public static int GetInt(this byte[] bytes, int offset, bool bigEndian = false)
         {
-			// Slice copies the bytes, so the in-place reverse done by BigEndian leaves the
-			// caller's array untouched.
-			return BitConverter.ToInt32(bytes.Slice(offset, 4).BigEndian(), 0);
+			// Slice copies the bytes, so the in-place reverse done by To leaves the caller's array
+			// untouched.
+			return BitConverter.ToInt32(bytes.Slice(offset, 4).To(bigEndian ? Endianess.BIG : Endianess.LITTLE), 0);
         }
 
 		public static uint GetUInt(this byte[] bytes, bool bigEndian = false)
@@ -310,7 +310,7 @@ namespace bralatra.type
 
 		public static uint GetUInt(this byte[] bytes, int offset, bool bigEndian = false)
         {
-			return BitConverter.ToUInt32(bytes.Slice(offset, 4).BigEndian(), 0);
+			return BitConverter.ToUInt32(bytes.Slice(offset, 4).To(bigEndian ? Endianess.BIG : Endianess.LITTLE), 0);
         }
 
 		public static byte[] GetBytes(this short v, bool bigEndian = false)
@@ -334,7 +334,7 @@ namespace bralatra.type
 
 		public static short GetShort(this byte[] bytes, int offset, bool bigEndian = false)
 		{
-			return BitConverter.ToInt16(bytes.Slice(offset, 2).BigEndian(), 0);
+			return BitConverter.ToInt16(bytes.Slice(offset, 2).To(bigEndian ? Endianess.BIG : Endianess.LITTLE), 0);
 		}
 
 		public static ushort GetUShort(this byte[] bytes, bool bigEndian = false)
@@ -344,7 +344,7 @@ namespace bralatra.type
 
 		public static ushort GetUShort(this byte[] bytes, int offset, bool bigEndian = false)
 		{
-			return BitConverter.ToUInt16(bytes.Slice(offset, 2).BigEndian(), 0);
+			return BitConverter.ToUInt16(bytes.Slice(offset, 2).To(bigEndian ? Endianess.BIG : Endianess.LITTLE), 0);
 		}
 
 		public static byte[] GetBytes(this long v, bool bigEndian = false)
