@@ -64,7 +64,7 @@ namespace bralatra.type
             }else
             {
                 int sc = Path.LastIndexOf( '/' );
-                return new URI( Scheme, Authority, $"{Path.Substring( 0, sc )}/{path}" );
+                return new URI( Scheme, Authority, $"{Path.Substring( 0, Math.Max( sc, 0 ) )}/{path}" );
             }
         }
         
