@@ -76,8 +76,7 @@ namespace bralatra.type
             this.OnResolve += (value) => fin();
             this.OnReject += (error) => fin();
             
-            parent.OnResolve += (value) => Resolve(value);
-            parent.OnReject += (error) => Reject(error);
+            parent.Settled((value) => Resolve(value), (error) => Reject(error));
         }
         
         protected Promise(PromiseResolved<T> onResolve, PromiseRejected onReject)
@@ -123,6 +122,23 @@ namespace bralatra.type
             return new ChainedPromise<S>(this,evaluator,rejected);
         }
         
+        /// <summary>
+        /// Subscribes while pending; once settled the matching callback runs at once.
+        /// </summary>
+        private void Settled(PromiseResolved<T> onResolve, PromiseRejected onReject)
+        {
+            lock(this)
+            {
+                if(State == PromiseState.PENDING)
+                {
+                    OnResolve += onResolve;
+                    OnReject += onReject;
+                    return;
+                }
+            }
+            if(State == PromiseState.RESOLVED) onResolve(resolvedValue); else onReject(reason);
+        }
+
         private void resolve(T value)
         {
             bool isPending;
@@ -242,8 +258,7 @@ namespace bralatra.type
         {
             public ChainedPromise(Promise<T> parent, PromiseEvaluator<T,O> evalOnResolve, PromiseRejected onReject) : base(onReject)
             {
-                parent.OnResolve += (value) => evalOnResolve(value,(obj) => Resolve(obj),(error) => Reject(error));
-                parent.OnReject += (error) => Reject(error);
+                parent.Settled((value) => evalOnResolve(value,(obj) => Resolve(obj),(error) => Reject(error)), (error) => Reject(error));
             }
         }
     }
