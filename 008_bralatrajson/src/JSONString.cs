@@ -63,7 +63,7 @@ namespace bralatra.json
                         }
                     }
                 }
-                else if (chr < 128)
+                else if (chr >= 32 && chr < 128)
                 {
                     stringBuilder.Append(chr);
                 }
