@@ -9,8 +9,7 @@ namespace bralatra.json.mapping {
 
         public override object FromJson(JSONMapper mapper, JSONValue json)
         {
-            // The value is cut to whole seconds, so 1.5 written out is read back as 1 second.
-            return TimeSpan.FromSeconds((long)((JSONNumber)json).Decimal);
+            return TimeSpan.FromSeconds(((JSONNumber)json).AsDouble);
         }
 
         public override JSONValue ToJson(JSONMapper mapper, object value)
