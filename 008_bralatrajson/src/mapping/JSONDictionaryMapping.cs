@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using bralatra.type;
 
 namespace bralatra.json.mapping
 {
@@ -25,8 +26,12 @@ namespace bralatra.json.mapping
 
         public override object FromJson(JSONMapper mapper, JSONValue json)
         {
-            // Reading a dictionary back always returns null.
-            return null;
+            Dictionary<K, V> dictionary = new Dictionary<K, V>();
+            foreach(string key in ((JSONObject)json).Keys)
+            {
+                dictionary[Cast.To<K>(key)] = mapper.FromJson<V>(json[key]);
+            }
+            return dictionary;
         }
     }
 
