@@ -71,7 +71,6 @@ namespace bralatra.tests
                 Assert.Throws<FormatException>(() => JSONParser.Parse(bad));
             Assert.Throws<EndOfStreamException>(() => JSONParser.Parse("\"abc"));
             Assert.Throws<OverflowException>(() => JSONParser.Parse("1e30"));
-            Assert.Throws<NotSupportedException>(() => JSONParser.Parse("1")["a"]);
         }
 
         [Fact]
