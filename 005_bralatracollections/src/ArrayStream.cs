@@ -21,7 +21,7 @@ namespace bralatra.collections {
 
         public T Current => Elements[Position];
         public T Next() => Next(1);
-        public T Next(int forward) => Elements[Position + 1 + forward];
+        public T Next(int forward) => Elements[Position + forward];
         /// <summary>
         /// Advances one step; returns false once Position reaches Length, and a later call throws
         /// EndOfStreamException.
@@ -31,6 +31,6 @@ namespace bralatra.collections {
             Position++;
             return Position < Elements.Length;
         }
-        public bool EndOfStream => Position < Elements.Length;
+        public bool EndOfStream => Position >= Elements.Length;
     }
 }

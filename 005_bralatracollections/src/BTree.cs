@@ -301,8 +301,8 @@ namespace bralatra.collections {
             return key;
         }
         /// <summary>
-        /// Falls back to the last key when no key is greater or equal, and to the first when the ≥
-        /// match has no predecessor.
+        /// Gives the key itself when present, else the greatest smaller key (the last key when no key
+        /// is greater or equal); false when every key is greater.
         /// </summary>
         public bool TryGetPreviousOrCurrent(K current, out K previousOrCurrent)
         {
@@ -316,10 +316,11 @@ namespace bralatra.collections {
             {
                 previousOrCurrent = Last();
             } else {
-                var prevNode = Previous(node);
+                var prevNode = Comparison(node.Key, current) == 0 ? node : Previous(node);
                 if (prevNode == null)
                 {
-                    previousOrCurrent = First();
+                    previousOrCurrent = default(K);
+                    return false;
                 }
                 else previousOrCurrent = prevNode.Key;
             }
@@ -336,10 +337,11 @@ namespace bralatra.collections {
             {
                 previousOrCurrentValue = LastValue();
             } else {
-                var prevNode = Previous(node);
+                var prevNode = Comparison(node.Key, current) == 0 ? node : Previous(node);
                 if (prevNode == null)
                 {
-                    previousOrCurrentValue = FirstValue();
+                    previousOrCurrentValue = default(V);
+                    return false;
                 }
                 else previousOrCurrentValue = prevNode.Value;
             }

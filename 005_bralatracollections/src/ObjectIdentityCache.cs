@@ -34,9 +34,8 @@ namespace bralatra.collections
 		{
 			object currentId;
 
-			// A hit here means o itself is a key in identitiesByObject, so under Dictionary
-			// semantics o equals that key.
-			if ((identitiesByObject.TryGetValue (o, out currentId)) && (Object.Equals (o, currentId) == false))
+			// For a known object currentId ends up holding the instance stored under its id.
+			if ((identitiesByObject.TryGetValue (o, out currentId)) && objectsByIdentity.TryGetValue (currentId, out currentId) && (Object.Equals (o, currentId) == false))
 				throw new ArgumentException ("another instance already known with this identity", "o");
 
 			if (currentId != null) {
@@ -44,7 +43,7 @@ namespace bralatra.collections
 				object id = IdGetter (currentId);
 				if (Object.Equals (storedId, id) == false) {
 					objectsByIdentity.Remove (storedId);
-					objectsByIdentity.Add (storedId, currentId);
+					objectsByIdentity.Add (id, currentId);
 					identitiesByObject [currentId] = id;
 				}
 			} else {

@@ -234,10 +234,9 @@ namespace bralatra.collections
         }
 
         /// <summary>
-        /// Counts distinct hash codes, not entries, so colliding keys count once and dead entries
-        /// still count until pruned.
+        /// Counts entries; dead entries still count until pruned.
         /// </summary>
-        public int Count => store.Keys.Count();
+        public int Count => store.Values.Count();
 
         public bool IsReadOnly => false;
 
