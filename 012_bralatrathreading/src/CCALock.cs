@@ -82,10 +82,10 @@ namespace bralatra.threading
                             if (!System.Threading.Monitor.Wait(writeWait, timeout))
                             {
                                 System.Threading.Monitor.Enter(this);
-                                // On timeout the lock returns to READ so that readers can come in
-                                // again. writeWait still refers to the abandoned lock, and threads
-                                // blocked in WaitForRead are not pulsed.
+                                // On timeout the lock returns to READ and the threads blocked in
+                                // WaitForRead are woken.
                                 State = CCAState.READ;
+                                System.Threading.Monitor.PulseAll(this);
                                 throw new TimeoutException();
                             }
                             System.Threading.Monitor.Enter(this);

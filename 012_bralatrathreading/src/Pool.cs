@@ -236,7 +236,7 @@ namespace bralatra.threading
             {
                 if (State == PoolState.RUN && queuedJobs.Count > 0)
                 {
-                    return queuedJobs.Dequeue();
+                    return poolThread.CurrentJob = queuedJobs.Dequeue();
                 }
             }
 
@@ -278,6 +278,7 @@ namespace bralatra.threading
                 throw new NotSupportedException("Pool.WorkerThreadLoop(): Must be called from PoolThread");
             }
 
+            currentThread.Pool = this;
             lock (poolThreads)
             {
                 poolThreads.Add(currentThread);
@@ -307,6 +308,7 @@ namespace bralatra.threading
                     }
                     finally
                     {
+                        currentThread.CurrentJob = null;
                         lock (workingThreads)
                         {
                             workingThreads.Remove(currentThread);
@@ -482,9 +484,8 @@ namespace bralatra.threading
 
                 RunJob();
 
-                // DONE overwrites FAILED, including a FAILED set by ForceFail or by a job that has
-                // no delegate.
-                this.JobState = PoolJobState.DONE;
+                // A FAILED set by ForceFail or by a job that has no delegate is kept.
+                if (this.JobState == PoolJobState.RUNNING) this.JobState = PoolJobState.DONE;
 
                 if (Pool.DEBUG && State != null && !(string.Empty.Equals(State)))
                 {
@@ -588,9 +589,9 @@ namespace bralatra.threading
     {
         private Action ThreadLoop;
 
-        public Pool Pool { get; private set; }
+        public Pool Pool { get; internal set; }
         public Thread Thread { get; }
-        public PoolJob CurrentJob { get; private set; }
+        public PoolJob CurrentJob { get; internal set; }
 
         /// <summary>
         /// Holds the PoolThread for the current OS thread, and null on threads the pool did not
