@@ -39,9 +39,9 @@ namespace bralatra.templates.html {
 			elements.Push(element);
 		}
 		
-		private void Pop() {
-			if (CurrentElement.IsVoid)
-				elements.Pop();
+		private void Pop(string tagName) {
+			if (CurrentElement.IsVoid && elements.Pop().Name.Equals(tagName))
+				return;
 			elements.Pop();
 		}
 		
@@ -50,7 +50,7 @@ namespace bralatra.templates.html {
 		}
 		
 		public override void CloseTag(string tagName) {
-			Pop();
+			Pop(tagName);
 		}
 		
 		public override void Attribute(string attributeName, string attributeValue) {
