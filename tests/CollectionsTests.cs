@@ -9,7 +9,7 @@ namespace bralatra.tests
 {
     public class CollectionsTests
     {
-        class Item { public int Id; public string Name; }
+        class Item { public int Id; }
 
         [Fact]
         public void BTreeMapAndKeySet()
@@ -85,9 +85,9 @@ namespace bralatra.tests
         public void MappingBTreeKeysValuesByMapping()
         {
             var tree = new MappingBTree<int, Item>(i => i.Id);
-            var a = new Item { Id = 2, Name = "a" };
-            var b = new Item { Id = 1, Name = "b" };
-            var c = new Item { Id = 3, Name = "c" };
+            var a = new Item { Id = 2 };
+            var b = new Item { Id = 1 };
+            var c = new Item { Id = 3 };
             tree.Add(a); tree.Add(b); tree.Add(c);
             Assert.Equal(new[] { b, a, c }, tree.ToArray());
             Assert.Same(c, tree.Next(a));
