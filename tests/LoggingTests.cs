@@ -8,6 +8,7 @@ using Xunit;
 
 namespace bralatra.tests
 {
+    [Collection("Logger.Default")]
     public class LoggingTests
     {
         static string TempDir()

@@ -10,6 +10,7 @@ using Xunit;
 
 namespace bralatra.tests
 {
+    [Collection("Logger.Default")]
     public class ThreadingTests
     {
         static void Until(Func<bool> condition) => Assert.True(SpinWait.SpinUntil(condition, 5000));
@@ -171,16 +172,11 @@ namespace bralatra.tests
         public void TimingLogsElapsedTime()
         {
             var memory = new MemoryLogger();
-            Func<bool> logged = () => memory.GetLogEntries().Any(e => Regex.IsMatch(e.Lines, @"Timing\(sum\): \d+ms$"));
-            // another test class may swap the static facade meanwhile, so retry a few times
-            for (int i = 0; i < 3 && !logged(); i++)
-            {
-                var previous = Logger.Default;
-                Logger.Default = new Logger(memory);
-                try { Assert.Equal(42, Timing.Meassure("sum", () => 40 + 2)); }
-                finally { Logger.Default = previous; }
-            }
-            Assert.True(logged());
+            var previous = Logger.Default;
+            Logger.Default = new Logger(memory);
+            try { Assert.Equal(42, Timing.Meassure("sum", () => 40 + 2)); }
+            finally { Logger.Default = previous; }
+            Assert.Contains(memory.GetLogEntries(), e => Regex.IsMatch(e.Lines, @"Timing\(sum\): \d+ms$"));
             Assert.Throws<InvalidOperationException>(() => Timing.Meassure(() => throw new InvalidOperationException()));
         }
     }
