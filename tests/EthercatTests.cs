@@ -28,12 +28,10 @@ namespace bralatra.tests
         [DllImport("libc")] static extern IntPtr ptsname(int fd);
         [DllImport("libc")] static extern nint read(int fd, byte[] buffer, nint count);
         [DllImport("libc")] static extern nint write(int fd, byte[] buffer, nint count);
-        [DllImport("libc")] static extern int close(int fd);
 
         public readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:7676"), Timeout = TimeSpan.FromSeconds(10) };
         readonly int panel = posix_openpt(0x102); // O_RDWR | O_NOCTTY
         readonly StringBuilder panelOutput = new StringBuilder();
-        volatile bool closed;
 
         public EthercatFixture()
         {
@@ -43,7 +41,7 @@ namespace bralatra.tests
             new Thread(() =>
             {
                 byte[] buffer = new byte[256];
-                while (!closed)
+                while (true)
                 {
                     nint n = read(panel, buffer, buffer.Length);
                     if (n > 0) lock (panelOutput) panelOutput.Append(Encoding.ASCII.GetString(buffer, 0, (int)n));
@@ -75,12 +73,14 @@ namespace bralatra.tests
             }
         }
 
+        /// <summary>
+        /// Stops the bus. The panel's terminal stays open: the remote's receiver thread would end
+        /// the process on a hang-up.
+        /// </summary>
         public void Dispose()
         {
             Http.PostAsync("/api/v1/master/action", new FormUrlEncodedContent(new Dictionary<string, string> { ["action"] = "stop" })).Wait();
             Http.Dispose();
-            closed = true;
-            close(panel);
         }
     }
 
