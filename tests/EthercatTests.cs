@@ -130,8 +130,9 @@ namespace bralatra.tests
             }
         }
 
-        static Task Action(ClientWebSocket controller, string method) => Send(controller, "{\"event\":\"action\",\"value\":{\"method\":\"" + method + "\",\"arguments\":[]}}");
-        static Task Set(ClientWebSocket controller, string name, string value) => Send(controller, "{\"event\":\"set\",\"value\":{\"name\":\"" + name + "\",\"value\":" + value + "}}");
+        static string Drive(int? drive) => drive == null ? "" : ",\"drive\":" + drive;
+        static Task Action(ClientWebSocket controller, string method, int? drive = null) => Send(controller, "{\"event\":\"action\",\"value\":{\"method\":\"" + method + "\",\"arguments\":[]" + Drive(drive) + "}}");
+        static Task Set(ClientWebSocket controller, string name, string value, int? drive = null) => Send(controller, "{\"event\":\"set\",\"value\":{\"name\":\"" + name + "\",\"value\":" + value + Drive(drive) + "}}");
         static Func<JsonNode, bool> State(string state) => u => u["State"].ToString() == state;
 
         /// <summary>Brings the controller to READY whatever an earlier test left.</summary>
@@ -211,6 +212,11 @@ namespace bralatra.tests
             await Next(controller, "update");
             await Ready(controller, remoteWatchdog: false);
             await Next(controller, "update", u => (bool)u["DisableRemoteWatchdog"]);
+            // a property and a method of one drive
+            await Set(controller, "DriveMode", "\"TORQUE\"", drive: 1);
+            await Next(controller, "update", u => u["Drives"][1]["DriveMode"].ToString() == "TORQUE");
+            await Action(controller, "SetDriveModeSpeed", drive: 1);
+            await Next(controller, "update", u => u["Drives"][1]["DriveMode"].ToString() == "SPEED");
             await Action(controller, "EnableDrives");
             JsonNode update = await Next(controller, "update", State("OPERATIONAL"));
             Assert.All(update["Drives"].AsArray(), d => Assert.Equal("OPERATION_ENABLED", d["OEMState"].ToString()));
