@@ -34,7 +34,8 @@ namespace bralatra.build.server
             {
                 new CIJob(CIService,null,
                     BuildSecret!=null ? CIService.GetSecretStorage(BuildSecret) : null){
-                    WorkingDirectory = BuildPath
+                    WorkingDirectory = BuildPath,
+                    Environment = { WorkingDirectory = BuildPath }
                 }.RunJob();
                 return;
             }

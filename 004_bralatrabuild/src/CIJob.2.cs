@@ -66,7 +66,7 @@ namespace bralatra.build {
             Logger = new Logger(new FileLogger(Path.Combine(ciService.ReportsDirectory, this.JobID, "build.log")));
             Logger.Backends.Add(Logger.ConsoleLogger);
 
-            Environment = new CommandEnvironment()
+            Environment = new CommandEnvironment(Logger)
             {
                 CIJob = this
             };

@@ -13,7 +13,6 @@ using bralatra.application;
 using bralatra.templates.http;
 using bralatra.templates.html;
 
-using bralatra.build.json;
 using bralatra.build.repositories;
 using bralatra.build.pipeline;
 using bralatra.build.commands;
@@ -108,7 +107,7 @@ namespace bralatra.build
             hookRouter = new SimpleRouter();
 
             staticsRouter = new StaticRouter(Path.Combine(ContextDirectory, "html", "static"));
-            templateRouter = new TemplateRouter(new FileSystemTemplateSource(Path.Combine(ContextDirectory,"html","documents"), staticAllowed : false));
+            templateRouter = new TemplateRouter(new FileSystemTemplateSource(Path.Combine(ContextDirectory,"html","documents"), false));
             templateRouter.DefaultTemplatePath = "index.html";
             templateRouter.OnPrepareRenderContext += (TemplateRouter templateRouter, TemplateDocument templateDocument, RenderContext renderContext) =>
             {

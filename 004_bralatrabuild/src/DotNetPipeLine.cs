@@ -115,7 +115,7 @@ namespace bralatra.build
         class PublishStep : CommandStep
         {
             CommandRunner.Argument FileName { get; } = new CommandRunner.Argument(null);
-            CommandRunner.Option NugetApiKey { get; } = new CommandRunner.Option("-k", (e) => e.Get("NUGET_APIKEY"), allowMissingValue: true);
+            CommandRunner.Option NugetApiKey { get; } = new CommandRunner.Option("-k", (e) => e.Get("NUGET_APIKEY"), true);
             CommandRunner.Option NugetSource { get; } = new CommandRunner.Option("-s", (e) => e.Get("NUGET_SOURCE"));
 
             public PublishStep()

@@ -33,13 +33,13 @@ namespace bralatra.build.repositories
 
             job.Environment.WorkingDirectory = job.WorkingDirectory;
 
-            // A checkout is attempted only after a successful clone and only when a COMMIT_ID is
+            // A checkout is attempted only after a successful clone and only when a REPO_REF is
             // set.
-            if (cloneResult && job.ContainsVariable("COMMIT_ID"))
+            if (cloneResult && job.ContainsVariable("REPO_REF"))
             {
                 cloneResult = new CommandRunner("git",
                     "checkout",
-                    job.GetVariable("COMMIT_ID"))
+                    job.GetVariable("REPO_REF"))
                 .Run(job.Environment) == 0;
             }
 

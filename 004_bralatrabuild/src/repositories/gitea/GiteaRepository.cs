@@ -78,6 +78,11 @@ namespace bralatra.build.repositories.gitea
             return null;
         }
 
+        public override Release GetRelease(string tagName)
+        {
+            return Array.Find(GetReleases(), release => tagName.Equals(release.TagName));
+        }
+
         public bool ContainsFile(string filename, string _ref)
         {
             return HttpStatusCode.OK == Client.GetJson(out JSONValue jsonFileinfo, "repos", Owner, Name, "contents", string.Format("{0}?ref={1}", filename, _ref));
