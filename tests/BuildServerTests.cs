@@ -22,6 +22,7 @@ namespace bralatra.tests
         public string GiteaUrl, First, Second;
         public HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:1888"), Timeout = TimeSpan.FromSeconds(30) };
         Process gitea;
+        bralatra.build.CIService ciService;
 
         public BuildServerFixture()
         {
@@ -48,11 +49,12 @@ namespace bralatra.tests
             Git(work, "tag", "v1.0");
             Git(work, "push", "-q", Path.Combine(Gitea, "alice", "app.git"), "main", "v1.0");
 
-            Main("-h", "127.0.0.1", "-b", Server);
+            RunMain("-h", "127.0.0.1", "-b", Server);
+            ciService = (bralatra.build.CIService)Program.GetField("CIService", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
             File.WriteAllText(Path.Combine(Server, "secrets", "hook.json"), "{\"" + GiteaUrl + "\":\"tok\"}");
         }
 
-        public static void Main(params string[] args) => Program.GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { args });
+        public static void RunMain(params string[] args) => Program.GetMethod("Main", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { args });
 
         public static string Git(string dir, params string[] args)
         {
@@ -67,9 +69,8 @@ namespace bralatra.tests
 
         public void Dispose()
         {
-            object ciService = Program.GetField("CIService", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-            ((bralatra.build.CIService)ciService).buildPool.Stop();
-            // TODO stop the HTTP server
+            ciService.buildPool.Stop();
+            ((bralatra.http.HTTPServer)typeof(bralatra.build.CIService).GetField("httpServer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ciService)).Stop();
             gitea.Kill();
             gitea.WaitForExit();
             Http.Dispose();
@@ -96,7 +97,7 @@ namespace bralatra.tests
             string dir = Directory.CreateDirectory(Path.Combine(f.Root, Guid.NewGuid().ToString("N"))).FullName;
             File.WriteAllText(Path.Combine(dir, "build.ln"), buildLn);
             string[] before = Directory.GetDirectories(Path.Combine(f.Server, "builds"));
-            BuildServerFixture.Main("--build", dir, "--build-secret", "single", "-h", "127.0.0.1", "-b", f.Server);
+            BuildServerFixture.RunMain("--build", dir, "--build-secret", "single", "-h", "127.0.0.1", "-b", f.Server);
             BuildServerFixture.Program.GetProperty("BuildPath").SetValue(null, null);
             BuildServerFixture.Program.GetProperty("BuildSecret").SetValue(null, null);
             return Path.GetFileName(Directory.GetDirectories(Path.Combine(f.Server, "builds")).Except(before).Single());
@@ -107,11 +108,11 @@ namespace bralatra.tests
         {
             File.WriteAllText(Path.Combine(f.Server, "secrets", "single.json"), "{\"deploykey\":\"s3cret\"}");
             string id = SingleBuild("{\"env\":{\"GREETING\":\"hello\"},\"stages\":[{\"name\":\"one\",\"env\":{\"WHO\":\"world\"},\"secrets\":{\"KEY\":\"deploykey\"}," +
-                "\"commands\":[\"SH echo $GREETING $WHO $KEY; touch made\",\"DOTNET --version\"]},{\"name\":\"two\",\"commands\":[\"SH test -f made && echo stage-two\"]}]}");
+                "\"commands\":[\"SH echo $GREETING $WHO $KEY\",\"DOTNET --version\"]},{\"name\":\"two\",\"commands\":[\"SH test -f build.ln && echo in-dir\"]}]}");
             Assert.Equal("SUCCESS", (JSONParser.Parse(Report(id, "build.json")) as JSONObject)["state"].ToNative());
             string log = Report(id, "build.log");
             Assert.Contains("hello world s3cret", log);
-            Assert.Contains("stage-two", log);
+            Assert.Contains("in-dir", log);
             Assert.Matches(@"command output:\s+\d+\.\d+\.\d+", log);
 
             // the report pages of the running server

@@ -30,8 +30,9 @@ namespace bralatra.http.listener
         {
             if (tcpListener != null)
             {
-                tcpListener.Stop();
+                TcpListener listener = tcpListener;
                 tcpListener = null;
+                listener.Stop();
             }
         }
 
