@@ -179,7 +179,7 @@ namespace bralatra.tests
         [Fact]
         public void PublishedReleaseWebHookUploadsTheFile()
         {
-            JSONValue release = JSONParser.Parse(new HttpClient().PostAsync(f.GiteaUrl + "/api/v1/repos/alice/app/releases", new StringContent("{\"tag_name\":\"v1.0\"}")).Result.Content.ReadAsStringAsync().Result);
+            JSONValue release = JSONParser.Parse(f.Http.PostAsync(f.GiteaUrl + "/api/v1/repos/alice/app/releases", new StringContent("{\"tag_name\":\"v1.0\"}")).Result.Content.ReadAsStringAsync().Result);
             string releaseId = release["id"].ToNative().ToString();
             Assert.Equal(200, (int)Hook("POST", "application/json", HookBody("\"action\":\"published\",\"release\":{\"id\":" + releaseId + ",\"tag_name\":\"v1.0\"}"), "release").StatusCode);
             Assert.Equal("success", Statuses("v1.0").Last()["state"].ToNative());
