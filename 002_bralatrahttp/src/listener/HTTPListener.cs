@@ -30,9 +30,8 @@ namespace bralatra.http.listener
         {
             if (tcpListener != null)
             {
-                TcpListener listener = tcpListener;
+                tcpListener.Stop();
                 tcpListener = null;
-                listener.Stop();
             }
         }
 
