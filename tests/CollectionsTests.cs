@@ -71,6 +71,9 @@ namespace bralatra.tests
             Assert.False(tree.TryRemove(25));
             Assert.False(tree.TryGetPrevious(10, out _));
             Assert.True(tree.TryGetNextValue(10, out var next) && next == "v20");
+            Assert.Throws<KeyNotFoundException>(() => tree.Next(25));
+            Assert.Throws<KeyNotFoundException>(() => tree.Previous(25));
+            Assert.False(tree.TryGetNext(25, out _) || tree.TryGetPrevious(25, out _) || tree.TryGetNextValue(25, out _) || tree.TryGetPreviousValue(25, out _));
 
             // the key itself when present, else the greatest smaller key, false when all keys are greater
             Assert.Equal((20, 20, 30), (tree.PreviousOrCurrent(20), tree.PreviousOrCurrent(25), tree.PreviousOrCurrent(99)));
@@ -153,9 +156,9 @@ namespace bralatra.tests
             Assert.Equal("uno", keys[k1]);
             GC.Collect();
             GC.WaitForPendingFinalizers();
+            Assert.Equal(new[] { "two", "uno" }, keys.Values.OrderBy(s => s));
             Assert.Equal(2, keys.Keys.Count);
             Assert.Equal(2, keys.Count);
-            Assert.Equal(new[] { "two", "uno" }, keys.Values.OrderBy(s => s));
             Assert.Same(v1, values["v"]);
             Assert.False(values.TryGetValue("dropped", out _));
             Assert.Single(values);

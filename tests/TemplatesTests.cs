@@ -92,6 +92,8 @@ namespace bralatra.tests
             var chain = new Template("<%if a %>A<%elseif b %>B<%end %>.", "chain", null);
             Assert.Equal("B.", Generate(chain, false, ("a", 0), ("b", "x")));
             Assert.Equal(".", Generate(chain, false, ("a", ""), ("b", false)));
+            chain = new Template("<%if a %>A<%elseif b %>B<%else %>C<%end %>.", "chain", null);
+            Assert.Equal("C.", Generate(chain, false, ("a", 0), ("b", 0)));
             Assert.Equal("no", Generate(new Template("<%if missing %>yes<%else %>no<%end %>", "m", null), false));
             Assert.Throws<KeyNotFoundException>(() => Generate(new Template("<%= missing %>", "m", null), false));
             Assert.Throws<FormatException>(() => new Template("a <%= b", "e", null));

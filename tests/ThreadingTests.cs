@@ -66,20 +66,28 @@ namespace bralatra.tests
             Until(() => own.State == PoolState.STOPPED && own.CurrentPoolSize == 0);
         }
 
+        // threads wait for Hold before they join the pool, so jobs enqueued back to back see none started
+        class HeldPool : DynamicPool
+        {
+            public readonly ManualResetEventSlim Hold = new ManualResetEventSlim();
+            public int Created;
+            public HeldPool() : base(2) { Timeout = 200; }
+            protected override PoolThread CreatePoolThread() { Created++; return base.CreatePoolThread(); }
+            protected override void WorkerThreadLoop() { Hold.Wait(5000); base.WorkerThreadLoop(); }
+        }
+
         [Fact]
         public void DynamicPoolGrowsAndShrinks()
         {
-            var pool = new DynamicPool(2) { Timeout = 200 };
+            var pool = new HeldPool();
             pool.Start();
             Assert.Equal(0, pool.CurrentPoolSize);
             var gate = new ManualResetEventSlim();
             int done = 0;
-            for (int i = 1; i <= 3; i++)
-            {
-                pool.Enqueue(() => { gate.Wait(5000); Interlocked.Increment(ref done); });
-                int n = Math.Min(i, 2);
-                Until(() => pool.CurrentPoolJobs.Length == n);
-            }
+            for (int i = 1; i <= 3; i++) pool.Enqueue(() => { gate.Wait(5000); Interlocked.Increment(ref done); });
+            Assert.Equal(2, pool.Created);
+            pool.Hold.Set();
+            Until(() => pool.CurrentPoolJobs.Length == 2);
             Assert.Equal((2, 1), (pool.CurrentPoolSize, pool.NumQueuedJobs));
             gate.Set();
             Until(() => done == 3 && pool.CurrentPoolSize == 0);

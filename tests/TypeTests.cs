@@ -144,6 +144,10 @@ namespace bralatra.tests
             Assert.Equal(new byte[] { 1, 0 }, ((ushort)1).GetBytes());
 
             Assert.Equal(new byte[] { 5, 6 }, b.Slice(4));
+            int at = -2;
+            Assert.Equal(new byte[] { 5, 6 }, b.Slice(-2));
+            Assert.Equal(new byte[] { 5, 6 }, b.Slice(ref at));
+            Assert.Equal(6, at);
             Assert.Equal(new byte[] { 2, 3, 4, 5 }, b.Slice(1, -1));
             int cursor = 1;
             b.GetBytes(ref cursor, 2, out byte[] two).GetByte(ref cursor, out byte four);
@@ -220,6 +224,12 @@ namespace bralatra.tests
             Promise<int> finished = racing.Finally(() => fin = false);
             racing.Resolve(5);
             Assert.Equal((5, false), (finished.Value, fin));
+
+            Promise<int> first = new Promise<int>((res, rej) => { }), second = new Promise<int>((res, rej) => { });
+            Promise<int[]> both = Promise<int>.All(new[] { first, second });
+            first.Reject("one");
+            second.Reject("two");
+            Assert.Equal("one", both.Reason);
         }
 
         [Fact]

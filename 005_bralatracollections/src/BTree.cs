@@ -413,7 +413,7 @@ namespace bralatra.collections {
         /// reached from its right side.
         /// </summary>
         TreeNode Previous(TreeNode node) {
-            if (node.Left != null) return Last(node.Left);
+            if (node?.Left != null) return Last(node.Left);
             while(node!=null) {
                 if (node.Parent == null) return null;
                 if (node.Parent.Right == node) return node.Parent;
@@ -427,7 +427,7 @@ namespace bralatra.collections {
         /// </summary>
         TreeNode Next(TreeNode node)
         {
-            if (node.Right != null) return First(node.Right);
+            if (node?.Right != null) return First(node.Right);
             while (node != null)
             {
                 if (node.Parent == null) return null;

@@ -201,7 +201,7 @@ namespace bralatra.collections
             {
                 List<V> values = new List<V>();
 
-                foreach (WeakKeyValuePair<K, V> item in store.Values)
+                foreach (WeakKeyValuePair<K, V> item in store.Values.ToArray())
                 {
                     if (item.IsStrong)
                         values.Add(item.Value);

@@ -110,6 +110,7 @@ namespace bralatra.templates {
 						 // alternative, so a single "end" closes the whole chain.
 						 CurrentElement = new ConditionalElement(null, new Expression(reader.ReadToEnd()));
 						 parent.AlternativeContainer = CurrentElement;
+						 (CurrentElement as ConditionalElement).AlternativeContainer.Container = parent.Container;
 					}
 				} break;
 				

@@ -12,6 +12,8 @@ namespace bralatra.threading
     {
         public int Timeout { get; set; }
 
+        int threads;
+
         public DynamicPool() : this(Environment.ProcessorCount)
         {
         }
@@ -61,6 +63,18 @@ namespace bralatra.threading
             }
         }
 
+        protected override void WorkerThreadLoop()
+        {
+            try
+            {
+                base.WorkerThreadLoop();
+            }
+            finally
+            {
+                Interlocked.Decrement(ref threads);
+            }
+        }
+
         /// <summary>
         /// An idle thread is woken if one exists. Otherwise a new thread is created while the pool
         /// is below PoolSize, and if not the job waits in the queue.
@@ -75,8 +89,9 @@ namespace bralatra.threading
                     return;
                 }
 
-                if (CurrentPoolSize < PoolSize)
+                if (threads < PoolSize)
                 {
+                    threads++;
                     CreatePoolThread();
                 }
             }

@@ -370,12 +370,12 @@ namespace bralatra.type
 		public static T[] Slice<T>(this T[] me, int offset)
         {
 			
-			return Slice(me, offset, me.Length - offset);
+			return Slice(me, offset, offset < 0 ? -offset : me.Length - offset);
         }
 		
 		public static T[] Slice<T>(this T[] me, ref int offset)
         {
-			T[] ret = Slice(me, ref offset, me.Length - offset);
+			T[] ret = Slice(me, ref offset, offset < 0 ? -offset : me.Length - offset);
 			return ret;
         }
         

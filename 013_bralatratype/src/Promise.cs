@@ -200,16 +200,15 @@ namespace bralatra.type
                             return promise.Reject(p.Reason);
                         case PromiseState.RESOLVED:
                             results[n] = p.Value;
-                            cresolved++;
+                            Interlocked.Increment(ref cresolved);
                             break;
                         case PromiseState.PENDING:
                             p.OnResolve += (value)=>{
                                 results[n] = p.Value;
-                                cresolved++;
-                                if(cresolved == results.Length ) promise.resolve(results);
+                                if(Interlocked.Increment(ref cresolved) == results.Length ) promise.resolve(results);
                             };
                             p.OnReject += (error)=>{
-                                promise.Reject(error);
+                                lock(promise) if(promise.State == PromiseState.PENDING) promise.Reject(error);
                             };
                             break;
                     }
