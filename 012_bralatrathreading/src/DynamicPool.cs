@@ -91,7 +91,7 @@ namespace bralatra.threading
 
                 if (threads < PoolSize)
                 {
-                    threads++;
+                    Interlocked.Increment(ref threads);
                     CreatePoolThread();
                 }
             }
