@@ -13,14 +13,14 @@ namespace bralatra.http
 {
     public class HTTPServer
     {
-        public IHttpRouter Router { get; set; }
+        IHttpRouter router;
 
         List<Endpoint> endpoints = new List<Endpoint>();
         List<Listener> listeners = new List<Listener>();
 
         public HTTPServer(IHttpRouter router)
         {
-            Router = router;
+            this.router = router;
         }
 
         /// <summary>
@@ -99,7 +99,7 @@ namespace bralatra.http
             HttpResponse httpResponse;
             try
             {
-                httpResponse = Router.Route(new HttpRoutingContext(httpRequest.Path), httpRequest) ?? new HttpResponse(httpRequest) { StatusCode = 404 };
+                httpResponse = router.Route(new HttpRoutingContext(httpRequest.Path), httpRequest) ?? new HttpResponse(httpRequest) { StatusCode = 404 };
             }
             catch (HttpException e)
             {

@@ -10,13 +10,9 @@ namespace bralatra.http
 {
     public class HttpRequest
     {
-        public HTTPServer Server { get; }
-        public Stream ConnectionStream { get; }
-        public Endpoint LocalEndpoint { get; }
         public Endpoint RemoteEndpoint { get; }
 
         public string Method { get; }
-        public string RequestUri { get; }
         public string Protocol { get; }
         public string Path { get; }
         public QueryStringParameters Query { get; }
@@ -29,9 +25,6 @@ namespace bralatra.http
         /// </summary>
         public HttpRequest(HTTPServer server, Stream stream, Endpoint localEndpoint, Endpoint remoteEndpoint)
         {
-            Server = server;
-            ConnectionStream = stream;
-            LocalEndpoint = localEndpoint;
             RemoteEndpoint = remoteEndpoint;
 
             UnbufferedStreamReader reader = new UnbufferedStreamReader(stream);
@@ -43,12 +36,11 @@ namespace bralatra.http
             if (tokens.Length != 3)
                 throw new BadRequestException();
             Method = tokens[0].ToUpper();
-            RequestUri = tokens[1];
             Protocol = tokens[2];
 
-            int queryIndex = RequestUri.IndexOf('?');
-            Path = Uri.UnescapeDataString(queryIndex < 0 ? RequestUri : RequestUri.Substring(0, queryIndex));
-            Query = new QueryStringParameters(queryIndex < 0 ? "" : RequestUri.Substring(queryIndex));
+            int queryIndex = tokens[1].IndexOf('?');
+            Path = Uri.UnescapeDataString(queryIndex < 0 ? tokens[1] : tokens[1].Substring(0, queryIndex));
+            Query = new QueryStringParameters(queryIndex < 0 ? "" : tokens[1].Substring(queryIndex));
             Headers = HTTP.ReadHeader(reader);
 
             Content = new byte[Headers.Contains("Content-Length") ? int.Parse(Headers.Get("Content-Length")) : 0];

@@ -7,21 +7,21 @@ namespace bralatra.http.router
     /// </summary>
     public class LoggingRouter : IHttpRouter
     {
-        public IHttpRouter Next { get; }
-        public Logger Logger { get; }
+        IHttpRouter next;
+        Logger logger;
 
         public LoggingRouter(IHttpRouter next) : this(next, Logger.Default) { }
 
         public LoggingRouter(IHttpRouter next, Logger logger)
         {
-            Next = next;
-            Logger = logger;
+            this.next = next;
+            this.logger = logger;
         }
 
         public HttpResponse Route(HttpRoutingContext routingContext, HttpRequest httpRequest)
         {
-            HttpResponse httpResponse = Next.Route(routingContext, httpRequest);
-            Logger.Log(LogLevel.INFO, "{0} {1} {2}:{3} {4}", httpRequest.Method, httpRequest.Path, httpRequest.RemoteEndpoint.Address, httpRequest.RemoteEndpoint.Port, httpResponse?.StatusCode.ToString() ?? "-");
+            HttpResponse httpResponse = next.Route(routingContext, httpRequest);
+            logger.Log(LogLevel.INFO, "{0} {1} {2}:{3} {4}", httpRequest.Method, httpRequest.Path, httpRequest.RemoteEndpoint.Address, httpRequest.RemoteEndpoint.Port, httpResponse?.StatusCode.ToString() ?? "-");
             return httpResponse;
         }
     }

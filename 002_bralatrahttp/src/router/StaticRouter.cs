@@ -5,12 +5,12 @@ using System.Linq;
 namespace bralatra.http.router
 {
     /// <summary>
-    /// Serves the files below RootDirectory, and a folder's index file where one was added; gives
+    /// Serves the files below its root folder, and a folder's index file where one was added; gives
     /// null for anything else, and never a file outside the root.
     /// </summary>
     public class StaticRouter : IHttpRouter
     {
-        public string RootDirectory { get; }
+        string rootDirectory;
 
         List<string> indexNames = new List<string>();
 
@@ -24,15 +24,15 @@ namespace bralatra.http.router
 
         public StaticRouter(string rootDirectory)
         {
-            RootDirectory = Path.TrimEndingDirectorySeparator(Path.GetFullPath(rootDirectory));
+            this.rootDirectory = Path.TrimEndingDirectorySeparator(Path.GetFullPath(rootDirectory));
         }
 
         public void AddIndex(string fileName) => indexNames.Add(fileName);
 
         public HttpResponse Route(HttpRoutingContext routingContext, HttpRequest httpRequest)
         {
-            string filePath = Path.GetFullPath(Path.Combine(RootDirectory, routingContext.Path.TrimStart('/')));
-            if (!filePath.StartsWith(RootDirectory + Path.DirectorySeparatorChar) && !filePath.Equals(RootDirectory))
+            string filePath = Path.GetFullPath(Path.Combine(rootDirectory, routingContext.Path.TrimStart('/')));
+            if (!filePath.StartsWith(rootDirectory + Path.DirectorySeparatorChar) && !filePath.Equals(rootDirectory))
                 return null;
             if (Directory.Exists(filePath))
                 filePath = indexNames.Select(indexName => Path.Combine(filePath, indexName)).FirstOrDefault(File.Exists);
