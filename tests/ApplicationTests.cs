@@ -75,7 +75,8 @@ namespace bralatra.tests
             other.Remove(web);
             Assert.Null(web.Parent);
             Assert.Throws<ArgumentException>(() => new ConfigurationContainer(root, "server", "api"));
-            Assert.Throws<ArgumentNullException>(() => root.GetOrCreate("server"));
+            ConfigurationContainer unkeyed = root.GetOrCreate("server");
+            Assert.Same(unkeyed, root.GetOrCreate("server"));
         }
     }
 }

@@ -112,6 +112,8 @@ namespace bralatra.tests
             Assert.Equal("a", list.Shift());
             Assert.Equal("x", list.Pop());
             Assert.False(list.ContainsKey(2));
+            list.Add(3, "x"); list.Add(3, "y"); list.Add(3, "x");
+            Assert.Equal(new[] { "x", "y", "x" }, new[] { list.Pop(), list.Pop(), list.Pop() });
             list.Remove(1, "b"); list.Remove(1, "a");
             Assert.True(list.Empty);
             Assert.False(list.TryGet(1, out _));

@@ -37,6 +37,7 @@ namespace bralatra.tests
             public Bits Flags;
             public char Letter;
             public bool On;
+            public List<int> Order;
         }
 
         [Fact]
@@ -89,7 +90,8 @@ namespace bralatra.tests
             {
                 Timeout = TimeSpan.FromSeconds(1.5), Counts = new Dictionary<string, int> { ["a"] = 1, ["b"] = 2 },
                 At = new DateTime(2024, 1, 2, 3, 4, 5, 250, DateTimeKind.Utc), Key = Guid.NewGuid(), Data = new byte[] { 1, 2, 255 },
-                Net = IPv6.Parse("10.1.0.0/16"), Flags = Bits.A | Bits.B, Letter = 'q', On = true
+                Net = IPv6.Parse("10.1.0.0/16"), Flags = Bits.A | Bits.B, Letter = 'q', On = true,
+                Order = new List<int> { 3, 1, 4 }
             };
             JSONObject json = (JSONObject)JSONMapper.DefaultMapper.ToJson(k);
             Assert.Equal("{\"a\":1,\"b\":2}", json["Counts"].ToString());
@@ -98,6 +100,9 @@ namespace bralatra.tests
             Assert.Equal((k.Timeout, k.At, k.Key, k.Net, k.Flags, k.Letter, k.On), (back.Timeout, back.At, back.Key, back.Net, back.Flags, back.Letter, back.On));
             Assert.Equal(k.Data, back.Data);
             Assert.Equal(k.Counts, back.Counts);
+            Assert.Equal("[3,1,4]", json["Order"].ToString());
+            Assert.Equal(k.Order, back.Order);
+            Assert.Equal(new List<int> { 5, 6 }, JSONMapper.DefaultMapper.FromJson<List<int>>(JSONParser.Parse("[5,6]")));
 
             JSONMapper mapper = new JSONMapper();
             Assert.Throws<NotSupportedException>(() => mapper.FromJson<bool>(new JSONNumber(1)));

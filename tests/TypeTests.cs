@@ -230,6 +230,13 @@ namespace bralatra.tests
             first.Reject("one");
             second.Reject("two");
             Assert.Equal("one", both.Reason);
+
+            Promise<string> fast = new Promise<string>((res, rej) => { }), slow = new Promise<string>((res, rej) => { }), late = new Promise<string>((res, rej) => { });
+            Promise<string> race = Promise<string>.Race(new[] { fast, slow, late });
+            fast.Resolve("fast");
+            slow.Resolve("slow");
+            late.Reject("late");
+            Assert.Equal((PromiseState.RESOLVED, "fast"), (race.State, race.Value));
         }
 
         [Fact]

@@ -104,10 +104,9 @@ namespace bralatra.collections {
             var key = bTree.Last();
             if (bTree.TryGet(key, out var list))
             {
-                // Remove by value drops the first equal element, which is not the last one when
-                // duplicates exist.
                 var value = list[list.Count-1];
-                Remove(key, value);
+                list.RemoveAt(list.Count-1);
+                if (list.Count == 0) bTree.Remove(key);
                 return value;
             }
             throw new Exception("Serious BUG");

@@ -144,6 +144,7 @@ namespace bralatra.type
             bool isPending;
             lock(this){
                 isPending = (State == PromiseState.PENDING);
+                if (!isPending) return;
                 State = PromiseState.RESOLVED;
                 resolvedValue = value;
             }
@@ -156,6 +157,7 @@ namespace bralatra.type
             lock(this)
             {
                 isPending = (State == PromiseState.PENDING);
+                if (!isPending) return;
                 State = PromiseState.REJECTED;
                 this.reason = reason;
             }

@@ -74,11 +74,11 @@ namespace bralatra.application.configuration
         }
 
         /// <summary>
-        /// Uses a null key, which GetContainerList's dictionary rejects with ArgumentNullException.
+        /// The unkeyed container takes the empty key, as the dictionary rejects a null key.
         /// </summary>
         public ConfigurationContainer GetOrCreate(string containerName)
         {
-            return GetOrCreate(containerName,null);
+            return GetOrCreate(containerName,"");
         }
 
         public ConfigurationContainer GetOrCreate(string containerName,object containerKey)

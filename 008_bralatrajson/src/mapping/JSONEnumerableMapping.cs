@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace bralatra.json.mapping
 {
     /// <summary>
-    /// T is the enumerable type itself; its first generic argument is kept as elementType.
+    /// T is the element type; a JSON array is read back as a List&lt;T&gt;.
     /// </summary>
     public class JSONEnumerableMapping<T> : JSONMapping
     {
@@ -12,12 +12,17 @@ namespace bralatra.json.mapping
 
         public JSONEnumerableMapping() : base(typeof(T))
         {
-            elementType = typeof(T).GetGenericArguments()[0];
+            elementType = typeof(T);
         }
 
         public override object FromJson(JSONMapper mapper, JSONValue json)
         {
-            throw new NotSupportedException("IEnumerable<> can not be set from JSON");
+            List<T> list = new List<T>();
+            foreach (JSONValue item in json.Children)
+            {
+                list.Add((T)mapper.FromJson(item, elementType));
+            }
+            return list;
         }
 
         public override JSONValue ToJson(JSONMapper mapper, object value)

@@ -238,9 +238,9 @@ namespace bralatra.json.mapping
                 {
                     return true;
                 }
-                // This matches only when the type is exactly IEnumerable<T>. List<T> and other
-                // implementations fall through to the object mapping.
-                if (generic.Equals(typeof(IEnumerable<>)))
+                // IEnumerable<T> and List<T> map to a JSON array; other implementations fall
+                // through to the object mapping.
+                if (generic.Equals(typeof(IEnumerable<>)) || generic.Equals(typeof(List<>)))
                 {
                     mapping = (JSONMapping)Activator.CreateInstance(typeof(JSONEnumerableMapping<>).MakeGenericType(nativeType.GetGenericArguments()[0]));
                     return true;
