@@ -188,19 +188,6 @@ int ecmbind_sdo_write(int slave, int index, int sub, const uint8_t *buffer, int 
 	return 1;
 }
 
-/* complete access from sub 0: sub 0 as 8 bits and 8 bits of padding, then every entry */
-int ecmbind_sdo_read_ca(int slave, int index, int sub, uint8_t *buffer, int size)
-{
-	int o = find(slave, index, 0), n = o < 0 ? 0 : (int)slaves[slave].value[o][0], len = 2 + n * (o < 0 ? 0 : bits(objects[o].type)) / 8;
-	if (o < 0 || sub != 0 || objects[o].code == VAR || size < len)
-		return 0;
-	buffer[0] = (uint8_t)n;
-	buffer[1] = 0;
-	for (int i = 1; i <= n; i++)
-		put(buffer + 2 + (i - 1) * bits(objects[o].type) / 8, objects[o].type, slaves[slave].value[o][i]);
-	return len;
-}
-
 int ecmbind_sdo_write_ca(int slave, int index, int sub, const uint8_t *buffer, int size)
 {
 	int o = find(slave, index, 0), w = o < 0 ? 0 : bits(objects[o].type) / 8;

@@ -7,8 +7,8 @@ ROOT holds bare repositories as ROOT/<owner>/<name>.git. It answers, under one b
   GET  /api/v1/repos/O/N/contents/PATH?ref=REF   200 when PATH exists at REF, else 404
   POST /api/v1/repos/O/N/statuses/REF             201; each status is appended to ROOT/statuses.jsonl
   GET  /O/N.git/...                               git's dumb HTTP protocol over the bare repository
-  POST /api/v1/repos/O/N/releases                 201; creates a release {tag_name, name, body}
-  GET  /api/v1/repos/O/N/releases[/ID]            the releases (kept in ROOT/releases.json) or one
+  GET  /api/v1/repos/O/N/releases[/ID]            the releases or one, as ROOT/releases.json holds them:
+                                                  [{"id": 1, "repo": "O/N", "tag_name": ..., "name": ..., ...}]
   POST /api/v1/repos/O/N/releases/ID/assets?name= 201; stores the multipart part "attachment" as
                                                   ROOT/assets/ID/NAME
 """
@@ -81,15 +81,6 @@ class Handler(SimpleHTTPRequestHandler):
             with lock, open(os.path.join(ROOT, "statuses.jsonl"), "a") as f:
                 f.write(json.dumps(status) + "\n")
             return self.reply(201, status)
-        if rest == "releases":
-            given = json.loads(self.body())
-            with lock:
-                releases = load_releases()
-                release = {"id": len(releases) + 1, "repo": owner + "/" + name, "tag_name": given["tag_name"],
-                           "name": given.get("name", given["tag_name"]), "body": given.get("body", ""),
-                           "draft": False, "prerelease": False}
-                json.dump(releases + [release], open(os.path.join(ROOT, "releases.json"), "w"))
-            return self.reply(201, release)
         m = re.match(r"^releases/(\d+)/assets$", rest)
         if m and "name" in query:
             message = email.parser.BytesParser(policy=email.policy.default).parsebytes(

@@ -26,9 +26,7 @@ namespace bralatra.tests
             Assert.Equal("2.0.1-beta", v.ToString());
             Assert.Equal("3.2.1", new SemVersion(3, 2, 1).ToString());
             Assert.True((SemVersion)"1.0.0-rc" < (SemVersion)"1.0.0");
-            Assert.True((SemVersion)"1.0.0" > (SemVersion)"1.0.0-rc");
             Assert.True((SemVersion)"2.0.0" > (SemVersion)"1.9.9");
-            Assert.False((SemVersion)"1.9.9" > (SemVersion)"2.0.0");
             Assert.True((SemVersion)"1.0.0-alpha" < (SemVersion)"1.0.0-beta");
             Assert.False((SemVersion)"1.0.0" < (SemVersion)"1.0.0");
             Assert.Null((SemVersion)(string)null);

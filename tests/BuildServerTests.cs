@@ -22,7 +22,6 @@ namespace bralatra.tests
         public string GiteaUrl, First, Second;
         public HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:1888"), Timeout = TimeSpan.FromSeconds(30) };
         Process gitea;
-        bralatra.build.CIService ciService;
 
         public BuildServerFixture()
         {
@@ -50,7 +49,6 @@ namespace bralatra.tests
             Git(work, "push", "-q", Path.Combine(Gitea, "alice", "app.git"), "main", "v1.0");
 
             RunMain("-h", "127.0.0.1", "-b", Server);
-            ciService = (bralatra.build.CIService)Program.GetField("CIService", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
             File.WriteAllText(Path.Combine(Server, "secrets", "hook.json"), "{\"" + GiteaUrl + "\":\"tok\"}");
         }
 
@@ -69,8 +67,6 @@ namespace bralatra.tests
 
         public void Dispose()
         {
-            ciService.buildPool.Stop();
-            ((bralatra.http.HTTPServer)typeof(bralatra.build.CIService).GetField("httpServer", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ciService)).Stop();
             gitea.Kill();
             gitea.WaitForExit();
             Http.Dispose();
@@ -179,11 +175,11 @@ namespace bralatra.tests
         [Fact]
         public void PublishedReleaseWebHookUploadsTheFile()
         {
-            JSONValue release = JSONParser.Parse(f.Http.PostAsync(f.GiteaUrl + "/api/v1/repos/alice/app/releases", new StringContent("{\"tag_name\":\"v1.0\"}")).Result.Content.ReadAsStringAsync().Result);
-            string releaseId = release["id"].ToNative().ToString();
-            Assert.Equal(200, (int)Hook("POST", "application/json", HookBody("\"action\":\"published\",\"release\":{\"id\":" + releaseId + ",\"tag_name\":\"v1.0\"}"), "release").StatusCode);
+            // the release as the user's Gitea already holds it
+            File.WriteAllText(Path.Combine(f.Gitea, "releases.json"), "[{\"id\":1,\"repo\":\"alice/app\",\"tag_name\":\"v1.0\",\"name\":\"v1.0\",\"body\":\"\",\"draft\":false,\"prerelease\":false}]");
+            Assert.Equal(200, (int)Hook("POST", "application/json", HookBody("\"action\":\"published\",\"release\":{\"id\":1,\"tag_name\":\"v1.0\"}"), "release").StatusCode);
             Assert.Equal("success", Statuses("v1.0").Last()["state"].ToNative());
-            Assert.Equal("second", File.ReadAllText(Path.Combine(f.Gitea, "assets", releaseId, "app.bin")).Trim());
+            Assert.Equal("second", File.ReadAllText(Path.Combine(f.Gitea, "assets", "1", "app.bin")).Trim());
         }
 
         [Fact]

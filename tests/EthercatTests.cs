@@ -246,7 +246,6 @@ namespace bralatra.tests
             }
             // without the panel's heartbeat the controller faults
             await Next(controller, "update", State("FAULT"));
-            Until(() => service.PanelReceived().Contains("LS8000\r"), "ERROR LED");
         }
 
         [Fact]

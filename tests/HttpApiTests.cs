@@ -67,42 +67,35 @@ namespace bralatra.tests
             HTTPServer server = new HTTPServer(router);
             server.AddEndpoint(new Endpoint(IPv6.Parse("127.0.0.1"), 17345));
             server.Start();
-            try
+            using (HttpClient client = new HttpClient() { BaseAddress = new Uri("http://127.0.0.1:17345"), Timeout = TimeSpan.FromSeconds(10) })
             {
-                using (HttpClient client = new HttpClient() { BaseAddress = new Uri("http://127.0.0.1:17345"), Timeout = TimeSpan.FromSeconds(10) })
+                (int, string, string) Send(HttpMethod method, string path, HttpContent content = null)
                 {
-                    (int, string, string) Send(HttpMethod method, string path, HttpContent content = null)
-                    {
-                        HttpResponseMessage response = client.Send(new HttpRequestMessage(method, path) { Content = content });
-                        return ((int)response.StatusCode, response.Content.Headers.ContentType?.MediaType, response.Content.ReadAsStringAsync().Result);
-                    }
-
-                    Assert.Equal((200, "text/plain", "x42"), Send(HttpMethod.Get, "/api/items/42?tag=x"));
-                    Assert.Equal(400, Send(HttpMethod.Get, "/api/items/abc?tag=x").Item1);
-                    Assert.Equal(400, Send(HttpMethod.Get, "/api/items/42").Item1);
-                    Assert.Equal((200, "application/json", "5"), Send(HttpMethod.Post, "/api/items", new FormUrlEncodedContent(new Dictionary<string, string> { { "name", "abc" }, { "count", "2" } })));
-                    Assert.Equal((200, "application/json", "7"), Send(HttpMethod.Post, "/api/items", new StringContent("{\"name\":\"ab\",\"count\":5}", Encoding.UTF8, "application/json")));
-                    Assert.Equal(409, Send(HttpMethod.Get, "/api/fail/409").Item1);
-                    Assert.Equal((200, "application/json", "[\"a\",\"b\"]"), Send(HttpMethod.Get, "/api/other"));
-                    Assert.Equal(404, Send(HttpMethod.Post, "/api/other").Item1);
+                    HttpResponseMessage response = client.Send(new HttpRequestMessage(method, path) { Content = content });
+                    return ((int)response.StatusCode, response.Content.Headers.ContentType?.MediaType, response.Content.ReadAsStringAsync().Result);
                 }
 
-                using (ClientWebSocket webSocket = new ClientWebSocket())
-                using (CancellationTokenSource timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
-                {
-                    webSocket.ConnectAsync(new Uri("ws://127.0.0.1:17345/api/socket"), timeout.Token).Wait();
-                    webSocket.SendAsync(Encoding.UTF8.GetBytes("hello"), WebSocketMessageType.Text, true, timeout.Token).Wait();
-                    byte[] buffer = new byte[100];
-                    WebSocketReceiveResult result = webSocket.ReceiveAsync(buffer, timeout.Token).Result;
-                    Assert.Equal("echo hello", Encoding.UTF8.GetString(buffer, 0, result.Count));
-                    webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", timeout.Token).Wait();
-                    Assert.True(closed.Wait(TimeSpan.FromSeconds(10)));
-                    Assert.Equal(new[] { WebSocketState.OPEN, WebSocketState.CLOSING, WebSocketState.CLOSED }, states);
-                }
+                Assert.Equal((200, "text/plain", "x42"), Send(HttpMethod.Get, "/api/items/42?tag=x"));
+                Assert.Equal(400, Send(HttpMethod.Get, "/api/items/abc?tag=x").Item1);
+                Assert.Equal(400, Send(HttpMethod.Get, "/api/items/42").Item1);
+                Assert.Equal((200, "application/json", "5"), Send(HttpMethod.Post, "/api/items", new FormUrlEncodedContent(new Dictionary<string, string> { { "name", "abc" }, { "count", "2" } })));
+                Assert.Equal((200, "application/json", "7"), Send(HttpMethod.Post, "/api/items", new StringContent("{\"name\":\"ab\",\"count\":5}", Encoding.UTF8, "application/json")));
+                Assert.Equal(409, Send(HttpMethod.Get, "/api/fail/409").Item1);
+                Assert.Equal((200, "application/json", "[\"a\",\"b\"]"), Send(HttpMethod.Get, "/api/other"));
+                Assert.Equal(404, Send(HttpMethod.Post, "/api/other").Item1);
             }
-            finally
+
+            using (ClientWebSocket webSocket = new ClientWebSocket())
+            using (CancellationTokenSource timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
             {
-                server.Stop();
+                webSocket.ConnectAsync(new Uri("ws://127.0.0.1:17345/api/socket"), timeout.Token).Wait();
+                webSocket.SendAsync(Encoding.UTF8.GetBytes("hello"), WebSocketMessageType.Text, true, timeout.Token).Wait();
+                byte[] buffer = new byte[100];
+                WebSocketReceiveResult result = webSocket.ReceiveAsync(buffer, timeout.Token).Result;
+                Assert.Equal("echo hello", Encoding.UTF8.GetString(buffer, 0, result.Count));
+                webSocket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", timeout.Token).Wait();
+                Assert.True(closed.Wait(TimeSpan.FromSeconds(10)));
+                Assert.Equal(new[] { WebSocketState.OPEN, WebSocketState.CLOSING, WebSocketState.CLOSED }, states);
             }
         }
     }

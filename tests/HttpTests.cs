@@ -13,27 +13,36 @@ using bralatra.type;
 
 namespace bralatra.tests
 {
-    public class HttpTests : IDisposable
+    /// <summary>One server for the class; it stays up until the test run ends.</summary>
+    public class HttpServerFixture : IDisposable
     {
-        const int Port = 17601;
-        readonly string root = Directory.CreateTempSubdirectory("bralatra-http").FullName;
-        readonly SimpleRouter router = new SimpleRouter();
-        readonly HTTPServer server;
-        readonly HttpClient client = new HttpClient() { BaseAddress = new Uri("http://127.0.0.1:" + Port) };
+        public const int Port = 17601;
+        public readonly string Root = Directory.CreateTempSubdirectory("bralatra-http").FullName;
+        public readonly SimpleRouter Router = new SimpleRouter();
+        public readonly HttpClient Client = new HttpClient() { BaseAddress = new Uri("http://127.0.0.1:" + Port) };
 
-        public HttpTests()
+        public HttpServerFixture()
         {
-            server = new HTTPServer(new LoggingRouter(router));
+            HTTPServer server = new HTTPServer(new LoggingRouter(Router));
             server.AddEndpoint(new Endpoint(IPv6.Parse("127.0.0.1"), Port));
             server.Start();
         }
 
         public void Dispose()
         {
-            server.Stop();
-            client.Dispose();
-            Directory.Delete(root, true);
+            Client.Dispose();
+            Directory.Delete(Root, true);
         }
+    }
+
+    public class HttpTests : IClassFixture<HttpServerFixture>
+    {
+        const int Port = HttpServerFixture.Port;
+        readonly string root;
+        readonly SimpleRouter router;
+        readonly HttpClient client;
+
+        public HttpTests(HttpServerFixture fixture) => (root, router, client) = (fixture.Root, fixture.Router, fixture.Client);
 
         string Get(string path, out int status)
         {

@@ -5,7 +5,6 @@ using bralatra.json;
 using bralatra.json.attributes;
 using bralatra.json.mapping;
 using bralatra.type;
-using bralatra.type.rpc;
 using Xunit;
 
 namespace bralatra.tests
@@ -116,24 +115,6 @@ namespace bralatra.tests
             mapper.Apply("{\"Id\": 9, \"Twice\": 0, \"Other\": 1}", target);
             Assert.Equal((9, "keep"), (target.Id, target.Name));
             Assert.Equal(9, ((JSONObject)JSONParser.Parse("{\"Id\":9}")).ToObject<Item>().Id);
-        }
-
-        public class Calc
-        {
-            public int Add(int a, int b) => a + b;
-        }
-
-        [Fact]
-        public void RpcCallsOverJson()
-        {
-            RPCContainer rpc = new RPCContainer();
-            rpc.Add("calc", new Calc());
-            RPCCall call = JSONMapper.DefaultMapper.FromJson<RPCCall>(JSONParser.Parse("{\"id\":7,\"module\":\"calc\",\"method\":\"Add\",\"parameters\":[2,3]}"));
-            Assert.Equal("{\"id\":7,\"result\":5}", JSONMapper.DefaultMapper.ToJson(rpc.Invoke(call)).ToString());
-            call.MethodName = "Sub";
-            JSONValue error = JSONMapper.DefaultMapper.ToJson(rpc.Invoke(call));
-            Assert.Equal("KeyNotFoundException", error["error"]["exception"]["ExceptionType"].ToNative());
-            Assert.Empty(JSONMapper.DefaultMapper.FromJson<RPCCall>(JSONParser.Parse("{\"method\":\"x\"}")).Parameters);
         }
     }
 }

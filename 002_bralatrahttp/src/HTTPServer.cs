@@ -16,7 +16,6 @@ namespace bralatra.http
         IHttpRouter router;
 
         List<Endpoint> endpoints = new List<Endpoint>();
-        List<Listener> listeners = new List<Listener>();
 
         public HTTPServer(IHttpRouter router)
         {
@@ -38,16 +37,8 @@ namespace bralatra.http
             {
                 Listener listener = new HttpListener(endpoint);
                 listener.Open();
-                listeners.Add(listener);
                 new Thread(() => Accept(listener)).Start();
             }
-        }
-
-        public void Stop()
-        {
-            foreach (Listener listener in listeners)
-                listener.Close();
-            listeners.Clear();
         }
 
         void Accept(Listener listener)
@@ -58,9 +49,7 @@ namespace bralatra.http
             }
             catch (Exception e)
             {
-                // Stop closes the listener, which ends AcceptMany with an exception.
-                if (listener.IsOpen)
-                    Logging.Log(e);
+                Logging.Log(e);
             }
         }
 
