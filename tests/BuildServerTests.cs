@@ -117,6 +117,15 @@ namespace bralatra.tests
             Assert.Contains($"href=\"/builds/{id}/build.json\"", page);
             Assert.Contains($"href=\"/builds/{id}/build.log\"", page);
             Assert.Contains("\"SUCCESS\"", f.Http.GetStringAsync($"/builds/{id}/build.json").Result);
+            Assert.DoesNotContain("<img", f.Http.GetStringAsync("/builds/%3Cimg%20src=x%20onerror=alert(1)%3E").Result);
+
+            // bash gets the whole command line, quotes included
+            id = SingleBuild("{\"env\":{\"FLAG\":\"on\"},\"stages\":[{\"name\":\"quotes\",\"commands\":[\"SH echo \\\"a  b\\\" c; echo flag=$FLAG\",\"SH test -f missing.txt && echo \\\"has file\\\"; echo after; exit 9\"]}]}");
+            Assert.Equal("FAILURE", (JSONParser.Parse(Report(id, "build.json")) as JSONObject)["state"].ToNative());
+            log = Report(id, "build.log");
+            Assert.Matches(@"a  b c\s+flag=on", log);
+            Assert.Matches(@"command output:\s+after", log);
+            Assert.Contains("command exit code: 9", log);
 
             // a failing command (SH or DOTNET) ends the job as FAILURE; later stages do not run
             foreach (string failing in new[] { "SH echo before; exit 3", "DOTNET no-such-command" })

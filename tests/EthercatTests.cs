@@ -131,7 +131,7 @@ namespace bralatra.tests
         }
 
         static string Drive(int? drive) => drive == null ? "" : ",\"drive\":" + drive;
-        static Task Action(ClientWebSocket controller, string method, int? drive = null) => Send(controller, "{\"event\":\"action\",\"value\":{\"method\":\"" + method + "\",\"arguments\":[]" + Drive(drive) + "}}");
+        static Task Action(ClientWebSocket controller, string method, int? drive = null, string arguments = "") => Send(controller, "{\"event\":\"action\",\"value\":{\"method\":\"" + method + "\",\"arguments\":[" + arguments + "]" + Drive(drive) + "}}");
         static Task Set(ClientWebSocket controller, string name, string value, int? drive = null) => Send(controller, "{\"event\":\"set\",\"value\":{\"name\":\"" + name + "\",\"value\":" + value + Drive(drive) + "}}");
         static Func<JsonNode, bool> State(string state) => u => u["State"].ToString() == state;
 
@@ -217,6 +217,12 @@ namespace bralatra.tests
             await Next(controller, "update", u => u["Drives"][1]["DriveMode"].ToString() == "TORQUE");
             await Action(controller, "SetDriveModeSpeed", drive: 1);
             await Next(controller, "update", u => u["Drives"][1]["DriveMode"].ToString() == "SPEED");
+            // a method with arguments, and a property getter that the socket calls as a method
+            await Action(controller, "Power", drive: 0, arguments: "true");
+            await Next(controller, "update", u => u["Drives"][0]["OEMState"].ToString() == "SWITCHED_ON");
+            await Action(controller, "get_ErrorCode", drive: 0);
+            await Action(controller, "Power", drive: 0, arguments: "false");
+            await Next(controller, "update", u => u["Drives"][0]["OEMState"].ToString() == "READY_TO_SWITCH_ON");
             await Action(controller, "EnableDrives");
             JsonNode update = await Next(controller, "update", State("OPERATIONAL"));
             Assert.All(update["Drives"].AsArray(), d => Assert.Equal("OPERATION_ENABLED", d["OEMState"].ToString()));
@@ -264,6 +270,9 @@ namespace bralatra.tests
             await Action(controller, "EnableDrives");
             await Next(controller, "update", State("OPERATIONAL"));
             Assert.Equal(HttpStatusCode.NoContent, Action("stop").StatusCode);
+            // the exchange has ended and the bus is back in INIT
+            JsonNode stopped = service.Get("/api/v1/master/state");
+            Assert.Equal("INIT 1:INIT 2:INIT", stopped["bus_state"] + " " + string.Join(" ", stopped["slaves"].AsArray().Select(s => s["id"] + ":" + s["state"])));
             Assert.Equal(HttpStatusCode.NoContent, Action("start").StatusCode);
             JsonNode update = await Next(controller, "update", u => u["State"].ToString() == "FAULT" && u["Drives"].AsArray().All(d => d["OEMState"].ToString() == "FAULT"));
             // enabling is refused until the fault is cleared

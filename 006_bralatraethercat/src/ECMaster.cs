@@ -142,6 +142,12 @@ namespace bralatra.ethercat
                         Monitor.PulseAll(this);
                     }
                     threadWatchdog.Join();
+                    // The exchange ends with the watchdog, and the bus goes back to INIT as for a
+                    // new pass.
+                    stopProcessData = true;
+                    threadProcessData?.Join();
+                    RequestSlaveState(0, ECSlaveState.INIT);
+                    EthercatState = ECSlaveState.INIT;
                 }
             }
         }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 
 using bralatra.build.commands;
 using bralatra.logging;
@@ -24,7 +25,9 @@ namespace bralatra.build.pipeline
 
         public ShellCommand(string cmdline) : base("SH")
         {
-            CommandRunner = new CommandRunner("/bin/bash", "-c", string.Format("\"{0}\"",cmdline)) 
+            // The arguments are joined into one string that is split again by the C runtime's rules,
+            // so quotes and the backslashes before them are escaped inside the outer quotes.
+            CommandRunner = new CommandRunner("/bin/bash", "-c", string.Format("\"{0}\"", Regex.Replace(cmdline, @"(\\*)(""|\z)", m => m.Groups[1].Value + m.Value.Replace("\"", "\\\"")))) 
             {
                 Throw = CRThrow.NEVER
             };

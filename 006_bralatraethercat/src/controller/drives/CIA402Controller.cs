@@ -389,7 +389,7 @@ namespace bralatra.ethercat.controller.drives
             set=>svTargetTorque.SetValue<Int16>((Int16)(1000.0 * value));
         }
 
-        public override int ErrorCode => svErrorCode.GetValue<Int32>();
+        public override int ErrorCode => svErrorCode.GetValue<UInt16>();
 
         public override string ErrorText=>ErrorCode.ToString();
 

@@ -164,7 +164,8 @@ namespace bralatra.ethercat.service.api.v1
                             commentController = Controller.ECMaster.DriveControllers[(long)value["drive"].ToNative()];
                         }
                         MethodInfo mi = commentController.GetType().GetMethod(methodName);
-                        mi.Invoke(commentController, new object[] { });
+                        ParameterInfo[] parameters = mi.GetParameters();
+                        mi.Invoke(commentController, args.Select((arg, i) => Cast.To(arg, parameters[i].ParameterType)).ToArray());
                         return;
                     }
                 }
