@@ -34,6 +34,8 @@ class Handler(SimpleHTTPRequestHandler):
         self.send_response(status)
         self.send_header("Content-Type", "application/json")
         self.send_header("Content-Length", str(len(body)))
+        # each connection ends after its answer, so a client must not send on it again
+        self.send_header("Connection", "close")
         self.end_headers()
         self.wfile.write(body)
 

@@ -79,10 +79,11 @@ namespace bralatra.tests
         readonly BuildServerFixture f;
         public BuildServerTests(BuildServerFixture fixture) => f = fixture;
 
-        /// <summary>A file of a job's report, once build.json (written last) is there.</summary>
+        /// <summary>A file of a job's report, once build.json (written last) has its content.</summary>
         string Report(string id, string file)
         {
-            for (int n = 0; n < 300 && !File.Exists(Path.Combine(f.Server, "builds", id, "build.json")); n++)
+            FileInfo json = new FileInfo(Path.Combine(f.Server, "builds", id, "build.json"));
+            for (int n = 0; n < 300 && !(json.Exists && json.Length > 0); n++, json.Refresh())
                 Thread.Sleep(100);
             return File.ReadAllText(Path.Combine(f.Server, "builds", id, file));
         }
