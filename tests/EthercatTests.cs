@@ -237,7 +237,10 @@ namespace bralatra.tests
         public async Task SerialRemoteEnablesDrivesByItsLines()
         {
             using ClientWebSocket controller = await Open("/api/v1/sockets/controller");
-            using (new Timer(_ => { service.PanelSends("A28000"); service.PanelSends("A04000"); }, null, 0, 100))
+            // the panel's heartbeat, on a thread of its own that a busy thread pool can't hold up
+            ManualResetEventSlim heartbeatEnds = new ManualResetEventSlim();
+            new Thread(() => { do { service.PanelSends("A28000"); service.PanelSends("A04000"); } while (!heartbeatEnds.Wait(100)); }) { IsBackground = true }.Start();
+            try
             {
                 await Ready(controller, remoteWatchdog: true);
                 service.PanelSends("BP0000");
@@ -249,9 +252,16 @@ namespace bralatra.tests
                 service.PanelSends("BP0001");
                 await Next(controller, "update", State("READY"));
                 Until(() => service.PanelReceived().Contains("LS0001\r"), "READY LED");
+                service.PanelSends("BP0000");
+                await Next(controller, "update", State("OPERATIONAL"));
             }
-            // without the panel's heartbeat the controller faults
-            await Next(controller, "update", State("FAULT"));
+            finally
+            {
+                heartbeatEnds.Set();
+            }
+            // without the panel's heartbeat the controller faults, which disables the drives (the
+            // FAULT itself lasts only until the next cycle, too short for the updates to show it)
+            await Next(controller, "update", u => u["Drives"].AsArray().All(d => d["OEMState"].ToString() == "READY_TO_SWITCH_ON"));
         }
 
         [Fact]
