@@ -141,27 +141,23 @@ namespace bralatra.type
 
         private void resolve(T value)
         {
-            bool isPending;
             lock(this){
-                isPending = (State == PromiseState.PENDING);
-                if (!isPending) return;
+                if (State != PromiseState.PENDING) return;
                 State = PromiseState.RESOLVED;
                 resolvedValue = value;
             }
-            if (isPending) OnResolve?.Invoke(value);
+            OnResolve?.Invoke(value);
         }
         
         private void reject(object reason)
         {
-            bool isPending;
             lock(this)
             {
-                isPending = (State == PromiseState.PENDING);
-                if (!isPending) return;
+                if (State != PromiseState.PENDING) return;
                 State = PromiseState.REJECTED;
                 this.reason = reason;
             }
-            if( isPending ) OnReject?.Invoke(reason);
+            OnReject?.Invoke(reason);
         }
         
         public Promise<T> Resolve(T value)
