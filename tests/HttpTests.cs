@@ -1,11 +1,19 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 using bralatra.http;
+using bralatra.http.connections;
 using bralatra.http.exceptions;
+using bralatra.http.listener;
+using bralatra.http.message;
 using bralatra.http.router;
 using bralatra.templates.html;
 using bralatra.templates.http;
@@ -121,6 +129,12 @@ namespace bralatra.tests
             Assert.Contains("<p>other</p>", Get("/pages/other.html", out int status));
             Assert.Contains("<h1>/pages/unknown</h1>", Get("/pages/unknown", out status));
             Assert.Equal(200, status);
+        }
+
+        [Fact]
+        public void AUserWithOnlyTheAccessRightMayNotReadWriteOrExecute()
+        {
+            Assert.Equal(0, AuthorizationMask.A_ACCESS & (AuthorizationMask.A_READ | AuthorizationMask.A_WRITE | AuthorizationMask.A_EXEC));
         }
     }
 }
