@@ -132,6 +132,16 @@ namespace bralatra.tests
         }
 
         [Fact]
+        public void MessageReadsHeadersToTheEndAndPartsWithoutTheirBoundaries()
+        {
+            Message multipart = new Message(new MemoryStream(Encoding.ASCII.GetBytes(
+                "Content-Type: multipart/form-data; boundary=b\r\n\r\n--b\r\nContent-Disposition: form-data; name=\"x\"\r\n\r\nhello\r\n--b\r\n\r\n\r\n--b--\r\n")));
+            Assert.Equal(new[] { "hello", "" }, multipart.Parts.Select(part => new StreamReader(part.OpenBodyStream()).ReadToEnd()));
+            Assert.Empty(new Message(new MemoryStream(Encoding.ASCII.GetBytes("Content-Type: message/rfc822\r\n\r\nSubject: hi\r\n\r\nbody"))).Parts);
+            Assert.Equal("text/plain", new Message(new MemoryStream(Encoding.ASCII.GetBytes("Content-Type: text/plain\r\n"))).GetHeader("Content-Type").Value);
+        }
+
+        [Fact]
         public void AUserWithOnlyTheAccessRightMayNotReadWriteOrExecute()
         {
             Assert.Equal(0, AuthorizationMask.A_ACCESS & (AuthorizationMask.A_READ | AuthorizationMask.A_WRITE | AuthorizationMask.A_EXEC));

@@ -39,9 +39,9 @@ namespace bralatra.http.message
 			MemoryStream memStream = new MemoryStream(body, offset, length);
 
 			HeaderContainer headers = MIME.ReadHeader(new UnbufferedStreamReader(memStream));
-			// The header section must leave at least one byte for the body, otherwise the message
-			// is rejected.
-			if (memStream.Position >= length)
+			// A part's body may be empty, so the header section may end with the slice; it cannot
+			// run past it.
+			if (memStream.Position > length)
 			{
 				throw new FormatException("MIME header section too long");
 			}
@@ -63,11 +63,10 @@ namespace bralatra.http.message
 			this.bodyOffset = offset;
 			this.bodyLength = length;
 
-			// Both multipart/ and message/ content types are treated as split into parts by a
-			// boundary.
+			// Only multipart/ content types are split into parts by a boundary; a message/ type
+			// encapsulates one message and has no boundary.
 			string contentType = Headers.Contains("Content-Type") ? Headers["Content-Type"].Value : string.Empty;
-			isMultipart = contentType.StartsWith("multipart/", StringComparison.InvariantCulture)
-				|| contentType.StartsWith("message/", StringComparison.InvariantCulture);
+			isMultipart = contentType.StartsWith("multipart/", StringComparison.InvariantCulture);
 		}
 
 		public void ReadParts()
@@ -81,9 +80,10 @@ namespace bralatra.http.message
 
 				int[] indeces = FindIndeces(bodyData, bodyOffset, bodyLength, Encoding.ASCII.GetBytes(boundaryHeader));
 
-				// Each part runs from the end of one boundary line to the end of the next, so n
+				// Each boundary gives its start (with the CRLF before it) and the end of its line; a
+				// part runs from the end of one boundary line to the start of the next, so n
 				// boundaries give n - 1 parts, each parsed for its own headers.
-				for (int i = 1; i < indeces.Length; i++)
+				for (int i = 2; i < indeces.Length; i += 2)
 				{
 					Message m = new Message(bodyData, indeces[i - 1], indeces[i] - indeces[i - 1]);
 					parts.Add(m);
@@ -108,6 +108,7 @@ namespace bralatra.http.message
 					// same bytes inside a body line are skipped.
 					if (i == offset || (i >= offset + 2 && data[i - 2] == 0x0D && data[i - 1] == 0x0A))
 					{
+						foundIndeces.Add(i == offset ? i : i - 2);
 						i += pattern.Length;
 						while (i < offset + length && (data[i - 2] != 0x0D && data[i - 1] != 0x0A))
 						{

@@ -31,7 +31,7 @@ namespace bralatra.http.message.parser
         {
             var headerLines = new List<string>();
 
-            for( string line = reader.ReadLine(); ! line.Equals(string.Empty); line = reader.ReadLine() )
+            for( string line = reader.ReadLine(); ! string.IsNullOrEmpty(line); line = reader.ReadLine() )
                 if (char.IsWhiteSpace(line[0]))
                     headerLines[headerLines.Count-1] = headerLines[headerLines.Count-1] + line;
                 else
