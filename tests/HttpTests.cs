@@ -132,6 +132,35 @@ namespace bralatra.tests
         }
 
         [Fact]
+        public void HttpsConnectionShakesHandsAndServesTheRequest()
+        {
+            X509Certificate2 certificate = new CertificateRequest("CN=localhost", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+            TcpListener probe = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+
+            using HttpsListener listener = new HttpsListener(IPv6.Parse("127.0.0.1"), port);
+            listener.CertContainer.AddCertificate("localhost", certificate);
+            listener.Open();
+            Task<string> client = Task.Run(() =>
+            {
+                using TcpClient tcpClient = new TcpClient("127.0.0.1", port);
+                using SslStream ssl = new SslStream(tcpClient.GetStream(), false, (sender, cert, chain, errors) => cert.GetCertHashString() == certificate.GetCertHashString());
+                ssl.AuthenticateAsClient("localhost");
+                ssl.Write(Encoding.ASCII.GetBytes("GET /secure HTTP/1.1\r\nHost: localhost\r\n\r\n"));
+                return new StreamReader(ssl).ReadLine();
+            });
+            using (Connection connection = listener.Accept())
+            {
+                HttpRequest request = connection.ReadRequest(null);
+                Assert.Equal("/secure", request?.Path);
+                connection.SendResponse(new HttpResponse(request).Content("secure"));
+            }
+            Assert.Equal("HTTP/1.1 200 OK", client.Result);
+        }
+
+        [Fact]
         public void MessageReadsHeadersToTheEndAndPartsWithoutTheirBoundaries()
         {
             Message multipart = new Message(new MemoryStream(Encoding.ASCII.GetBytes(

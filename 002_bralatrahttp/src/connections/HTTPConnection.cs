@@ -108,6 +108,7 @@ namespace bralatra.http.connections
     {
         Connection Connection { get; }
         SslStream sslStream { get; }
+        LocalCertificateSelectionCallback localCertificateSelectionCallback;
 
         public override IPv6 RemoteHost => Connection.RemoteHost;
         public override int RemotePort => Connection.RemotePort;
@@ -116,10 +117,20 @@ namespace bralatra.http.connections
         public HttpsConnection(Listener listener, Connection connection, LocalCertificateSelectionCallback localCertificateSelectionCallback) : base (listener)
         {
             this.Connection = connection;
-            this.sslStream = new SslStream( connection.GetStream() , false, null, localCertificateSelectionCallback);
+            this.sslStream = new SslStream( connection.GetStream() , false);
+            this.localCertificateSelectionCallback = localCertificateSelectionCallback;
         }
 
-        public override Stream GetStream() => sslStream;
+        /// <summary>
+        /// The server's side of the handshake runs on first use, on the connection's own thread; the
+        /// callback picks the certificate for the host name the client asked for.
+        /// </summary>
+        public override Stream GetStream()
+        {
+            if (!sslStream.IsAuthenticated)
+                sslStream.AuthenticateAsServer(new SslServerAuthenticationOptions { ServerCertificateSelectionCallback = (sender, hostName) => localCertificateSelectionCallback(sender, hostName, null, null, null) });
+            return sslStream;
+        }
 
         public override void Close() => sslStream.Close();
     }
