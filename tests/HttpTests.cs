@@ -161,6 +161,41 @@ namespace bralatra.tests
         }
 
         [Fact]
+        public void HttpClientClosesItsConnectionAndShakesHandsForHttps()
+        {
+            TcpListener listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            bralatra.http.client.HttpClient httpClient = new bralatra.http.client.HttpClient();
+
+            httpClient.CreateRequest(new URI("http://127.0.0.1:" + port + "/")).GetResponse();
+            using (TcpClient accepted = listener.AcceptTcpClient())
+            {
+                accepted.ReceiveTimeout = 10000;
+                Assert.Equal(0, accepted.GetStream().Read(new byte[1]));
+            }
+
+            Task https = Task.Run(() => httpClient.CreateRequest(new URI("https://127.0.0.1:" + port + "/")).GetResponse());
+            using (TcpClient accepted = listener.AcceptTcpClient())
+            {
+                accepted.ReceiveTimeout = 10000;
+                Assert.Equal(0x16, accepted.GetStream().ReadByte());  // a TLS handshake record
+            }
+            Assert.Throws<AggregateException>(() => https.Wait());
+            listener.Stop();
+        }
+
+        [Fact]
+        public void CookieContainerReplacesACookieOfTheSameNameWithoutADomain()
+        {
+            bralatra.http.client.CookieContainer cookies = new bralatra.http.client.CookieContainer();
+            cookies.Add(new HttpCookie("a", "1"));
+            cookies.Add(new HttpCookie("b", "2"));
+            cookies.Add(new HttpCookie("a", "3"));
+            Assert.Equal(new[] { "b=2", "a=3" }, cookies.Cookies.Select(cookie => cookie.ToString()));
+        }
+
+        [Fact]
         public void MessageReadsHeadersToTheEndAndPartsWithoutTheirBoundaries()
         {
             Message multipart = new Message(new MemoryStream(Encoding.ASCII.GetBytes(

@@ -25,7 +25,7 @@ namespace bralatra.http.client
 
         public void Remove(HttpCookie httpCookie) => cookies.Remove(httpCookie);
 
-        public IEnumerable<HttpCookie> Get(string domain) => Cookies.Where(c => c.Domain.Equals(domain));
+        public IEnumerable<HttpCookie> Get(string domain) => Cookies.Where(c => string.Equals(c.Domain, domain));
 
         public IEnumerator<HttpCookie> GetEnumerator() => cookies.GetEnumerator();
 

@@ -71,13 +71,14 @@ namespace bralatra.http.client
             {
                 client = new TcpClient();
                 client.ExclusiveAddressUse = false;
-                client.Connect( URI.Host, int.Parse( URI.Port ) );
+                client.Connect( URI.Host, URI.Port.Equals(string.Empty) ? (uri.Scheme.Equals("https") ? 443 : 80) : int.Parse( URI.Port ) );
                 if (!client.Connected)
                     throw new IOException(string.Format("could not connect to host {0}", uri.Host));
 
                 if (uri.Scheme.Equals("https"))
                 {
                     ssl = new SslStream(client.GetStream());
+                    ssl.AuthenticateAsClient(uri.Host);
                     return ssl;
                 }
                 else
@@ -103,6 +104,7 @@ namespace bralatra.http.client
             
             clientResponse = new HttpClientResponse(this);
             contentStream?.Dispose();
+            stream.Dispose();
         }
     }
 
