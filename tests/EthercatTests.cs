@@ -211,13 +211,17 @@ namespace bralatra.tests
             using ClientWebSocket controller = await Open("/api/v1/sockets/controller");
             await Next(controller, "update");
             await Ready(controller, remoteWatchdog: false);
-            await Next(controller, "update", u => (bool)u["DisableRemoteWatchdog"]);
+            JsonNode ready = await Next(controller, "update", u => (bool)u["DisableRemoteWatchdog"]);
+            // a member that is not for clients is refused: the cycle counter goes on
+            await Set(controller, "CycleCounter", "-1000");
+            await Next(controller, "update");
+            Assert.True((long)(await Next(controller, "update"))["CycleCounter"] >= (long)ready["CycleCounter"]);
             // a property and a method of one drive
             await Set(controller, "DriveMode", "\"TORQUE\"", drive: 1);
             await Next(controller, "update", u => u["Drives"][1]["DriveMode"].ToString() == "TORQUE");
             await Action(controller, "SetDriveModeSpeed", drive: 1);
             await Next(controller, "update", u => u["Drives"][1]["DriveMode"].ToString() == "SPEED");
-            // a method with arguments, and a property getter that the socket calls as a method
+            // a method with arguments; a property getter called as a method is refused, the socket goes on
             await Action(controller, "Power", drive: 0, arguments: "true");
             await Next(controller, "update", u => u["Drives"][0]["OEMState"].ToString() == "SWITCHED_ON");
             await Action(controller, "get_ErrorCode", drive: 0);

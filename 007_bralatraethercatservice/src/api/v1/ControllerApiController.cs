@@ -41,6 +41,14 @@ namespace bralatra.ethercat.service.api.v1
 
         static bool sendingUpdates;
 
+        /// <summary>
+        /// What a client may set and call: the settings that the update shows, and the commands
+        /// of the controller and the drives. Other members are refused.
+        /// </summary>
+        static readonly HashSet<string> settableProperties = new HashSet<string> { "DisableRemoteWatchdog", "IgnoreRemoteInterface", "DriveMode", "TargetValue" };
+        static readonly HashSet<string> callableMethods = new HashSet<string> { "EnableDrives", "DisableDrives", "ClearFaults",
+            "Power", "PowerOn", "PowerOff", "Enable", "EnableDrive", "DisableDrive", "ClearFault", "SetDriveModePosition", "SetDriveModeSpeed", "SetDriveModeTorque" };
+
         Controller Controller;
 
 
@@ -143,6 +151,11 @@ namespace bralatra.ethercat.service.api.v1
                     if (eventName =="set")
                     {
                         string propertyName = value["name"].ToNative().ToString();
+                        if (!settableProperties.Contains(propertyName))
+                        {
+                            Logging.Log(LogLevel.WARN, "ControllerWebSocket: {0} may not be set", propertyName);
+                            return;
+                        }
                         object valueObj = value["value"].ToNative();
                         object commentController = Controller;
                         if (value.ContainsKey("drive"))
@@ -157,6 +170,11 @@ namespace bralatra.ethercat.service.api.v1
                     else if (eventName == "action")
                     {
                         string methodName = value["method"].ToNative().ToString();
+                        if (!callableMethods.Contains(methodName))
+                        {
+                            Logging.Log(LogLevel.WARN, "ControllerWebSocket: {0} may not be called", methodName);
+                            return;
+                        }
                         JSONMapper.DefaultMapper.Deserialize(value["arguments"], out object[] args);
                         object commentController = Controller;
                         if (value.ContainsKey("drive"))
