@@ -322,4 +322,27 @@ namespace bralatra.tests
             Assert.False(ECDataTypeConverter.FromEthercat(ECDataTypes.BOOL, new byte[] { 1 }, out _));
         }
     }
+
+    /// <summary>
+    /// The library's parts that run without the bus, with a controller that has no master.
+    /// </summary>
+    public class EthercatLibraryTests
+    {
+        [Fact]
+        public void ServiceDescriptorMarshalsFromNative()
+        {
+            // as the native side fills it: the name inline after the numbers
+            IntPtr native = Marshal.AllocHGlobal(Marshal.SizeOf<dto_servicedescriptor>());
+            try
+            {
+                byte[] name = Encoding.ASCII.GetBytes("Statusword\0");
+                Marshal.Copy(name, 0, native + (int)Marshal.OffsetOf<dto_servicedescriptor>("name"), name.Length);
+                Assert.Equal("Statusword", Marshal.PtrToStructure<dto_servicedescriptor>(native).name.ToString());
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(native);
+            }
+        }
+    }
 }

@@ -342,16 +342,23 @@ namespace bralatra.ethercat
             // Slave numbers start at 1, because 0 addresses all slaves.
             for (ushort slave = 1; slave <= CountSlaves; slave++)
             {
-                if (ReadSDO(slave, 0x1000, 0, out var dataType))
+                try
                 {
-                    // Only the low 16 bits of object 0x1000 (the device profile number) are used.
-                    // 402 selects a CiA 402 drive.
-                    var deviceId = BitConverter.ToUInt16(dataType);
-                    Logging.Log(LogLevel.INFO, "ECMaster: ScanControllers: Slave {0} has DeviceType {1} [{2}]", slave, deviceId, dataType.ToHexString());
-                    if (deviceId == 402)
+                    if (ReadSDO(slave, 0x1000, 0, out var dataType))
                     {
-                        driveControllers.Add(new controller.drives.CIA402Controller(this, slave));
+                        // Only the low 16 bits of object 0x1000 (the device profile number) are used.
+                        // 402 selects a CiA 402 drive.
+                        var deviceId = BitConverter.ToUInt16(dataType);
+                        Logging.Log(LogLevel.INFO, "ECMaster: ScanControllers: Slave {0} has DeviceType {1} [{2}]", slave, deviceId, dataType.ToHexString());
+                        if (deviceId == 402)
+                        {
+                            driveControllers.Add(new controller.drives.CIA402Controller(this, slave));
+                        }
                     }
+                }
+                catch (IOException)
+                {
+                    // ReadSDO has logged the failed read; a slave without a device type is no drive.
                 }
             }
         }
@@ -760,7 +767,7 @@ namespace bralatra.ethercat
         public int type;
 
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)]
-        public StringBuilder name;
+        public string name;
 
         public override string ToString()
         {

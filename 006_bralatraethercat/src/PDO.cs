@@ -202,7 +202,7 @@ namespace bralatra.ethercat
         public UInt16 objectcode;
         public byte maxsub;
         [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
-        public StringBuilder name;
+        public string name;
     }
 
 
