@@ -12,6 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 using bralatra.ethercat;
+using bralatra.ethercat.controller;
 
 namespace bralatra.tests
 {
@@ -328,6 +329,30 @@ namespace bralatra.tests
     /// </summary>
     public class EthercatLibraryTests
     {
+        class Remote : ControllerRemote
+        {
+            public int Shutdowns;
+            public Remote() : base(new Controller(null)) { }
+            protected override void Initialize() { }
+            protected override void Cycle() { }
+            protected override void Shutdown() => Shutdowns++;
+        }
+
+        [Fact]
+        public void RemoteCyclesAndStops()
+        {
+            // the cycle interval as it comes
+            Remote remote = new Remote();
+            remote.Start();
+            EthercatTests.Until(() => remote.CycleCounter > 0, "a cycle");
+            // a stop within a cycle interval longer than 250 ms waits for the loop, which shuts down
+            remote.CycleIntervall = 1;
+            long cycles = remote.CycleCounter;
+            EthercatTests.Until(() => remote.CycleCounter > cycles, "the next cycle");
+            remote.Stop();
+            Assert.Equal(1, remote.Shutdowns);
+        }
+
         [Fact]
         public void ServiceDescriptorMarshalsFromNative()
         {

@@ -66,7 +66,7 @@ namespace bralatra.ethercat.controller
             // threads.
             if (!(threadWatchdog?.IsAlive ?? false))
             {
-                threadWatchdog = new Thread(Watchdog);
+                threadWatchdog = new Thread(Watchdog) { IsBackground = true };
                 threadWatchdog.Start();
             }
             foreach (var driveController in ECMaster.DriveControllers)
@@ -108,43 +108,48 @@ namespace bralatra.ethercat.controller
 
         void ChangeState(ControllerStates newState)
         {
-            // Repeated requests for the current state fire no events and issue no drive commands.
-            if (newState == this.ControllerState)
+            // One change at a time: the cycle, the watchdog and the clients change the state from
+            // their own threads.
+            lock (this)
             {
-                return;
-            }
+                // Repeated requests for the current state fire no events and issue no drive commands.
+                if (newState == this.ControllerState)
+                {
+                    return;
+                }
 
-            this.OnStateChanging?.Invoke(this, newState);
+                this.OnStateChanging?.Invoke(this, newState);
 
-            switch (newState)
-            {
-                // FAULT first runs the DISABLING transition, so listeners see DISABLING and then
-                // FAULT, and the state ends as FAULT.
-                case ControllerStates.FAULT:
-                    this.DisableDrives();
-                    break;
+                switch (newState)
+                {
+                    // FAULT first runs the DISABLING transition, so listeners see DISABLING and then
+                    // FAULT, and the state ends as FAULT.
+                    case ControllerStates.FAULT:
+                        this.DisableDrives();
+                        break;
 
-                case ControllerStates.DISABLING:
-                    // Disabling reaches every drive, including those ignored by the controller.
-                    foreach (var driveController in ECMaster.DriveControllers)
-                    {
-                        driveController.DisableDrive();
-                    }
-                    break;
-
-                case ControllerStates.ENABLING:
-                    foreach (var driveController in ECMaster.DriveControllers)
-                    {
-                        if (!driveController.IgnoredByController)
+                    case ControllerStates.DISABLING:
+                        // Disabling reaches every drive, including those ignored by the controller.
+                        foreach (var driveController in ECMaster.DriveControllers)
                         {
-                            driveController.EnableDrive();
+                            driveController.DisableDrive();
                         }
-                    }
-                    break;
-            }
+                        break;
 
-            this.ControllerState = newState;
-            this.OnStateChanged?.Invoke(this, newState);
+                    case ControllerStates.ENABLING:
+                        foreach (var driveController in ECMaster.DriveControllers)
+                        {
+                            if (!driveController.IgnoredByController)
+                            {
+                                driveController.EnableDrive();
+                            }
+                        }
+                        break;
+                }
+
+                this.ControllerState = newState;
+                this.OnStateChanged?.Invoke(this, newState);
+            }
         }
 
         public void DisableDrives()
@@ -155,13 +160,16 @@ namespace bralatra.ethercat.controller
         public void EnableDrives()
         {
             // Enabling is only accepted from READY, so a fault must be cleared first.
-            if (this.ControllerState == ControllerStates.READY)
+            lock (this)
             {
-                this.ChangeState(ControllerStates.ENABLING);
-            }
-            else
-            {
-                Logging.Log(LogLevel.Debug, "Controller: EnableDrives(): Current ControllerState={0}. Refusing to enable drives", this.ControllerState.ToString());
+                if (this.ControllerState == ControllerStates.READY)
+                {
+                    this.ChangeState(ControllerStates.ENABLING);
+                }
+                else
+                {
+                    Logging.Log(LogLevel.Debug, "Controller: EnableDrives(): Current ControllerState={0}. Refusing to enable drives", this.ControllerState.ToString());
+                }
             }
         }
 
@@ -310,7 +318,7 @@ namespace bralatra.ethercat.controller
         protected Controller Controller;
         private bool stopCycleThread = false;
 
-        public double CycleIntervall { get; set; }
+        public double CycleIntervall { get; set; } = 0.1;
         public double CycleFrequency { get => 1 / CycleIntervall; set => CycleIntervall = 1 / value; }
         public long CycleCounter { get; private set; }
 
@@ -345,11 +353,8 @@ namespace bralatra.ethercat.controller
                 if (threadCycle?.IsAlive ?? false)
                 {
                     this.stopCycleThread = true;
-                    // Waits 250 ms for the loop to leave before aborting the thread.
-                    if (!threadCycle.Join(250))
-                    {
-                        threadCycle.Abort();
-                    }
+                    // Waits for the loop to leave, at most a cycle interval, so that Shutdown runs.
+                    threadCycle.Join();
                     threadCycle = null;
                 }
             }
