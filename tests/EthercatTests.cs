@@ -354,6 +354,18 @@ namespace bralatra.tests
         }
 
         [Fact]
+        public void PidLoopClearStartsAfresh()
+        {
+            PIDControlLoop loop = new PIDControlLoop(new Controller(null), () => 0) { SetPoint = 1 };
+            loop.Loop();
+            double first = loop.Output;
+            loop.Loop();
+            loop.Clear();
+            loop.Loop();
+            Assert.Equal(first, loop.Output);
+        }
+
+        [Fact]
         public void ServiceDescriptorMarshalsFromNative()
         {
             // as the native side fills it: the name inline after the numbers

@@ -24,6 +24,7 @@ namespace bralatra.ethercat.controller
         {
             ErrorValue = 0;
             Output = 0;
+            ClearImplementation();
         }
 
         public virtual void Loop()
