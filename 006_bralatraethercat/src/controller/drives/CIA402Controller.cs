@@ -207,9 +207,9 @@ namespace bralatra.ethercat.controller.drives
                 }
             }
 
-            // Runs every cycle; VL velocity is the default mode whenever the drive reports none
-            // this class maps.
-            if (DriveMode == DriveMode.UNDEFINED)
+            // Runs every cycle; VL velocity is the default mode while none is requested. The
+            // requested mode is read, as the drive's display lags it.
+            if (svModesOfOperation.GetValue<SByte>() == (SByte)CIA402ModesOfOperation.NO_MODE_CHANGE)
             {
                 DriveMode = DriveMode.SPEED;
             }
