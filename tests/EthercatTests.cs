@@ -13,6 +13,7 @@ using System.Threading.Tasks;
 using Xunit;
 using bralatra.ethercat;
 using bralatra.ethercat.controller;
+using bralatra.ethercat.controller.remote;
 
 namespace bralatra.tests
 {
@@ -23,12 +24,13 @@ namespace bralatra.tests
     /// </summary>
     public class EthercatFixture : IDisposable
     {
-        [DllImport("libc")] static extern int posix_openpt(int flags);
-        [DllImport("libc")] static extern int grantpt(int fd);
-        [DllImport("libc")] static extern int unlockpt(int fd);
-        [DllImport("libc")] static extern IntPtr ptsname(int fd);
+        [DllImport("libc")] internal static extern int posix_openpt(int flags);
+        [DllImport("libc")] internal static extern int grantpt(int fd);
+        [DllImport("libc")] internal static extern int unlockpt(int fd);
+        [DllImport("libc")] internal static extern IntPtr ptsname(int fd);
         [DllImport("libc")] static extern nint read(int fd, byte[] buffer, nint count);
-        [DllImport("libc")] static extern nint write(int fd, byte[] buffer, nint count);
+        [DllImport("libc")] internal static extern nint write(int fd, byte[] buffer, nint count);
+        [DllImport("libc")] internal static extern int close(int fd);
 
         public readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:7676"), Timeout = TimeSpan.FromSeconds(10) };
         readonly int panel = posix_openpt(0x102); // O_RDWR | O_NOCTTY
@@ -74,10 +76,7 @@ namespace bralatra.tests
             }
         }
 
-        /// <summary>
-        /// Stops the bus. The panel's terminal stays open: the remote's receiver thread would end
-        /// the process on a hang-up.
-        /// </summary>
+        /// <summary>Stops the bus.</summary>
         public void Dispose()
         {
             Http.PostAsync("/api/v1/master/action", new FormUrlEncodedContent(new Dictionary<string, string> { ["action"] = "stop" })).Wait();
@@ -351,6 +350,26 @@ namespace bralatra.tests
             EthercatTests.Until(() => remote.CycleCounter > cycles, "the next cycle");
             remote.Stop();
             Assert.Equal(1, remote.Shutdowns);
+        }
+
+        [Fact]
+        public void SerialRemoteStopsAndStartsAgain()
+        {
+            int panel = EthercatFixture.posix_openpt(0x102); // O_RDWR | O_NOCTTY
+            EthercatFixture.grantpt(panel);
+            EthercatFixture.unlockpt(panel);
+            StupidSerialRemote remote = new StupidSerialRemote(new Controller(null), Marshal.PtrToStringAnsi(EthercatFixture.ptsname(panel)));
+            foreach (string knob in new[] { "8000", "FFFF" })
+            {
+                remote.Start();
+                byte[] line = Encoding.ASCII.GetBytes("A2" + knob + "\r\n");
+                EthercatTests.Until(() => EthercatFixture.write(panel, line, line.Length) > 0 && Math.Abs(remote.MainTarget - Convert.ToInt32(knob, 16) / 65535.0) < 1e-9, "the main target " + knob);
+                // Shutdown closes the port while the receiver reads
+                remote.Stop();
+            }
+            EthercatFixture.close(panel);
+            // the LEDs' bits are told apart
+            Assert.False(StupidLEDs.ERROR.HasFlag(StupidLEDs.LOAD100));
         }
 
         [Fact]

@@ -142,7 +142,16 @@ namespace bralatra.ethercat.controller.remote
         {
             while (!stopReceiverThread)
             {
-                string line = serialPort.ReadLine();
+                string line;
+                try
+                {
+                    line = serialPort.ReadLine();
+                }
+                catch (Exception)
+                {
+                    // The port was closed by Shutdown, or the device failed: the receiver ends.
+                    break;
+                }
                 // Shorter lines are ignored.
                 if (line.Length >= (2 + 4))
                 {
@@ -277,9 +286,11 @@ namespace bralatra.ethercat.controller.remote
 
         protected override void Shutdown()
         {
-            // Closing the port ends the receiver's blocking ReadLine.
+            // Closing the port ends the receiver's blocking ReadLine. The receiver has ended when
+            // Shutdown returns, so a new Start starts another.
             this.stopReceiverThread = true;
             serialPort.Close();
+            threadReceiver.Join();
         }
 
     }

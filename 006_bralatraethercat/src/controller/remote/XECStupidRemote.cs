@@ -2,9 +2,6 @@ using System;
 
 namespace bralatra.ethercat.controller.remote
 {
-    /// <summary>
-    /// ERROR and LOAD100 share bit 15, so the two LEDs cannot be told apart.
-    /// </summary>
     [Flags]
     public enum StupidLEDs
     {
@@ -15,7 +12,7 @@ namespace bralatra.ethercat.controller.remote
         LOAD25 = 1<<2,
         LOAD50 = 1<<3,
         LOAD75 = 1<<4,
-        LOAD100 = 1<<15,
+        LOAD100 = 1<<5,
         /// <summary>
         /// -1 sets every bit.
         /// </summary>
