@@ -12,6 +12,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 using bralatra.ethercat;
+using bralatra.ethercat.controller;
+using bralatra.ethercat.controller.remote;
 
 namespace bralatra.tests
 {
@@ -22,12 +24,13 @@ namespace bralatra.tests
     /// </summary>
     public class EthercatFixture : IDisposable
     {
-        [DllImport("libc")] static extern int posix_openpt(int flags);
-        [DllImport("libc")] static extern int grantpt(int fd);
-        [DllImport("libc")] static extern int unlockpt(int fd);
-        [DllImport("libc")] static extern IntPtr ptsname(int fd);
+        [DllImport("libc")] internal static extern int posix_openpt(int flags);
+        [DllImport("libc")] internal static extern int grantpt(int fd);
+        [DllImport("libc")] internal static extern int unlockpt(int fd);
+        [DllImport("libc")] internal static extern IntPtr ptsname(int fd);
         [DllImport("libc")] static extern nint read(int fd, byte[] buffer, nint count);
-        [DllImport("libc")] static extern nint write(int fd, byte[] buffer, nint count);
+        [DllImport("libc")] internal static extern nint write(int fd, byte[] buffer, nint count);
+        [DllImport("libc")] internal static extern int close(int fd);
 
         public readonly HttpClient Http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:7676"), Timeout = TimeSpan.FromSeconds(10) };
         readonly int panel = posix_openpt(0x102); // O_RDWR | O_NOCTTY
@@ -73,10 +76,7 @@ namespace bralatra.tests
             }
         }
 
-        /// <summary>
-        /// Stops the bus. The panel's terminal stays open: the remote's receiver thread would end
-        /// the process on a hang-up.
-        /// </summary>
+        /// <summary>Stops the bus.</summary>
         public void Dispose()
         {
             Http.PostAsync("/api/v1/master/action", new FormUrlEncodedContent(new Dictionary<string, string> { ["action"] = "stop" })).Wait();
@@ -211,13 +211,17 @@ namespace bralatra.tests
             using ClientWebSocket controller = await Open("/api/v1/sockets/controller");
             await Next(controller, "update");
             await Ready(controller, remoteWatchdog: false);
-            await Next(controller, "update", u => (bool)u["DisableRemoteWatchdog"]);
+            JsonNode ready = await Next(controller, "update", u => (bool)u["DisableRemoteWatchdog"]);
+            // a member that is not for clients is refused: the cycle counter goes on
+            await Set(controller, "CycleCounter", "-1000");
+            await Next(controller, "update");
+            Assert.True((long)(await Next(controller, "update"))["CycleCounter"] >= (long)ready["CycleCounter"]);
             // a property and a method of one drive
             await Set(controller, "DriveMode", "\"TORQUE\"", drive: 1);
             await Next(controller, "update", u => u["Drives"][1]["DriveMode"].ToString() == "TORQUE");
             await Action(controller, "SetDriveModeSpeed", drive: 1);
             await Next(controller, "update", u => u["Drives"][1]["DriveMode"].ToString() == "SPEED");
-            // a method with arguments, and a property getter that the socket calls as a method
+            // a method with arguments; a property getter called as a method is refused, the socket goes on
             await Action(controller, "Power", drive: 0, arguments: "true");
             await Next(controller, "update", u => u["Drives"][0]["OEMState"].ToString() == "SWITCHED_ON");
             await Action(controller, "get_ErrorCode", drive: 0);
@@ -316,6 +320,85 @@ namespace bralatra.tests
             Assert.False(ECDataTypeConverter.ToEthercat(ECDataTypes.USINT, 300L, out _));
             Assert.False(ECDataTypeConverter.FromEthercat(ECDataTypes.DINT, new byte[] { 1, 2 }, out _));
             Assert.False(ECDataTypeConverter.FromEthercat(ECDataTypes.BOOL, new byte[] { 1 }, out _));
+        }
+    }
+
+    /// <summary>
+    /// The library's parts that run without the bus, with a controller that has no master.
+    /// </summary>
+    public class EthercatLibraryTests
+    {
+        class Remote : ControllerRemote
+        {
+            public int Shutdowns;
+            public Remote() : base(new Controller(null)) { }
+            protected override void Initialize() { }
+            protected override void Cycle() { }
+            protected override void Shutdown() => Shutdowns++;
+        }
+
+        [Fact]
+        public void RemoteCyclesAndStops()
+        {
+            // the cycle interval as it comes
+            Remote remote = new Remote();
+            remote.Start();
+            EthercatTests.Until(() => remote.CycleCounter > 0, "a cycle");
+            // a stop within a cycle interval longer than 250 ms waits for the loop, which shuts down
+            remote.CycleIntervall = 1;
+            long cycles = remote.CycleCounter;
+            EthercatTests.Until(() => remote.CycleCounter > cycles, "the next cycle");
+            remote.Stop();
+            Assert.Equal(1, remote.Shutdowns);
+        }
+
+        [Fact]
+        public void SerialRemoteStopsAndStartsAgain()
+        {
+            int panel = EthercatFixture.posix_openpt(0x102); // O_RDWR | O_NOCTTY
+            EthercatFixture.grantpt(panel);
+            EthercatFixture.unlockpt(panel);
+            StupidSerialRemote remote = new StupidSerialRemote(new Controller(null), Marshal.PtrToStringAnsi(EthercatFixture.ptsname(panel)));
+            foreach (string knob in new[] { "8000", "FFFF" })
+            {
+                remote.Start();
+                byte[] line = Encoding.ASCII.GetBytes("A2" + knob + "\r\n");
+                EthercatTests.Until(() => EthercatFixture.write(panel, line, line.Length) > 0 && Math.Abs(remote.MainTarget - Convert.ToInt32(knob, 16) / 65535.0) < 1e-9, "the main target " + knob);
+                // Shutdown closes the port while the receiver reads
+                remote.Stop();
+            }
+            EthercatFixture.close(panel);
+            // the LEDs' bits are told apart
+            Assert.False(StupidLEDs.ERROR.HasFlag(StupidLEDs.LOAD100));
+        }
+
+        [Fact]
+        public void PidLoopClearStartsAfresh()
+        {
+            PIDControlLoop loop = new PIDControlLoop(new Controller(null), () => 0) { SetPoint = 1 };
+            loop.Loop();
+            double first = loop.Output;
+            loop.Loop();
+            loop.Clear();
+            loop.Loop();
+            Assert.Equal(first, loop.Output);
+        }
+
+        [Fact]
+        public void ServiceDescriptorMarshalsFromNative()
+        {
+            // as the native side fills it: the name inline after the numbers
+            IntPtr native = Marshal.AllocHGlobal(Marshal.SizeOf<dto_servicedescriptor>());
+            try
+            {
+                byte[] name = Encoding.ASCII.GetBytes("Statusword\0");
+                Marshal.Copy(name, 0, native + (int)Marshal.OffsetOf<dto_servicedescriptor>("name"), name.Length);
+                Assert.Equal("Statusword", Marshal.PtrToStructure<dto_servicedescriptor>(native).name.ToString());
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(native);
+            }
         }
     }
 }
