@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 using bralatra.build;
+using bralatra.build.commands;
 using bralatra.build.pipeline;
 using bralatra.build.semver;
 using bralatra.build.support.dotnet;
@@ -104,6 +106,21 @@ namespace bralatra.tests
             Assert.Equal(Path.Combine(dir, "bin", "Release", "tiny.1.0.0.nupkg"), job.GetVariable("DOTNET_PACKAGES"));
             Assert.True(File.Exists(Path.Combine(feed, "tiny.1.0.0.nupkg")));
             Assert.Contains("step.push.log", job.GetLogStreamNames());
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void CommandRunnerPassesArgumentsWholeAndEndsTheInput()
+        {
+            new CommandRunner("printf", "[%s]", "a path/with spaces").Run(out string stdout, out string stderr);
+            Assert.Equal("[a path/with spaces]", stdout);
+            Task<int> cat = Task.Run(() => new CommandRunner("cat").Run(out string output, out string errors));
+            Assert.True(cat.Wait(TimeSpan.FromSeconds(30)));
+
+            string dir = Temp(), script = Path.Combine(dir, "args.sh");
+            File.WriteAllText(script, "printf '<%s>' \"$@\"");
+            new ShellCommand(script, "one", "two words").CommandRunner.Run(out stdout, out stderr);
+            Assert.Equal("<one><two words>", stdout);
             Directory.Delete(dir, true);
         }
     }

@@ -171,7 +171,7 @@ namespace bralatra.build.commands
         public int Run(CommandEnvironment environment, Stream stdout, Stream stderr)
         {
 
-            ProcessStartInfo processStartInfo = new ProcessStartInfo(FindFileInPath(environment,Executable), string.Join(' ',GetArguments(environment,false)))
+            ProcessStartInfo processStartInfo = new ProcessStartInfo(FindFileInPath(environment,Executable), GetArguments(environment,false))
             {
                 CreateNoWindow = true,
                 RedirectStandardError = true,
@@ -190,6 +190,7 @@ namespace bralatra.build.commands
             environment.Logger.Log(LogLevel.INFORMATION, "Executing: {0} {1}",processStartInfo.FileName,string.Join(' ',GetArguments(environment,true)));
 
             Process com = Process.Start(processStartInfo);
+            com.StandardInput.Close();
 
             MemoryStream stderrBuffer = new MemoryStream();
             Task stderrCopy = com.StandardError.BaseStream.CopyToAsync(stderrBuffer);

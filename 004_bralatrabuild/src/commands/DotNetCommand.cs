@@ -14,7 +14,7 @@ namespace bralatra.build.commands
 
         public DotNetCommand(string arguments) : base("DOTNET")
         {
-            CommandRunner = new CommandRunner("dotnet", arguments)
+            CommandRunner = new CommandRunner("dotnet", Array.ConvertAll(arguments.Split(' ', StringSplitOptions.RemoveEmptyEntries), a => (CommandRunner.Argument)a))
             {
                 Throw = CRThrow.NEVER
             };

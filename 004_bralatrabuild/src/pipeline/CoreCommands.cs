@@ -10,9 +10,8 @@ namespace bralatra.build.pipeline
         
         public static void ShellCommand(Stage stage,params string[] arguments)
         {
-            // Arguments are joined with spaces into one quoted bash -c script, so quoting inside
-            // the arguments is not preserved.
-            var shellCMD = new CommandRunner(@"/bin/bash", $"-c", $"\"{String.Join(' ', arguments)}\"");
+            // Arguments are joined with spaces into one bash -c script.
+            var shellCMD = new CommandRunner(@"/bin/bash", $"-c", String.Join(' ', arguments));
             // Failures are not thrown by the runner so output gets logged first; the exit code is
             // checked below.
             shellCMD.Throw = CRThrow.NEVER;

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Text.RegularExpressions;
 
 using bralatra.build.commands;
 using bralatra.logging;
@@ -14,7 +13,7 @@ namespace bralatra.build.pipeline
 
         public ShellCommand(string filename, params CommandRunner.Argument[] arguments) : base("SH")
         {
-            CommandRunner = new CommandRunner("/bin/bash", "-c")
+            CommandRunner = new CommandRunner("/bin/bash", filename)
             {
                 Throw = CRThrow.NEVER
             };
@@ -25,9 +24,7 @@ namespace bralatra.build.pipeline
 
         public ShellCommand(string cmdline) : base("SH")
         {
-            // The arguments are joined into one string that is split again by the C runtime's rules,
-            // so quotes and the backslashes before them are escaped inside the outer quotes.
-            CommandRunner = new CommandRunner("/bin/bash", "-c", string.Format("\"{0}\"", Regex.Replace(cmdline, @"(\\*)(""|\z)", m => m.Groups[1].Value + m.Value.Replace("\"", "\\\"")))) 
+            CommandRunner = new CommandRunner("/bin/bash", "-c", cmdline) 
             {
                 Throw = CRThrow.NEVER
             };
