@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -122,6 +123,16 @@ namespace bralatra.tests
             new ShellCommand(script, "one", "two words").CommandRunner.Run(out stdout, out stderr);
             Assert.Equal("<one><two words>", stdout);
             Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void CommandEnvironmentTakesParentAndSetupVariables()
+        {
+            CommandEnvironment parent = new CommandEnvironment();
+            parent.Extend("PATH", "/opt/tools/bin");
+            Assert.EndsWith(":/opt/tools/bin", new CommandEnvironment(parent).Get("PATH"));
+            Assert.EndsWith(":/opt/tools/bin", new CommandEnvironment(parent, parent.Logger).Get("PATH"));
+            Assert.Equal("/opt/bin", new CommandEnvironment(new[] { new KeyValuePair<string, string>("PATH", "/opt/bin") }).Get("PATH"));
         }
     }
 }

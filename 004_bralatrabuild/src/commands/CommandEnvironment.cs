@@ -33,13 +33,15 @@ namespace bralatra.build.commands
             set => cIJob = value;
         }
 
-        public CommandEnvironment(CommandEnvironment parent) : this(parent.Logger)
+        public CommandEnvironment(CommandEnvironment parent)
         {
+            Logger = parent.Logger;
             Parent = parent;
             WorkingDirectory = parent.WorkingDirectory;
         }
-        public CommandEnvironment(CommandEnvironment parent, Logger logger) : this(logger)
+        public CommandEnvironment(CommandEnvironment parent, Logger logger)
         {
+            Logger = logger;
             Parent = parent;
             WorkingDirectory = parent.WorkingDirectory;
         }
@@ -65,7 +67,7 @@ namespace bralatra.build.commands
         {
             foreach (KeyValuePair<string,string> kv in setup)
             {
-                variables.Add(kv.Key, kv.Value);
+                variables[kv.Key] = kv.Value;
             }
         }
 
