@@ -7,6 +7,7 @@ using Xunit;
 using bralatra.build;
 using bralatra.build.commands;
 using bralatra.build.pipeline;
+using bralatra.build.repositories;
 using bralatra.build.semver;
 using bralatra.build.support.dotnet;
 using bralatra.json;
@@ -133,6 +134,34 @@ namespace bralatra.tests
             Assert.EndsWith(":/opt/tools/bin", new CommandEnvironment(parent).Get("PATH"));
             Assert.EndsWith(":/opt/tools/bin", new CommandEnvironment(parent, parent.Logger).Get("PATH"));
             Assert.Equal("/opt/bin", new CommandEnvironment(new[] { new KeyValuePair<string, string>("PATH", "/opt/bin") }).Get("PATH"));
+        }
+
+        class StateRepository : GitRepository
+        {
+            public List<BuildState> States = new List<BuildState>();
+            public StateRepository(string cloneUrl) : base(cloneUrl) { }
+            public override void UpdateBuildState(CIJob job) => States.Add(job.BuildState);
+            public override Release[] GetReleases() => new Release[0];
+            public override Release GetRelease(string tagName) => null;
+            public override Release GetRelease(int id) => null;
+        }
+
+        [Fact]
+        public void CIJobWhoseCloneFailsReportsFailureAndCleansUp()
+        {
+            string dir = Temp();
+            BuildServerFixture.Git(dir, "init", "-q", "--bare", "empty.git");
+            // a repository that is missing, and one that clones but lacks the ref
+            foreach (string url in new[] { Path.Combine(dir, "missing.git"), Path.Combine(dir, "empty.git") })
+            {
+                StateRepository repository = new StateRepository(url);
+                CIJob job = new CIJob(new CIService(Path.Combine(dir, "base")), repository).SetVariable("REPO_REF", "v1.0");
+                job.RunJob();
+                Assert.Equal(new[] { BuildState.FAILURE }, repository.States);
+                Assert.Equal("FAILURE", (JSONParser.ParseFile(Path.Combine(dir, "base", "builds", job.JobID, "build.json")) as JSONObject)["state"].ToNative());
+                Assert.False(Directory.Exists(job.WorkingDirectory));
+            }
+            Directory.Delete(dir, true);
         }
     }
 }

@@ -181,6 +181,7 @@ namespace bralatra.build {
             else
             {
                 Logger.Log(LogLevel.ERROR, "CIJob failed at CloneRepository()");
+                UpdateBuildState(BuildState.FAILURE);
             }
 
             Notify();
@@ -188,13 +189,20 @@ namespace bralatra.build {
         }
 
         /// <summary>
-        /// Always returns true; a failed clone surfaces as an exception from the repository, not as
-        /// false.
+        /// Returns false when the repository throws, as it does for a failed clone.
         /// </summary>
         public bool CloneRepository()
         {
-            Repository?.CloneSources(this);
-            return true;
+            try
+            {
+                Repository?.CloneSources(this);
+                return true;
+            }
+            catch (System.Exception exception)
+            {
+                Logger.Log(exception);
+                return false;
+            }
         }
         
         public void LoadPipeLine()
@@ -213,13 +221,13 @@ namespace bralatra.build {
 
         /// <summary>
         /// The report is written before the working directory is deleted. Deletion happens only
-        /// when a repository was set, since only then was anything cloned.
+        /// when a repository was set and its clone left the directory.
         /// </summary>
         public void Cleanup()
         {
             CIService.CreateReport(this);
 
-            if (this.Repository != null)
+            if (this.Repository != null && Directory.Exists(WorkingDirectory))
             {
                 Directory.Delete(WorkingDirectory, true);
             }
