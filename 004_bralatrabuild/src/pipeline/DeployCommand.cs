@@ -65,9 +65,8 @@ namespace bralatra.build.pipeline
                     
                     var var_ReleaseArtefacts = stage.CommandEnvironment.Get("RELEASE_ARTEFACTS","");
                     
-                    // Artefacts are a colon-separated list; an empty variable yields one empty
-                    // entry.
-                    foreach (var release in var_ReleaseArtefacts.Split(':'))
+                    // Artefacts are a colon-separated list; empty entries are dropped.
+                    foreach (var release in var_ReleaseArtefacts.Split(':', StringSplitOptions.RemoveEmptyEntries))
                     {
                         giteaRelease.CreateOrReplaceAttachment(release, Path.GetFileName(release));
                     }
