@@ -90,8 +90,8 @@ namespace bralatra.application.configuration
                             throw new FormatException($"expected '{{' at {nextToken.TextPosition}");
                         }
 
-                        // Sections without a key reach here with a null key token, which throws.
-                        ConfigurationContainer childContainer = new ConfigurationContainer(container, token.Value, containerKeyToken.NativeValue);
+                        // Sections without a key take the empty key, as GetOrCreate(name) does.
+                        ConfigurationContainer childContainer = new ConfigurationContainer(container, token.Value, containerKeyToken?.NativeValue ?? "");
                         
                         ParseContainer(queue,childContainer);
                     }
