@@ -57,6 +57,25 @@ namespace bralatra.tests
             Assert.True(tree.Depth < 20);
         }
 
+        class HashKey { public int Hash; public override int GetHashCode() => Hash; }
+
+        [Fact]
+        public void BTreeBalancesAscendingKeysAndOrdersByHash()
+        {
+            // 1023 keys need at least 10 levels; Depth counts two per level below the head
+            var tree = new BTree<int>();
+            for (int i = 0; i < 1023; i++) tree.Add(i);
+            Assert.InRange(tree.Depth, 18, 30);
+            Assert.Equal(Enumerable.Range(0, 1023), tree.Keys);
+
+            var a = new HashKey { Hash = int.MaxValue };
+            var b = new HashKey { Hash = 0 };
+            var c = new HashKey { Hash = -10 };
+            var byHash = new BTree<HashKey>();
+            byHash.AddRange(new[] { a, b, c });
+            Assert.Equal(new[] { c, b, a }, byHash.Keys);
+        }
+
         [Fact]
         public void BTreeErrorsAndPreviousOrCurrent()
         {

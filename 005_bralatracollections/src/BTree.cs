@@ -32,7 +32,8 @@ namespace bralatra.collections {
 
             /// <summary>
             /// Links this node under parent on the side given by Comparison, or makes it the head
-            /// when parent is null; detaches from any earlier parent first.
+            /// when parent is null; detaches from any earlier parent first. The side depths of
+            /// all ancestors follow.
             /// </summary>
             public void Attach(TreeNode parent) {
                 if (Parent != null) Detach();
@@ -46,8 +47,6 @@ namespace bralatra.collections {
                     } else if (comparison < 0) {
                         if (parent.Left != null) throw new InvalidOperationException("Another Key is already attached to Parent (left)");
                         parent.Left = this;
-                        // The parent's side depth is set from this node only, so depths above the
-                        // parent are not recomputed here.
                         parent.leftDepth = Depth + 1;
                     } else if (comparison > 0) {
                         if (parent.Right != null) throw new InvalidOperationException("Another Key is already attached to Parent (right)");
@@ -55,12 +54,13 @@ namespace bralatra.collections {
                         parent.rightDepth = Depth + 1;
                     }
                     this.Parent = parent;
+                    parent.UpdateAncestorDepths();
                 }
             }
 
             /// <summary>
-            /// Unlinks this node from its parent and resets that side's depth to zero; a parentless
-            /// head node also clears the tree's head.
+            /// Unlinks this node from its parent and resets that side's depth to zero (the
+            /// ancestors' depths follow); a parentless head node also clears the tree's head.
             /// </summary>
             public void Detach() {
                 if(Parent!=null) {
@@ -71,9 +71,20 @@ namespace bralatra.collections {
                         Parent.Right = null;
                         Parent.rightDepth = 0;
                     }
+                    Parent.UpdateAncestorDepths();
                     Parent = null;
                 } else {
                     if (Tree.headNode == this) Tree.headNode = null;
+                }
+            }
+
+            /// <summary>
+            /// Sets each ancestor's side depth from the child below it, up to the head.
+            /// </summary>
+            void UpdateAncestorDepths() {
+                for (var node = this; node.Parent != null; node = node.Parent) {
+                    if (node.Parent.Left == node) node.Parent.leftDepth = node.Depth + 1;
+                    else node.Parent.rightDepth = node.Depth + 1;
                 }
             }
 
@@ -100,11 +111,11 @@ namespace bralatra.collections {
         /// </summary>
         public int LimBalance { get => limBalance; set { if (value == 0) throw new ArgumentException(nameof(value)); limBalance = value; } }
         public BTree() {
-            // Without IComparable<K>, keys are ordered by hash code difference, so distinct keys
-            // with equal hash codes count as duplicates.
+            // Without IComparable<K>, keys are ordered by hash code, so distinct keys with equal
+            // hash codes count as duplicates.
             if(!typeof(K).GetInterfaces().Contains(typeof(IComparable<K>))) {
                 Comparison = (x,y)=> {
-                    return 0 ^ x.GetHashCode() - y.GetHashCode();
+                    return x.GetHashCode().CompareTo(y.GetHashCode());
                 };
             } else Comparison = (x,y) => ((IComparable<K>)x).CompareTo(y);
             
