@@ -138,6 +138,9 @@ namespace bralatra.tests
             Assert.False(list.TryGet(1, out _));
             Assert.Throws<KeyNotFoundException>(() => list.Shift());
             Assert.Throws<KeyNotFoundException>(() => list.Remove(1, "a"));
+            list.Add(4, null);
+            Assert.False(list.ContainsValue("x"));
+            Assert.True(list.ContainsValue(null));
 
             var set = new BTreeValueSet<int, string>();
             Assert.True(set.TryAdd(1, "a"));
@@ -148,6 +151,8 @@ namespace bralatra.tests
             Assert.True(set.ContainsValue("b"));
             Assert.True(set.TryRemove(1, "a") && set.TryRemove(1, "b"));
             Assert.False(set.ContainsKey(1));
+            set.Add(2, null);
+            Assert.False(set.ContainsValue("x"));
         }
 
         class SameHash { public override int GetHashCode() => 1; }

@@ -74,7 +74,7 @@ namespace bralatra.collections {
         public bool ContainsValue(V value) {
             foreach(var values in bTree.Values) {
                 foreach(var v in values) {
-                    if (v.Equals(value)) return true;
+                    if (object.Equals(v, value)) return true;
                 }
             }
             return false;

@@ -66,13 +66,10 @@ namespace bralatra.collections {
             if(!bTree.TryGet(key,out var list)) return false;
             return list.Count > 0;
         }
-        /// <summary>
-        /// Uses the stored value's Equals, so a null stored value throws NullReferenceException.
-        /// </summary>
         public bool ContainsValue(V value) {
             foreach(var values in bTree.Values) {
                 foreach(var v in values) {
-                    if (v.Equals(value)) return true;
+                    if (object.Equals(v, value)) return true;
                 }
             }
             return false;
