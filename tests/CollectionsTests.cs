@@ -182,6 +182,7 @@ namespace bralatra.tests
             Assert.Equal("uno", keys[k1]);
             GC.Collect();
             GC.WaitForPendingFinalizers();
+            Assert.Equal(2, keys.Count);
             Assert.Equal(new[] { "two", "uno" }, keys.Values.OrderBy(s => s));
             Assert.Equal(2, keys.Keys.Count);
             Assert.Equal(2, keys.Count);

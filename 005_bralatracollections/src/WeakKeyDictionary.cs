@@ -234,9 +234,9 @@ namespace bralatra.collections
         }
 
         /// <summary>
-        /// Counts entries; dead entries still count until pruned.
+        /// Counts the entries whose key is still alive.
         /// </summary>
-        public int Count => store.Values.Count();
+        public int Count => store.Values.Count(item => item.IsStrong);
 
         public bool IsReadOnly => false;
 
