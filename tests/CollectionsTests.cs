@@ -214,6 +214,44 @@ namespace bralatra.tests
             cache.Forget(4);
             cache.Forget();
             Assert.Equal(0, cache.Count);
+            for (int i = 1; i <= 3; i++) cache.Ensure(i, "v" + i);
+            Assert.Equal(2, cache.Count);
+            Assert.False(cache.TryGet(1, out _));
+            Assert.True(cache.TryGet(2, out _) && cache.TryGet(3, out _));
+        }
+
+        [Fact]
+        public void CacheUsedFromTwoThreads()
+        {
+            // each round moves the head of the trees; the key 0 stays until the Clear part
+            var cache = new Cache<int, string>();
+            cache.Ensure(0, "v0");
+            Exception failure = null;
+            System.Threading.Thread Writer() {
+                var thread = new System.Threading.Thread(() => {
+                    try
+                    {
+                        for (int round = 0; round < 20000; round++)
+                        {
+                            cache.Ensure(1, "v1"); cache.Ensure(2, "v2");
+                            cache.Forget(1); cache.Forget(2);
+                        }
+                    }
+                    catch (Exception e) { failure = e; }
+                });
+                thread.Start();
+                return thread;
+            }
+            var writer = Writer();
+            int misses = 0;
+            while (writer.IsAlive) if (!cache.TryGet(0, out _)) misses++;
+            Assert.Equal(0, misses);
+
+            writer = Writer();
+            while (writer.IsAlive) cache.Clear();
+            Assert.Null(failure);
+            cache.Forget(1); cache.Forget(2);
+            Assert.Equal(0, cache.Count);
         }
 
         [Fact]

@@ -30,8 +30,8 @@ namespace bralatra.collections {
             get => maxCacheSize;
             set { 
                 maxCacheSize = value;
-                // Shrinking the limit evicts oldest entries until Count fits; the limit is not
-                // enforced in Ensure.
+                // Shrinking the limit evicts oldest entries until Count fits; Ensure evicts the
+                // oldest entry once a new key goes over it.
                 while(maxCacheSize<values.Count) { 
                     Forget();
                 }
@@ -39,12 +39,15 @@ namespace bralatra.collections {
         }
 
         public void Clear() {
-            values.Clear();
-            itemTree.Clear();
-            items.Clear();
+            lock (this)
+            {
+                values.Clear();
+                itemTree.Clear();
+                items.Clear();
+            }
         }
 
-        public bool TryGet(K key, out V value) => values.TryGet(key, out value);
+        public bool TryGet(K key, out V value) { lock (this) return values.TryGet(key, out value); }
 
         public void Forget()
         {
@@ -84,6 +87,7 @@ namespace bralatra.collections {
                     values.Add(key, value);
                 }
                 Ensure(item);
+                if (maxCacheSize < values.Count) Forget(items.FirstItem);
             }
         }
 
