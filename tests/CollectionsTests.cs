@@ -57,6 +57,25 @@ namespace bralatra.tests
             Assert.True(tree.Depth < 20);
         }
 
+        class HashKey { public int Hash; public override int GetHashCode() => Hash; }
+
+        [Fact]
+        public void BTreeBalancesAscendingKeysAndOrdersByHash()
+        {
+            // 1023 keys need at least 10 levels; Depth counts two per level below the head
+            var tree = new BTree<int>();
+            for (int i = 0; i < 1023; i++) tree.Add(i);
+            Assert.InRange(tree.Depth, 18, 30);
+            Assert.Equal(Enumerable.Range(0, 1023), tree.Keys);
+
+            var a = new HashKey { Hash = int.MaxValue };
+            var b = new HashKey { Hash = 0 };
+            var c = new HashKey { Hash = -10 };
+            var byHash = new BTree<HashKey>();
+            byHash.AddRange(new[] { a, b, c });
+            Assert.Equal(new[] { c, b, a }, byHash.Keys);
+        }
+
         [Fact]
         public void BTreeErrorsAndPreviousOrCurrent()
         {
@@ -119,6 +138,9 @@ namespace bralatra.tests
             Assert.False(list.TryGet(1, out _));
             Assert.Throws<KeyNotFoundException>(() => list.Shift());
             Assert.Throws<KeyNotFoundException>(() => list.Remove(1, "a"));
+            list.Add(4, null);
+            Assert.False(list.ContainsValue("x"));
+            Assert.True(list.ContainsValue(null));
 
             var set = new BTreeValueSet<int, string>();
             Assert.True(set.TryAdd(1, "a"));
@@ -129,6 +151,8 @@ namespace bralatra.tests
             Assert.True(set.ContainsValue("b"));
             Assert.True(set.TryRemove(1, "a") && set.TryRemove(1, "b"));
             Assert.False(set.ContainsKey(1));
+            set.Add(2, null);
+            Assert.False(set.ContainsValue("x"));
         }
 
         class SameHash { public override int GetHashCode() => 1; }
@@ -158,6 +182,7 @@ namespace bralatra.tests
             Assert.Equal("uno", keys[k1]);
             GC.Collect();
             GC.WaitForPendingFinalizers();
+            Assert.Equal(2, keys.Count);
             Assert.Equal(new[] { "two", "uno" }, keys.Values.OrderBy(s => s));
             Assert.Equal(2, keys.Keys.Count);
             Assert.Equal(2, keys.Count);
@@ -188,6 +213,44 @@ namespace bralatra.tests
             Assert.True(cache.TryGet(4, out _) && cache.TryGet(1, out _));
             cache.Forget(4);
             cache.Forget();
+            Assert.Equal(0, cache.Count);
+            for (int i = 1; i <= 3; i++) cache.Ensure(i, "v" + i);
+            Assert.Equal(2, cache.Count);
+            Assert.False(cache.TryGet(1, out _));
+            Assert.True(cache.TryGet(2, out _) && cache.TryGet(3, out _));
+        }
+
+        [Fact]
+        public void CacheUsedFromTwoThreads()
+        {
+            // each round moves the head of the trees; the key 0 stays until the Clear part
+            var cache = new Cache<int, string>();
+            cache.Ensure(0, "v0");
+            Exception failure = null;
+            System.Threading.Thread Writer() {
+                var thread = new System.Threading.Thread(() => {
+                    try
+                    {
+                        for (int round = 0; round < 20000; round++)
+                        {
+                            cache.Ensure(1, "v1"); cache.Ensure(2, "v2");
+                            cache.Forget(1); cache.Forget(2);
+                        }
+                    }
+                    catch (Exception e) { failure = e; }
+                });
+                thread.Start();
+                return thread;
+            }
+            var writer = Writer();
+            int misses = 0;
+            while (writer.IsAlive) if (!cache.TryGet(0, out _)) misses++;
+            Assert.Equal(0, misses);
+
+            writer = Writer();
+            while (writer.IsAlive) cache.Clear();
+            Assert.Null(failure);
+            cache.Forget(1); cache.Forget(2);
             Assert.Equal(0, cache.Count);
         }
 
