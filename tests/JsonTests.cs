@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using bralatra.json;
 using bralatra.json.attributes;
 using bralatra.json.mapping;
@@ -37,6 +38,13 @@ namespace bralatra.tests
             public char Letter;
             public bool On;
             public List<int> Order;
+            public decimal Price;
+        }
+
+        public class Watched : JSONMappedObject
+        {
+            public int Value;
+            public Watched(string file) : base(file) { }
         }
 
         [Fact]
@@ -61,6 +69,26 @@ namespace bralatra.tests
             Assert.True(JSONMapper.DefaultMapper.Deserialize(json, out Item back));
             Assert.Equal((3, "x", Shade.Dark, 4, "s"), (back.Id, back.Name, back.Shade, back.Child.Id, back.Secret));
             Assert.Equal(new[] { 1.5, 2 }, back.Values);
+        }
+
+        [Fact]
+        public void MappedObjectFollowsFile()
+        {
+            string file = Path.Combine(Path.GetTempPath(), "bralatra-json-" + Guid.NewGuid() + ".json");
+            File.WriteAllText(file, "{\"Value\": 1}");
+            try
+            {
+                Watched watched = new Watched(file);
+                Assert.Equal(1, watched.Value);
+                // A save seen half-way fails to parse on the watcher's thread; the whole file comes next.
+                File.WriteAllText(file, "{\"Value\": ");
+                Thread.Sleep(200);
+                File.WriteAllText(file, "{\"Value\": 2}");
+                for (int i = 0; i < 200 && watched.Value != 2; i++)
+                    Thread.Sleep(50);
+                Assert.Equal(2, watched.Value);
+            }
+            finally { File.Delete(file); }
         }
 
         [Fact]
@@ -90,7 +118,7 @@ namespace bralatra.tests
                 Timeout = TimeSpan.FromSeconds(1.5), Counts = new Dictionary<string, int> { ["a"] = 1, ["b"] = 2 },
                 At = new DateTime(2024, 1, 2, 3, 4, 5, 250, DateTimeKind.Utc), Key = Guid.NewGuid(), Data = new byte[] { 1, 2, 255 },
                 Net = IPv6.Parse("10.1.0.0/16"), Flags = Bits.A | Bits.B, Letter = 'q', On = true,
-                Order = new List<int> { 3, 1, 4 }
+                Order = new List<int> { 3, 1, 4 }, Price = 12.34m
             };
             JSONObject json = (JSONObject)JSONMapper.DefaultMapper.ToJson(k);
             Assert.Equal("{\"a\":1,\"b\":2}", json["Counts"].ToString());
@@ -101,6 +129,7 @@ namespace bralatra.tests
             Assert.Equal(k.Counts, back.Counts);
             Assert.Equal("[3,1,4]", json["Order"].ToString());
             Assert.Equal(k.Order, back.Order);
+            Assert.Equal(("12.34", k.Price), (json["Price"].ToString(), back.Price));
             Assert.Equal(new List<int> { 5, 6 }, JSONMapper.DefaultMapper.FromJson<List<int>>(JSONParser.Parse("[5,6]")));
 
             JSONMapper mapper = new JSONMapper();

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using bralatra.json.mapping;
 
@@ -37,12 +38,12 @@ namespace bralatra.json
 
             watcher.Changed += (s, e) =>
             {
-                mapJSON();
+                remapJSON();
             };
 
             watcher.Created += (s, e) =>
             {
-                mapJSON();
+                remapJSON();
             };
 
             // Events start before the first load, so a change that lands during the initial read
@@ -62,12 +63,12 @@ namespace bralatra.json
 
             watcher.Changed += (s, e) =>
             {
-                mapJSON();
+                remapJSON();
             };
 
             watcher.Created += (s, e) =>
             {
-                mapJSON();
+                remapJSON();
             };
 
             watcher.EnableRaisingEvents = true;
@@ -75,6 +76,22 @@ namespace bralatra.json
             mapJSON();
         }
 
+
+        /// <summary>
+        /// For the watcher's events, raised on a thread where an exception ends the process: a file
+        /// still being written or locked fails to open or parse, and the target keeps its values
+        /// until a later event reads the whole file.
+        /// </summary>
+        private void remapJSON()
+        {
+            try
+            {
+                mapJSON();
+            }
+            catch (Exception)
+            {
+            }
+        }
 
         /// <summary>
         /// A missing file or a top-level value that is not an object leaves the target unchanged.

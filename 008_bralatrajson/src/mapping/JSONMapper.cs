@@ -65,6 +65,10 @@ namespace bralatra.json.mapping
                 (mapper, obj) => new JSONNumber((Double)obj),
                 (mapper, json) => decimal.ToDouble(((JSONNumber)json).Decimal)));
 
+            DefaultMapper.Add(new JSONMapping(typeof(Decimal),
+                (mapper, obj) => new JSONNumber((Decimal)obj),
+                (mapper, json) => ((JSONNumber)json).Decimal));
+
             DefaultMapper.Add(new JSONMapping(typeof(String),
                 (mapper, obj) => new JSONString((String)obj),
                 (mapper, json) => ((JSONString)json).Value));
