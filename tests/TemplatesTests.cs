@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using bralatra.templates;
 using bralatra.templates.html;
@@ -60,6 +61,12 @@ namespace bralatra.tests
             Assert.Null(new FileSystemTemplateSource(Directory.CreateDirectory(Path.Combine(dir, "sub")).FullName).GetTemplateByPath("../t.html"));
             Assert.Throws<FileNotFoundException>(() => new FileSystemTemplateSource(dir, true).GetTemplateByPath("none.html"));
             Assert.Throws<FileNotFoundException>(() => new FileSystemTemplateSource(Path.Combine(dir, "missing")));
+
+            Write("rows.html", "<!doctype html><p v-for:r=\"rows\" v-for:c=\"r\">{{ c }}</p>");
+            Assert.Equal("<!DOCTYPE html><p>a</p><p>b</p><p>c</p>",
+                Render(source.GetTemplateByPath("rows.html"), source, ("rows", new[] { new[] { "a", "b" }, new[] { "c" } })));
+            Write("cut.html", "<p>x</p><b");
+            Assert.Throws<FormatException>(() => source.GetTemplateByPath("cut.html"));
         }
 
         class Provider : Dictionary<string, Template>, TemplateProvider
@@ -94,6 +101,13 @@ namespace bralatra.tests
             Assert.Equal(".", Generate(chain, false, ("a", ""), ("b", false)));
             chain = new Template("<%if a %>A<%elseif b %>B<%else %>C<%end %>.", "chain", null);
             Assert.Equal("C.", Generate(chain, false, ("a", 0), ("b", 0)));
+            var empty = new Template("<%iterate x list %><%= x %><%else %>none<%end %>.", "empty", null);
+            Assert.Equal("none.", Generate(empty, false, ("list", new string[0])));
+            Assert.Equal("Wrld", Generate(new Template("<%= name.Replace(\"o\", none) %>", "n", null), false, ("name", "World"), ("none", null)));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { chain = new Template("<%= 1.5 %>", "f", null); } finally { CultureInfo.CurrentCulture = culture; }
+            Assert.Equal("1.5", Generate(chain, false));
             Assert.Equal("no", Generate(new Template("<%if missing %>yes<%else %>no<%end %>", "m", null), false));
             Assert.Throws<KeyNotFoundException>(() => Generate(new Template("<%= missing %>", "m", null), false));
             Assert.Throws<FormatException>(() => new Template("a <%= b", "e", null));

@@ -199,18 +199,12 @@ namespace bralatra.templates {
 			public override object Evaluate(Context context) {
 				var parent = Parent.Evaluate(context);
 				var args = new object[Parameters.Length];
-				var types = new Type[Parameters.Length];
 				for(int i=0; i<args.Length; i++) {
 					args[i] = Parameters[i].Evaluate(context);
-					if (args[i] == null)
-						types[i] = null;
-					else
-						types[i] = args[i].GetType();
 				}
 				
-				var method = parent.GetType().GetRuntimeMethod(Name, types);
-				
-				return method.Invoke(parent, args);
+				// The default binder matches a null argument to any parameter of reference type.
+				return parent.GetType().InvokeMember(Name, BindingFlags.InvokeMethod | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static, null, parent, args);
 			}
 		}
 		
@@ -226,7 +220,7 @@ namespace bralatra.templates {
 					value = int.Parse(sourceValue);
 				}
 				catch {
-					value = float.Parse(sourceValue);
+					value = float.Parse(sourceValue, System.Globalization.CultureInfo.InvariantCulture);
 				}
 			}
 			

@@ -51,7 +51,7 @@ namespace bralatra.templates {
 		/// </summary>
 		private void LoadSource(string source) {
 			if (source==null) {
-				using (var finStream = new FileStream(SourceFilename, FileMode.Open)) {
+				using (var finStream = new FileStream(SourceFilename, FileMode.Open, FileAccess.Read)) {
 					var content = new byte[finStream.Length];
 					finStream.Read(content, 0, content.Length);
 					finStream.Close();

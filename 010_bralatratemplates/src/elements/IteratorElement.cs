@@ -29,6 +29,8 @@ namespace bralatra.templates.elements
                     tempContext.ExpressionContext.SetMappedValue(IterName, obj);
                     GenerateChildren(writer, tempContext);
                 }
+                if (!ran)
+                    AlternativeContainer.Generate(writer, context);
             }
         }
     }

@@ -48,7 +48,7 @@ namespace bralatra.templates.html
             {
                 textReader.Read();
                 string tagType = ReadTagName(textReader);
-                if (!tagType.Equals("DOCTYPE"))
+                if (!tagType.Equals("DOCTYPE", StringComparison.OrdinalIgnoreCase))
                     throw new FormatException("Expected DOCTYPE");
 
                 string doctype = ReadAttributeName(textReader);
@@ -68,7 +68,7 @@ namespace bralatra.templates.html
                 else
                 {
                     OpenTag(tagName);
-                    while ( TestChar((char)textReader.Peek(), (ch) => !Char.IsWhiteSpace(ch) &&
+                    while ( textReader.Peek() != -1 && TestChar((char)textReader.Peek(), (ch) => !Char.IsWhiteSpace(ch) &&
                         ch != '\0' && ch != '"' && ch != '\'' && ch != '>' && ch != '/' && ch != '=') )
                     {
                         string attributeName = ReadAttributeName(textReader);

@@ -2,6 +2,7 @@ using bralatra.templates.script;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 
 namespace bralatra.templates.html
@@ -43,7 +44,7 @@ namespace bralatra.templates.html
             }
             else
             {
-                Stack<KeyValuePair<string, NewExpression>> loopStack = new Stack<KeyValuePair<string, NewExpression>>(loops);
+                Stack<KeyValuePair<string, NewExpression>> loopStack = new Stack<KeyValuePair<string, NewExpression>>(loops.Reverse());
                 DoLoop(renderContext, loopStack);
             }
         }
