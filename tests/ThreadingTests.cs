@@ -167,6 +167,18 @@ namespace bralatra.tests
         }
 
         [Fact]
+        public void CCALockWriterTimeoutDuringLastReleaseDoesNotDeadlock()
+        {
+            var cca = new CCALock();
+            var held = cca.AcquireRead();
+            var writer = OnThread(() => { try { cca.AcquireWrite(200).Dispose(); } catch (TimeoutException) { } return true; });
+            // the last reader is released by a thread that holds the lock's monitor past the writer's timeout
+            var releaser = OnThread(() => { Until(() => cca.State == CCAState.WAIT); lock (cca) { Thread.Sleep(600); held.Dispose(); } return true; });
+            Assert.True(releaser.Wait(5000) && writer.Wait(5000));
+            Assert.Equal((CCAState.READ, 0), (cca.State, cca.Locks.Count()));
+        }
+
+        [Fact]
         public void DisposableLockHoldsMonitor()
         {
             var target = new object();

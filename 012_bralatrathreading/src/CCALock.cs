@@ -75,20 +75,22 @@ namespace bralatra.threading
                         State = CCAState.WAIT;
                         // The writeWait monitor is entered before this one is released. A pulse
                         // from ReleaseLock therefore cannot arrive between the Exit and the Wait
-                        // and be lost.
+                        // and be lost. writeWait is left before this monitor is taken back, since
+                        // ReleaseLock enters writeWait while it holds this one.
+                        bool pulsed;
                         lock (writeWait)
                         {
                             System.Threading.Monitor.Exit(this);
-                            if (!System.Threading.Monitor.Wait(writeWait, timeout))
-                            {
-                                System.Threading.Monitor.Enter(this);
-                                // On timeout the lock returns to READ and the threads blocked in
-                                // WaitForRead are woken.
-                                State = CCAState.READ;
-                                System.Threading.Monitor.PulseAll(this);
-                                throw new TimeoutException();
-                            }
-                            System.Threading.Monitor.Enter(this);
+                            pulsed = System.Threading.Monitor.Wait(writeWait, timeout);
+                        }
+                        System.Threading.Monitor.Enter(this);
+                        if (!pulsed)
+                        {
+                            // On timeout the lock returns to READ and the threads blocked in
+                            // WaitForRead are woken.
+                            State = CCAState.READ;
+                            System.Threading.Monitor.PulseAll(this);
+                            throw new TimeoutException();
                         }
                     }
                     State = CCAState.WRITE;
