@@ -66,6 +66,18 @@ namespace bralatra.tests
             Until(() => own.State == PoolState.STOPPED && own.CurrentPoolSize == 0);
         }
 
+        [Fact]
+        public void PoolStopEndsSplitJobWaitingOnQueuedJobs()
+        {
+            var pool = new Pool(1);
+            pool.Start();
+            var sub = new PoolJob(j => { });
+            var parent = pool.Enqueue(j => j.SplitJob(new[] { sub }));
+            Until(() => parent.JobState == PoolJobState.RUNNING && pool.NumQueuedJobs == 1);
+            Assert.True(OnThread(() => { pool.Stop(); return true; }).Wait(5000));
+            Assert.Equal((PoolJobState.FAILED, PoolJobState.DONE), (sub.JobState, parent.JobState));
+        }
+
         // threads wait for Hold before they join the pool, so jobs enqueued back to back see none started
         class HeldPool : DynamicPool
         {

@@ -84,8 +84,9 @@ namespace bralatra.threading
         }
 
         /// <summary>
-        /// The queued jobs are discarded. Jobs already running may finish unless abort is true, in
-        /// which case each one is asked to abort.
+        /// The queued jobs are discarded and marked FAILED, so a SplitJob waiting on them returns.
+        /// Jobs already running may finish unless abort is true, in which case each one is asked
+        /// to abort.
         /// </summary>
         public virtual void Stop(bool abort)
         {
@@ -97,6 +98,10 @@ namespace bralatra.threading
             State = PoolState.SHUTDOWN;
             lock (waitingThreads)
             {
+                foreach (var job in queuedJobs)
+                {
+                    job.ForceFail();
+                }
                 queuedJobs.Clear();
             }
 
