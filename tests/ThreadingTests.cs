@@ -131,6 +131,23 @@ namespace bralatra.tests
         }
 
         [Fact]
+        public void SchedulingPoolSkipsRunsWhileItsPoolIsStopped()
+        {
+            var scheduling = new SchedulingPool(1);
+            int runs = 0;
+            Action tick = () => Interlocked.Increment(ref runs);
+            scheduling.Schedule(tick, 20);
+            Until(() => runs >= 1);
+            scheduling.ThreadPool.Stop();
+            Thread.Sleep(100);
+            scheduling.ThreadPool.Start();
+            int before = runs;
+            Until(() => runs > before);
+            scheduling.Unschedule(tick);
+            scheduling.ThreadPool.Stop();
+        }
+
+        [Fact]
         public void TaskQueueByPriority()
         {
             var queue = new TaskQueue();

@@ -46,7 +46,9 @@ namespace bralatra.threading
 
             lock (this)
             {
-                schedulerThread = new Thread(scheduler);
+                // A background thread, as nothing ends its loop and it must not keep the process
+                // alive.
+                schedulerThread = new Thread(scheduler) { IsBackground = true };
                 schedulerThread.Start();
                 // Blocks until the scheduler thread has entered the monitor and pulsed, so the
                 // constructor returns only after the scheduler is running.
@@ -79,7 +81,14 @@ namespace bralatra.threading
                             var job = schedule.Shift();
                             // Enqueue ignores an instance that is still queued or running, so a
                             // run that takes longer than its interval is skipped, not stacked up.
-                            ThreadPool.Enqueue(job);
+                            // A stopped pool refuses it, and that run is skipped as well.
+                            try
+                            {
+                                ThreadPool.Enqueue(job);
+                            }
+                            catch (NotSupportedException)
+                            {
+                            }
                             // The time is moved forward by whole intervals until it lies at or
                             // after now, so missed runs are dropped. For example, with an interval
                             // of 1000, a next time of 5000 and now at 7500, the new time becomes
