@@ -66,6 +66,18 @@ namespace bralatra.tests
             Until(() => own.State == PoolState.STOPPED && own.CurrentPoolSize == 0);
         }
 
+        [Fact]
+        public void PoolStopEndsSplitJobWaitingOnQueuedJobs()
+        {
+            var pool = new Pool(1);
+            pool.Start();
+            var sub = new PoolJob(j => { });
+            var parent = pool.Enqueue(j => j.SplitJob(new[] { sub }));
+            Until(() => parent.JobState == PoolJobState.RUNNING && pool.NumQueuedJobs == 1);
+            Assert.True(OnThread(() => { pool.Stop(); return true; }).Wait(5000));
+            Assert.Equal((PoolJobState.FAILED, PoolJobState.DONE), (sub.JobState, parent.JobState));
+        }
+
         // threads wait for Hold before they join the pool, so jobs enqueued back to back see none started
         class HeldPool : DynamicPool
         {
@@ -119,6 +131,23 @@ namespace bralatra.tests
         }
 
         [Fact]
+        public void SchedulingPoolSkipsRunsWhileItsPoolIsStopped()
+        {
+            var scheduling = new SchedulingPool(1);
+            int runs = 0;
+            Action tick = () => Interlocked.Increment(ref runs);
+            scheduling.Schedule(tick, 20);
+            Until(() => runs >= 1);
+            scheduling.ThreadPool.Stop();
+            Thread.Sleep(100);
+            scheduling.ThreadPool.Start();
+            int before = runs;
+            Until(() => runs > before);
+            scheduling.Unschedule(tick);
+            scheduling.ThreadPool.Stop();
+        }
+
+        [Fact]
         public void TaskQueueByPriority()
         {
             var queue = new TaskQueue();
@@ -164,6 +193,18 @@ namespace bralatra.tests
             Assert.Equal(CCAState.READ, cca.State);
             reader.Result.Dispose();
             held.Dispose();
+        }
+
+        [Fact]
+        public void CCALockWriterTimeoutDuringLastReleaseDoesNotDeadlock()
+        {
+            var cca = new CCALock();
+            var held = cca.AcquireRead();
+            var writer = OnThread(() => { try { cca.AcquireWrite(200).Dispose(); } catch (TimeoutException) { } return true; });
+            // the last reader is released by a thread that holds the lock's monitor past the writer's timeout
+            var releaser = OnThread(() => { Until(() => cca.State == CCAState.WAIT); lock (cca) { Thread.Sleep(600); held.Dispose(); } return true; });
+            Assert.True(releaser.Wait(5000) && writer.Wait(5000));
+            Assert.Equal((CCAState.READ, 0), (cca.State, cca.Locks.Count()));
         }
 
         [Fact]
