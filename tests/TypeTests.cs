@@ -210,6 +210,9 @@ namespace bralatra.tests
             Assert.Throws<InvalidOperationException>(() => failed.Value);
             Assert.Equal("bad", Promise<int>.All(new[] { settled, failed }).Reason);
             Assert.Equal("bad", settled.Then<int>((v, res, rej) => rej("bad")).Reason);
+            Promise<int> thrown = new Promise<int>((res, rej) => throw new InvalidOperationException("boom"));
+            Assert.True(SpinWait.SpinUntil(() => thrown.State != PromiseState.PENDING, 5000));
+            Assert.IsType<InvalidOperationException>(thrown.Reason);
 
             Promise<int> never = new Promise<int>((res, rej) => { });
             Assert.Equal(7, Promise<int>.Race(new[] { never, settled }).Value);

@@ -66,7 +66,11 @@ namespace bralatra.type
             
             if(queueJob){
                 ThreadPool.QueueUserWorkItem((object state)=>{
-                    evaluator.Invoke(resolve,reject);
+                    try{
+                        evaluator.Invoke(resolve,reject);
+                    }catch(Exception e){
+                        reject(e);
+                    }
                 });
             }
         }
