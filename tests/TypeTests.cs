@@ -19,6 +19,8 @@ namespace bralatra.tests
             public string Join(string[] parts) => string.Join("+", parts);
             public Guid Echo(Guid g) => g;
             public void Fail() => throw new InvalidOperationException("no");
+            public int Count(int[] values, int? more) => values.Length + (more ?? 0);
+            public int Count(long[] values, long? more) => values.Length + (int)(more ?? 0);
             [Publish] int Secret() => 7;
             int Hidden() => 8;
         }
@@ -245,6 +247,7 @@ namespace bralatra.tests
             Assert.Equal("a+b", Call("Join", new object[] { new object[] { "a", "b" } }).Result);
             Guid g = Guid.NewGuid();
             Assert.Equal(g, Call("Echo", g.ToString()).Result);
+            Assert.Equal(2, Call("Count", new[] { 4, 5 }, null).Result);
             Assert.Equal(7, Call("Secret").Result);
             Assert.IsType<KeyNotFoundException>(Call("Hidden").Exception);
             RPCResult failed = Call("Fail");

@@ -58,7 +58,8 @@ namespace bralatra.type.rpc
                     if( method.DeclaringType == typeof(object) ) continue;
                     if( method.IsPublic || method.GetCustomAttribute<PublishAttribute>() != null )
                     {
-                        methodInfos.Add( method.Name, method );
+                        // calls name a method only, so of overloads the first one found is exported
+                        methodInfos.TryAdd( method.Name, method );
                     }
                 }
             }
@@ -85,18 +86,18 @@ namespace bralatra.type.rpc
                         }else if(paramType.IsArray)
                         {
                             Type arrayElementType = paramType.GetElementType();
-                            object[] sources = (object[])call.Parameters[i];
+                            Array sources = (Array)call.Parameters[i];
                             Array target = Array.CreateInstance(arrayElementType,sources.Length);
                             for(int j=0;j<sources.Length;j++)
                             {
-                                target.SetValue(Convert.ChangeType(sources[j],arrayElementType),j);
+                                target.SetValue(Convert.ChangeType(sources.GetValue(j),arrayElementType),j);
                             }
                             callParameters[i] = target;
                         }
                         else
                         {
                             callParameters[ i ] = ImplicitCast( methodParameters[ i ].ParameterType, call.Parameters[ i ] );
-                            if( callParameters[i] == null ) callParameters[i] = Convert.ChangeType( call.Parameters[ i ], methodParameters[ i ].ParameterType );
+                            if( callParameters[i] == null && (call.Parameters[ i ] != null || Nullable.GetUnderlyingType( paramType ) == null) ) callParameters[i] = Convert.ChangeType( call.Parameters[ i ], methodParameters[ i ].ParameterType );
                         }
                     }
 
@@ -126,7 +127,7 @@ namespace bralatra.type.rpc
                     {
                         ParameterInfo castParameter = method.GetParameters().FirstOrDefault();
                         
-                        if(castParameter != null && castParameter.ParameterType.Equals(value.GetType()))
+                        if(castParameter != null && castParameter.ParameterType.Equals(value?.GetType()))
                         {
                             return method.Invoke( null, new object[ ] { value } );
                         }
