@@ -25,6 +25,13 @@ namespace bralatra.tests
             int Hidden() => 8;
         }
 
+        class Trickle : MemoryStream
+        {
+            public Trickle(byte[] bytes) : base(bytes) { }
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1));
+            public override int Read(Span<byte> buffer) => base.Read(buffer.Slice(0, Math.Min(buffer.Length, 1)));
+        }
+
         static T Wait<T>(Promise<T> p)
         {
             Assert.True(SpinWait.SpinUntil(() => p.State != PromiseState.PENDING, 5000));
@@ -179,6 +186,9 @@ namespace bralatra.tests
             Assert.Equal(new byte[] { 0x41, 9, 0 }, ms.ReadBytes(3));
             ms.Position = 4;
             Assert.Equal(24, ms.ReadToEnd().Length);
+            Stream trickle = new Trickle(Enumerable.Repeat((byte)1, 26).ToArray());
+            Assert.Equal((0x01010101, 0x01010101u, 0x0101010101010101L, 0x0101010101010101UL), (trickle.ReadInteger(), trickle.ReadUInteger(), trickle.ReadLong(), trickle.ReadULong()));
+            Assert.Equal(new byte[] { 1, 1 }, trickle.ReadBytes(2));
 
             Assert.Null(Cast.To(null, typeof(int)));
             object o = new object();

@@ -66,13 +66,13 @@ namespace bralatra.type
 		}
 
 		/// <summary>
-		/// Uses the host byte order, unlike ReadUInteger, which reads big-endian. The return value
-		/// of Read is ignored, so a short read leaves trailing zero bytes.
+		/// Uses the host byte order, unlike ReadUInteger, which reads big-endian. Reads on until 4
+		/// bytes came or the stream ended; bytes past the end stay zero.
 		/// </summary>
 		public static int ReadInteger(this Stream stream)
 		{
 			byte[] bytes = new byte[4];
-			stream.Read(bytes, 0, 4);
+			stream.ReadAtLeast(bytes, 4, false);
 			return BitConverter.ToInt32(bytes, 0);
 		}
 
@@ -87,7 +87,7 @@ namespace bralatra.type
 		public static uint ReadUInteger(this Stream stream)
 		{
 			byte[] bytes = new byte[4];
-			stream.Read(bytes, 0, 4);
+			stream.ReadAtLeast(bytes, 4, false);
 			return BitConverter.ToUInt32(bytes.BigEndian(), 0);
 		}
 
@@ -99,7 +99,7 @@ namespace bralatra.type
 		public static long ReadLong(this Stream stream)
 		{
 			byte[] bytes = new byte[8];
-			stream.Read(bytes, 0, 8);
+			stream.ReadAtLeast(bytes, 8, false);
 			return BitConverter.ToInt64(bytes, 0);
 		}
 
@@ -111,7 +111,7 @@ namespace bralatra.type
 		public static ulong ReadULong(this Stream stream)
 		{
 			byte[] bytes = new byte[8];
-			stream.Read(bytes, 0, 8);
+			stream.ReadAtLeast(bytes, 8, false);
 			return BitConverter.ToUInt64(bytes.BigEndian(), 0);
 		}
 
@@ -148,12 +148,12 @@ namespace bralatra.type
         }
 
 		/// <summary>
-		/// A short read is not detected; the bytes that were not read stay zero.
+		/// Reads on until length bytes came or the stream ended; bytes past the end stay zero.
 		/// </summary>
 		public static byte[] ReadBytes(this Stream stream, int length)
         {
 			byte[] bytes = new byte[length];
-			stream.Read(bytes, 0, length);
+			stream.ReadAtLeast(bytes, length, false);
 			return bytes;
         }
 
