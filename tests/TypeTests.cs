@@ -95,6 +95,7 @@ namespace bralatra.tests
             Assert.Equal("fe80::/10", IPv6.Parse("fe80::1/10").Network.ToCIDR());
             Assert.Throws<FormatException>(() => IPv6.Parse("1.2.3.4.5"));
             Assert.Throws<FormatException>(() => IPv6.Parse("1:2:3:4:5:6:7:8:9"));
+            Assert.Equal("64:ff9b::c000:201", IPv6.Parse("64:ff9b::192.0.2.1").ToString());
 
             IPv6 a = IPv6.Parse("2001:db8::ffff");
             Assert.Equal(a, new IPv6(a.ToBytes()));

@@ -317,20 +317,18 @@ namespace bralatra.type
                 if(cells.Length > 8) throw new FormatException();
                 if( hasDot ){
                     byte[] qip4 = cells[cells.Length-1].Split('.').Select((s)=>byte.Parse(s)).ToArray();
-                    if(qip4.Length != 4) throw new FormatException();
-                    words[5] = 0xffff;
-                    words[6] = qip4.GetUShort(true);
-                    words[7] = qip4.GetUShort(2,true);
-                }else{
-                    int skipWords = 8 - cells.Length;
-                    for(int i=0,j=0;i<cells.Length;i++,j++)
+                    if(qip4.Length != 4 || cells.Length > 7) throw new FormatException();
+                    // the dotted tail stands for the last two words
+                    cells = cells.Slice(0,cells.Length-1).Concat(new[]{ $"{qip4.GetUShort(true):x}", $"{qip4.GetUShort(2,true):x}" });
+                }
+                int skipWords = 8 - cells.Length;
+                for(int i=0,j=0;i<cells.Length;i++,j++)
+                {
+                    if(String.Empty.Equals(cells[i]))
                     {
-                        if(String.Empty.Equals(cells[i]))
-                        {
-                            j+=skipWords;
-                        }else{
-                            words[j] = Convert.ToUInt16(cells[i],16);                            
-                        }
+                        j+=skipWords;
+                    }else{
+                        words[j] = Convert.ToUInt16(cells[i],16);                            
                     }
                 }
             }
