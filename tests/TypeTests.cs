@@ -226,6 +226,7 @@ namespace bralatra.tests
             Promise<int> thrown = new Promise<int>((res, rej) => throw new InvalidOperationException("boom"));
             Assert.True(SpinWait.SpinUntil(() => thrown.State != PromiseState.PENDING, 5000));
             Assert.IsType<InvalidOperationException>(thrown.Reason);
+            Assert.IsType<InvalidOperationException>(settled.Then<int>((v, res, rej) => throw new InvalidOperationException("boom")).Reason);
 
             Promise<int> never = new Promise<int>((res, rej) => { });
             Assert.Equal(7, Promise<int>.Race(new[] { never, settled }).Value);

@@ -259,7 +259,13 @@ namespace bralatra.type
         {
             public ChainedPromise(Promise<T> parent, PromiseEvaluator<T,O> evalOnResolve, PromiseRejected onReject) : base(onReject)
             {
-                parent.Settled((value) => evalOnResolve(value,(obj) => Resolve(obj),(error) => Reject(error)), (error) => Reject(error));
+                parent.Settled((value) => {
+                    try{
+                        evalOnResolve(value,(obj) => Resolve(obj),(error) => Reject(error));
+                    }catch(Exception e){
+                        reject(e);
+                    }
+                }, (error) => Reject(error));
             }
         }
     }
