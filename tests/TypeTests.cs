@@ -19,8 +19,17 @@ namespace bralatra.tests
             public string Join(string[] parts) => string.Join("+", parts);
             public Guid Echo(Guid g) => g;
             public void Fail() => throw new InvalidOperationException("no");
+            public int Count(int[] values, int? more) => values.Length + (more ?? 0);
+            public int Count(long[] values, long? more) => values.Length + (int)(more ?? 0);
             [Publish] int Secret() => 7;
             int Hidden() => 8;
+        }
+
+        class Trickle : MemoryStream
+        {
+            public Trickle(byte[] bytes) : base(bytes) { }
+            public override int Read(byte[] buffer, int offset, int count) => base.Read(buffer, offset, Math.Min(count, 1));
+            public override int Read(Span<byte> buffer) => base.Read(buffer.Slice(0, Math.Min(buffer.Length, 1)));
         }
 
         static T Wait<T>(Promise<T> p)
@@ -86,6 +95,7 @@ namespace bralatra.tests
             Assert.Equal("fe80::/10", IPv6.Parse("fe80::1/10").Network.ToCIDR());
             Assert.Throws<FormatException>(() => IPv6.Parse("1.2.3.4.5"));
             Assert.Throws<FormatException>(() => IPv6.Parse("1:2:3:4:5:6:7:8:9"));
+            Assert.Equal("64:ff9b::c000:201", IPv6.Parse("64:ff9b::192.0.2.1").ToString());
 
             IPv6 a = IPv6.Parse("2001:db8::ffff");
             Assert.Equal(a, new IPv6(a.ToBytes()));
@@ -177,6 +187,9 @@ namespace bralatra.tests
             Assert.Equal(new byte[] { 0x41, 9, 0 }, ms.ReadBytes(3));
             ms.Position = 4;
             Assert.Equal(24, ms.ReadToEnd().Length);
+            Stream trickle = new Trickle(Enumerable.Repeat((byte)1, 26).ToArray());
+            Assert.Equal((0x01010101, 0x01010101u, 0x0101010101010101L, 0x0101010101010101UL), (trickle.ReadInteger(), trickle.ReadUInteger(), trickle.ReadLong(), trickle.ReadULong()));
+            Assert.Equal(new byte[] { 1, 1 }, trickle.ReadBytes(2));
 
             Assert.Null(Cast.To(null, typeof(int)));
             object o = new object();
@@ -210,6 +223,10 @@ namespace bralatra.tests
             Assert.Throws<InvalidOperationException>(() => failed.Value);
             Assert.Equal("bad", Promise<int>.All(new[] { settled, failed }).Reason);
             Assert.Equal("bad", settled.Then<int>((v, res, rej) => rej("bad")).Reason);
+            Promise<int> thrown = new Promise<int>((res, rej) => throw new InvalidOperationException("boom"));
+            Assert.True(SpinWait.SpinUntil(() => thrown.State != PromiseState.PENDING, 5000));
+            Assert.IsType<InvalidOperationException>(thrown.Reason);
+            Assert.IsType<InvalidOperationException>(settled.Then<int>((v, res, rej) => throw new InvalidOperationException("boom")).Reason);
 
             Promise<int> never = new Promise<int>((res, rej) => { });
             Assert.Equal(7, Promise<int>.Race(new[] { never, settled }).Value);
@@ -242,6 +259,7 @@ namespace bralatra.tests
             Assert.Equal("a+b", Call("Join", new object[] { new object[] { "a", "b" } }).Result);
             Guid g = Guid.NewGuid();
             Assert.Equal(g, Call("Echo", g.ToString()).Result);
+            Assert.Equal(2, Call("Count", new[] { 4, 5 }, null).Result);
             Assert.Equal(7, Call("Secret").Result);
             Assert.IsType<KeyNotFoundException>(Call("Hidden").Exception);
             RPCResult failed = Call("Fail");
