@@ -1,4 +1,4 @@
-/* A stand-in for lib/libecmbind.so, the native binding of 006_bralatraethercat to an EtherCAT
+/* A stand-in for lib/libecmbind.so, the native binding of bralatra.ethercat to an EtherCAT
  * master on bus hardware (not that library, and no bus). It simulates a bus of two CiA 402 drives
  * behind any interface name: slave states, CoE object dictionaries with SDO and complete access,
  * PDO mapping through 0x1600/0x1A00/0x1C12/0x1C13, the process image, and each drive's device
