@@ -28,7 +28,7 @@ namespace bralatra.http.connections
             {
                 return new HttpRequest( httpServer, GetStream(), Listener.LocalEndpoint, new Endpoint( RemoteHost , RemotePort ) );
             }
-            catch (System.IO.IOException)
+            catch (IOException)
             {
                 return null;
             }
@@ -43,7 +43,7 @@ namespace bralatra.http.connections
             }
         }
 
-        public abstract bralatra.type.IPv6 RemoteHost { get; }
+        public abstract IPv6 RemoteHost { get; }
         public abstract int RemotePort { get; }
         public abstract Stream GetStream();
         public abstract void Close();
@@ -86,7 +86,7 @@ namespace bralatra.http.connections
 
     public class HttpConnection : Connection
     {
-        public System.Net.Sockets.TcpClient TcpClient { get; }
+        public TcpClient TcpClient { get; }
         public Endpoint RemoteEndpoint { get; }
 
         public HttpConnection(Listener listener, TcpClient tcpClient) : base(listener)

@@ -3,7 +3,7 @@ using System.Text;
 
 namespace bralatra.http.io
 {
-    public class UnbufferedStreamReader : System.IO.TextReader
+    public class UnbufferedStreamReader : TextReader
     {
         public Stream Stream { get; }
 
@@ -38,7 +38,7 @@ namespace bralatra.http.io
 
         public string ReadToken()
         {
-            var tokenBuilder = new System.Text.StringBuilder();
+            var tokenBuilder = new StringBuilder();
             int n = Stream.ReadByte();
             while (n != -1 && char.IsWhiteSpace((char)n))
                 n = Stream.ReadByte();  // skip padding

@@ -6,7 +6,7 @@ using bralatra.type;
 
 namespace bralatra.http.listener
 {
-    public class HttpListener : bralatra.http.listener.Listener
+    public class HttpListener : Listener
     {
         protected TcpListener tcpListener = null;
 

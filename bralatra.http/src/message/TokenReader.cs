@@ -41,7 +41,7 @@ namespace bralatra.http.message
             var sb = new System.Text.StringBuilder();
 
             if (BaseReader.Read() != '"')
-                throw new System.FormatException("quoted string must start with \"");
+                throw new FormatException("quoted string must start with \"");
 
             while (true)
             {
