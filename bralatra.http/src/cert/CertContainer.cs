@@ -16,14 +16,14 @@ namespace bralatra.http.cert
         {
         }
 
-        public CertContainer( System.String searchPath ) 
+        public CertContainer( string searchPath ) 
         {
             SearchPath = searchPath;
         }
 
-        public void AddCertificate( System.String targetHost, X509Certificate certificate) => certificates[targetHost] = certificate;
+        public void AddCertificate( string targetHost, X509Certificate certificate) => certificates[targetHost] = certificate;
 
-        public virtual X509Certificate LookupCertificate( System.String targetHost)
+        public virtual X509Certificate LookupCertificate( string targetHost)
         {
             var basePath = Path.GetFullPath(SearchPath == string.Empty ? "." : SearchPath);
             if (!Path.EndsInDirectorySeparator(basePath))
@@ -36,7 +36,7 @@ namespace bralatra.http.cert
             return null;
         }
 
-        public X509Certificate SelectCertificate(object sender, System.String targetHost, X509CertificateCollection localCertificates, X509Certificate remoteCertificate, System.String[] acceptableIssuers )
+        public X509Certificate SelectCertificate(object sender, string targetHost, X509CertificateCollection localCertificates, X509Certificate remoteCertificate, string[] acceptableIssuers )
         {
             if (!certificates.ContainsKey(targetHost))
             {
