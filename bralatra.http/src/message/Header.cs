@@ -139,19 +139,19 @@ namespace bralatra.http.message
 						{
 							throw new FormatException("expected =");
 						}
-						string value;
+						string parameterValue;
 						if (reader.Peek() == '"')
 						{
-							value = reader.ReadQuotedString();
+							parameterValue = reader.ReadQuotedString();
 						}
 						else
 						{
-							value = reader.ReadToken();
+							parameterValue = reader.ReadToken();
 						}
 						// Names are upper-cased; a repeated parameter name makes Add throw.
-						parameters.Add(token, value);
+						parameters.Add(token, parameterValue);
 					}
-					this.value = this.value.Substring(0, index).Trim();
+					value = value.Substring(0, index).Trim();
 				}
 			}
 		}
