@@ -78,22 +78,22 @@ namespace bralatra.http.message
 				string boundary = Headers["Content-Type"].GetParameter("boundary");
 				string boundaryHeader = "--" + boundary;
 
-				int[] indeces = FindIndeces(bodyData, bodyOffset, bodyLength, Encoding.ASCII.GetBytes(boundaryHeader));
+				int[] indices = FindIndices(bodyData, bodyOffset, bodyLength, Encoding.ASCII.GetBytes(boundaryHeader));
 
 				// Each boundary gives its start (with the CRLF before it) and the end of its line; a
 				// part runs from the end of one boundary line to the start of the next, so n
 				// boundaries give n - 1 parts, each parsed for its own headers.
-				for (int i = 2; i < indeces.Length; i += 2)
+				for (int i = 2; i < indices.Length; i += 2)
 				{
-					Message m = new Message(bodyData, indeces[i - 1], indeces[i] - indeces[i - 1]);
+					Message m = new Message(bodyData, indices[i - 1], indices[i] - indices[i - 1]);
 					parts.Add(m);
 				}
 			}
 		}
 
-		private int[] FindIndeces(byte[] data, int offset, int length, byte[] pattern)
+		private int[] FindIndices(byte[] data, int offset, int length, byte[] pattern)
 		{
-			List<int> foundIndeces = new List<int>();
+			List<int> foundIndices = new List<int>();
 
 			for (int i = offset; i < offset + length - pattern.Length; i++)
 			{
@@ -108,13 +108,13 @@ namespace bralatra.http.message
 					// same bytes inside a body line are skipped.
 					if (i == offset || (i >= offset + 2 && data[i - 2] == 0x0D && data[i - 1] == 0x0A))
 					{
-						foundIndeces.Add(i == offset ? i : i - 2);
+						foundIndices.Add(i == offset ? i : i - 2);
 						i += pattern.Length;
 						while (i < offset + length && (data[i - 2] != 0x0D && data[i - 1] != 0x0A))
 						{
 							i++;
 						}
-						foundIndeces.Add(i);
+						foundIndices.Add(i);
 						// A "--" right after a boundary line marks the closing boundary and ends
 						// the search.
 						if (offset + length > i + 1 && data[i] == 0x2D && data[i + 1] == 0x2D)
@@ -124,7 +124,7 @@ namespace bralatra.http.message
 					}
 				}
 			}
-			return foundIndeces.ToArray();
+			return foundIndices.ToArray();
 		}
 
 		public Stream OpenBodyStream()
