@@ -329,7 +329,7 @@ namespace bralatra.ethercat.controller
             this.Controller = controller;
         }
 
-        System.Threading.Thread threadCycle;
+        Thread threadCycle;
         public void Start()
         {
             lock (this)
@@ -341,7 +341,7 @@ namespace bralatra.ethercat.controller
                 }
 
                 this.stopCycleThread = false;
-                threadCycle = new System.Threading.Thread(CycleThread);
+                threadCycle = new Thread(CycleThread);
                 threadCycle.Start();
             }
         }
@@ -398,7 +398,7 @@ namespace bralatra.ethercat.controller
 
                 try
                 {
-                    System.Threading.Thread.Sleep(ts);
+                    Thread.Sleep(ts);
                     this.CycleCounter++;
                     // Exceptions are logged and the loop goes on, so one failed cycle does not
                     // stop the remote.

@@ -28,24 +28,24 @@ namespace bralatra.ethercat.controller.drives
             // max-speed object 0x6080 is in this list.
             PDOMappingRequest[] pdoMappingRequests = new PDOMappingRequest[]
             {
-                new bralatra.ethercat.PDOMappingRequest(slave,0x603f,0,false),
-                new bralatra.ethercat.PDOMappingRequest(slave,0x6040,0,true),
-                new bralatra.ethercat.PDOMappingRequest(slave,0x6041,0,false),
+                new PDOMappingRequest(slave,0x603f,0,false),
+                new PDOMappingRequest(slave,0x6040,0,true),
+                new PDOMappingRequest(slave,0x6041,0,false),
 
-                new bralatra.ethercat.PDOMappingRequest(slave,0x607a,0,true),
-                new bralatra.ethercat.PDOMappingRequest(slave,0x60ff,0,true),
-                new bralatra.ethercat.PDOMappingRequest(slave,0x6071,0,true),
+                new PDOMappingRequest(slave,0x607a,0,true),
+                new PDOMappingRequest(slave,0x60ff,0,true),
+                new PDOMappingRequest(slave,0x6071,0,true),
 
-                new bralatra.ethercat.PDOMappingRequest(slave,0x6064,0,false), // actual position
-                new bralatra.ethercat.PDOMappingRequest(slave,0x606c,0,false), // actual speed
-                new bralatra.ethercat.PDOMappingRequest(slave,0x6077,0,false), // actual torque
+                new PDOMappingRequest(slave,0x6064,0,false), // actual position
+                new PDOMappingRequest(slave,0x606c,0,false), // actual speed
+                new PDOMappingRequest(slave,0x6077,0,false), // actual torque
 
-                new bralatra.ethercat.PDOMappingRequest(slave,0x6060,0,true),
-                new bralatra.ethercat.PDOMappingRequest(slave,0x6061,0,false),
-                new bralatra.ethercat.PDOMappingRequest(slave,0x6078,0,false),
+                new PDOMappingRequest(slave,0x6060,0,true),
+                new PDOMappingRequest(slave,0x6061,0,false),
+                new PDOMappingRequest(slave,0x6078,0,false),
 
-                new bralatra.ethercat.PDOMappingRequest(slave,0x6042,0,true),
-                new bralatra.ethercat.PDOMappingRequest(slave,0x6044,0,false)
+                new PDOMappingRequest(slave,0x6042,0,true),
+                new PDOMappingRequest(slave,0x6044,0,false)
 
             };
 
