@@ -413,7 +413,7 @@ namespace bralatra.ethercat
                             // Mapping entry format: index in bits 31..16, subindex in bits 15..8,
                             // bit length in bits 7..0. For example 0x6040:00 with 16 bits gives
                             // 0x60400010.
-                            int pdoItem = ((int)pdoRequest.Index) << 16 | ((int)pdoRequest.SubIndex) << 8 | (int)sdoValue.BitLength;
+                            int pdoItem = pdoRequest.Index << 16 | pdoRequest.SubIndex << 8 | sdoValue.BitLength;
                             Logging.Log(LogLevel.DEBUG, "PDO mapping: {0:X8}", pdoItem);
 
                             if (pdoRequest.RxPDO)

@@ -205,7 +205,7 @@ namespace bralatra.ethercat
         {
             if (GetRawValue(out byte[] rawValue))
             {
-                return ECDataTypeConverter.FromEthercat((ECDataTypes)DataType, rawValue, out value);
+                return ECDataTypeConverter.FromEthercat(DataType, rawValue, out value);
             }
 
             value = default;
@@ -229,7 +229,7 @@ namespace bralatra.ethercat
         /// </summary>
         public void SetValue<T>(T value)
         {
-            if (ECDataTypeConverter.ToEthercat((ECDataTypes)DataType, value, out byte[] ecValue))
+            if (ECDataTypeConverter.ToEthercat(DataType, value, out byte[] ecValue))
             {
                 SetRawValue(ecValue);
             }
