@@ -375,7 +375,7 @@ namespace bralatra.ethercat
                 Thread.Sleep(delta);
                 timeout -= delta;
 
-                state = IOLocked(() => { return ECMBind.ecmbind_read_state(); }); ;
+                state = IOLocked(() => { return ECMBind.ecmbind_read_state(); });
             }
 
             return state == expectedState;

@@ -108,8 +108,7 @@ namespace bralatra.ethercat.controller.drives
                 {
                     // The step taken depends on the current state only; inner switches pick the
                     // direction toward the target.
-                    CIA402States transitionState = CIA402State;
-                    switch (transitionState)
+                    switch (CIA402State)
                     {
                         case CIA402States.NOT_READY_TO_SWITCH_ON:
                             {
