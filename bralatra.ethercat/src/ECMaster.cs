@@ -344,12 +344,12 @@ namespace bralatra.ethercat
             {
                 try
                 {
-                    if (ReadSDO(slave, 0x1000, 0, out var dataType))
+                    if (ReadSDO(slave, 0x1000, 0, out var deviceType))
                     {
                         // Only the low 16 bits of object 0x1000 (the device profile number) are used.
                         // 402 selects a CiA 402 drive.
-                        var deviceId = BitConverter.ToUInt16(dataType);
-                        Logging.Log(LogLevel.INFO, "ECMaster: ScanControllers: Slave {0} has DeviceType {1} [{2}]", slave, deviceId, dataType.ToHexString());
+                        var deviceId = BitConverter.ToUInt16(deviceType);
+                        Logging.Log(LogLevel.INFO, "ECMaster: ScanControllers: Slave {0} has DeviceType {1} [{2}]", slave, deviceId, deviceType.ToHexString());
                         if (deviceId == 402)
                         {
                             driveControllers.Add(new controller.drives.CIA402Controller(this, slave));

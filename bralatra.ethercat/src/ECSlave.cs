@@ -102,9 +102,9 @@ namespace bralatra.ethercat
             if (valueCache == null)
             {
                 valueCache = new MappingBTree<byte, SDOValue>(x => x.SubIndex);
-                for (byte o = 0; o <= MaxSubIndex; o++)
+                for (byte subIndex = 0; subIndex <= MaxSubIndex; subIndex++)
                 {
-                    valueCache.Add(new SDOValue(this, o));
+                    valueCache.Add(new SDOValue(this, subIndex));
                 }
             }
         }
@@ -312,9 +312,9 @@ namespace bralatra.ethercat
 
         public override bool Equals(object obj)
         {
-            if (obj is SDOAddr bb)
+            if (obj is SDOAddr other)
             {
-                return this.Linear == bb.Linear;
+                return this.Linear == other.Linear;
             }
 
             return false;

@@ -79,31 +79,31 @@ namespace bralatra.ethercat.controller
         {
             // Starts at OPERATIONAL and takes the lowest state over all supervised drives, so one
             // faulted drive makes the whole machine FAULT.
-            ControllerStates lState = ControllerStates.OPERATIONAL;
+            ControllerStates lowestState = ControllerStates.OPERATIONAL;
 
             foreach (var driveController in ECMaster.DriveControllers)
             {
                 if (!driveController.IgnoredByController)
                 {
-                    ControllerStates dState;
+                    ControllerStates stateOfDrive;
                     switch (driveController.DriveState)
                     {
-                        case DriveStates.OPERATIONAL: dState = ControllerStates.OPERATIONAL; break;
-                        case DriveStates.ERROR: dState = ControllerStates.FAULT; break;
+                        case DriveStates.OPERATIONAL: stateOfDrive = ControllerStates.OPERATIONAL; break;
+                        case DriveStates.ERROR: stateOfDrive = ControllerStates.FAULT; break;
                         case DriveStates.INIT:
-                        case DriveStates.BOOT: dState = ControllerStates.NOTREADY; break;
-                        default: dState = ControllerStates.READY; break;
+                        case DriveStates.BOOT: stateOfDrive = ControllerStates.NOTREADY; break;
+                        default: stateOfDrive = ControllerStates.READY; break;
                     }
                     // Relies on the enum order ranking worse states lower.
-                    if (dState < lState)
+                    if (stateOfDrive < lowestState)
                     {
-                        lState = dState;
+                        lowestState = stateOfDrive;
                     }
                 }
             }
 
 
-            this.ChangeState(lState);
+            this.ChangeState(lowestState);
         }
 
         void ChangeState(ControllerStates newState)
