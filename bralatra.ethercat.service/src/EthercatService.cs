@@ -19,7 +19,7 @@ namespace bralatra.ethercat.service
         LoggingRouter httpLoggingRouter;
         SimpleRouter httpRouter;
         StaticRouter staticRouter;
-        StaticRouter templateRouter;
+        StaticRouter htmlRouter;
 
         EthercatApiController apiController;
         ControllerApiController controllerApiController;
@@ -57,9 +57,9 @@ namespace bralatra.ethercat.service
 
             staticRouter = new StaticRouter(Path.Combine(WebRootPath, "www", "static"));
             httpRouter.AddSimpleRoute("/*", staticRouter);
-            templateRouter = new StaticRouter(Path.Combine(WebRootPath, "www", "html"));
-            templateRouter.AddIndex("spa.html");
-            httpRouter.AddSimpleRoute("/*", templateRouter);
+            htmlRouter = new StaticRouter(Path.Combine(WebRootPath, "www", "html"));
+            htmlRouter.AddIndex("spa.html");
+            httpRouter.AddSimpleRoute("/*", htmlRouter);
 
             httpServer = new HTTPServer(httpLoggingRouter);
             httpServer.AddEndpoint(new Endpoint(IPv6.ANY, 7676));

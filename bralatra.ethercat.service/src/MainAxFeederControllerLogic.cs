@@ -54,7 +54,7 @@ namespace bralatra.ethercat.service
                 throw new Exception("could not retrieve needed SDOValues");
         }
 
-        public void ControllerLogic(Controller contreller)
+        public void ControllerLogic(Controller controller)
         {
 
         }

@@ -31,20 +31,20 @@ namespace bralatra.ethercat.service
             argumentContainer.Parse(ref args);
             ethercatService.Initialize();
             {
-                ethercatService.ECMaster.OnStateChange += (ECMaster ECMaster, ECSlaveState newState) =>
+                ethercatService.ECMaster.OnStateChange += (ECMaster ecMaster, ECSlaveState newState) =>
                 {
                     if (newState == ECSlaveState.OPERATIONAL)
                     {
                         SDOValue sdoEnable;
-                        if (ECMaster.GetSDOValue(1, 0x2022, 32, out sdoEnable))
+                        if (ecMaster.GetSDOValue(1, 0x2022, 32, out sdoEnable))
                         {
                             sdoEnable.SetValue((byte)0x00);
                         }
                     }
                     else if (newState == ECSlaveState.PRE_OP)
                     {
-                        ECMaster.RequestPDOMapping(1, 0x2022, 31, true);
-                        ECMaster.RequestPDOMapping(1, 0x2022, 32, true);
+                        ecMaster.RequestPDOMapping(1, 0x2022, 31, true);
+                        ecMaster.RequestPDOMapping(1, 0x2022, 32, true);
                     }
                 };
                 ethercatService.ECMaster.Controller.OnStateChanged += (Controller controller, ControllerStates state) =>

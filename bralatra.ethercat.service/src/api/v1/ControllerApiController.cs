@@ -157,14 +157,14 @@ namespace bralatra.ethercat.service.api.v1
                             return;
                         }
                         object valueObj = value["value"].ToNative();
-                        object commentController = Controller;
+                        object target = Controller;
                         if (value.ContainsKey("drive"))
                         {
-                            commentController = Controller.ECMaster.DriveControllers[(long)value["drive"].ToNative()];
+                            target = Controller.ECMaster.DriveControllers[(long)value["drive"].ToNative()];
                         }
-                        PropertyInfo pi = commentController.GetType().GetProperty(propertyName);
+                        PropertyInfo pi = target.GetType().GetProperty(propertyName);
                         
-                        pi.SetValue(commentController, Cast.To(valueObj, pi.PropertyType ));
+                        pi.SetValue(target, Cast.To(valueObj, pi.PropertyType ));
                         return;
                     }
                     else if (eventName == "action")
@@ -176,14 +176,14 @@ namespace bralatra.ethercat.service.api.v1
                             return;
                         }
                         JSONMapper.DefaultMapper.Deserialize(value["arguments"], out object[] args);
-                        object commentController = Controller;
+                        object target = Controller;
                         if (value.ContainsKey("drive"))
                         {
-                            commentController = Controller.ECMaster.DriveControllers[(long)value["drive"].ToNative()];
+                            target = Controller.ECMaster.DriveControllers[(long)value["drive"].ToNative()];
                         }
-                        MethodInfo mi = commentController.GetType().GetMethod(methodName);
+                        MethodInfo mi = target.GetType().GetMethod(methodName);
                         ParameterInfo[] parameters = mi.GetParameters();
-                        mi.Invoke(commentController, args.Select((arg, i) => Cast.To(arg, parameters[i].ParameterType)).ToArray());
+                        mi.Invoke(target, args.Select((arg, i) => Cast.To(arg, parameters[i].ParameterType)).ToArray());
                         return;
                     }
                 }
