@@ -4,7 +4,7 @@
  * PDO mapping through 0x1600/0x1A00/0x1C12/0x1C13, the process image, and each drive's device
  * control (the statusword answers the controlword; actual values follow the targets while the
  * operation is enabled; leaving OPERATIONAL while enabled faults the drive).
- * 006's project file builds it with gcc (-shared -fPIC) and copies it as lib/libecmbind.so next to
+ * bralatra.ethercat's project file builds it with gcc (-shared -fPIC) and copies it as lib/libecmbind.so next to
  * the program and the tests.
  */
 #include <stdint.h>
