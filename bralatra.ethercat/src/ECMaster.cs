@@ -344,12 +344,12 @@ namespace bralatra.ethercat
             {
                 try
                 {
-                    if (ReadSDO(slave, 0x1000, 0, out var dataType))
+                    if (ReadSDO(slave, 0x1000, 0, out var deviceType))
                     {
                         // Only the low 16 bits of object 0x1000 (the device profile number) are used.
                         // 402 selects a CiA 402 drive.
-                        var deviceId = BitConverter.ToUInt16(dataType);
-                        Logging.Log(LogLevel.INFO, "ECMaster: ScanControllers: Slave {0} has DeviceType {1} [{2}]", slave, deviceId, dataType.ToHexString());
+                        var deviceId = BitConverter.ToUInt16(deviceType);
+                        Logging.Log(LogLevel.INFO, "ECMaster: ScanControllers: Slave {0} has DeviceType {1} [{2}]", slave, deviceId, deviceType.ToHexString());
                         if (deviceId == 402)
                         {
                             driveControllers.Add(new controller.drives.CIA402Controller(this, slave));
@@ -375,7 +375,7 @@ namespace bralatra.ethercat
                 Thread.Sleep(delta);
                 timeout -= delta;
 
-                state = IOLocked(() => { return ECMBind.ecmbind_read_state(); }); ;
+                state = IOLocked(() => { return ECMBind.ecmbind_read_state(); });
             }
 
             return state == expectedState;
@@ -413,7 +413,7 @@ namespace bralatra.ethercat
                             // Mapping entry format: index in bits 31..16, subindex in bits 15..8,
                             // bit length in bits 7..0. For example 0x6040:00 with 16 bits gives
                             // 0x60400010.
-                            int pdoItem = ((int)pdoRequest.Index) << 16 | ((int)pdoRequest.SubIndex) << 8 | (int)sdoValue.BitLength;
+                            int pdoItem = pdoRequest.Index << 16 | pdoRequest.SubIndex << 8 | sdoValue.BitLength;
                             Logging.Log(LogLevel.DEBUG, "PDO mapping: {0:X8}", pdoItem);
 
                             if (pdoRequest.RxPDO)

@@ -102,9 +102,9 @@ namespace bralatra.ethercat
             if (valueCache == null)
             {
                 valueCache = new MappingBTree<byte, SDOValue>(x => x.SubIndex);
-                for (byte o = 0; o <= MaxSubIndex; o++)
+                for (byte subIndex = 0; subIndex <= MaxSubIndex; subIndex++)
                 {
-                    valueCache.Add(new SDOValue(this, o));
+                    valueCache.Add(new SDOValue(this, subIndex));
                 }
             }
         }
@@ -205,7 +205,7 @@ namespace bralatra.ethercat
         {
             if (GetRawValue(out byte[] rawValue))
             {
-                return ECDataTypeConverter.FromEthercat((ECDataTypes)DataType, rawValue, out value);
+                return ECDataTypeConverter.FromEthercat(DataType, rawValue, out value);
             }
 
             value = default;
@@ -229,7 +229,7 @@ namespace bralatra.ethercat
         /// </summary>
         public void SetValue<T>(T value)
         {
-            if (ECDataTypeConverter.ToEthercat((ECDataTypes)DataType, value, out byte[] ecValue))
+            if (ECDataTypeConverter.ToEthercat(DataType, value, out byte[] ecValue))
             {
                 SetRawValue(ecValue);
             }
@@ -312,9 +312,9 @@ namespace bralatra.ethercat
 
         public override bool Equals(object obj)
         {
-            if (obj is SDOAddr bb)
+            if (obj is SDOAddr other)
             {
-                return this.Linear == bb.Linear;
+                return this.Linear == other.Linear;
             }
 
             return false;
