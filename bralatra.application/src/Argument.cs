@@ -24,21 +24,21 @@ namespace bralatra.application
             get { return double.Parse(Value); }
         }
         
-        public Argument(char optionNameName, string longOptionNameName)
+        public Argument(char optionName, string longOptionName)
         {
-            this.OptionName = optionNameName;
-            this.LongOptionName = longOptionNameName;
+            this.OptionName = optionName;
+            this.LongOptionName = longOptionName;
         }
         
         /// <summary>
         /// The default is stored as text via ToString in the current culture, so DoubleValue parses
         /// it back the same way.
         /// </summary>
-        public Argument(char optionNameName, string longOptionNameName, int defaultValue) : this(optionNameName, longOptionNameName, defaultValue.ToString())
+        public Argument(char optionName, string longOptionName, int defaultValue) : this(optionName, longOptionName, defaultValue.ToString())
         {
         }
         
-        public Argument(char optionNameName, string longOptionNameName, double defaultValue) : this(optionNameName, longOptionNameName, defaultValue.ToString())
+        public Argument(char optionName, string longOptionName, double defaultValue) : this(optionName, longOptionName, defaultValue.ToString())
         {
         }
 
@@ -46,10 +46,10 @@ namespace bralatra.application
         /// Passing '\0' as the short name or null as the long name leaves that form unregistered in
         /// ArgumentContainer.
         /// </summary>
-        public Argument(char optionNameName, string longOptionNameName, string defaultValue)
+        public Argument(char optionName, string longOptionName, string defaultValue)
         {
-            this.OptionName = optionNameName;
-            this.LongOptionName = longOptionNameName;
+            this.OptionName = optionName;
+            this.LongOptionName = longOptionName;
             this.Value = defaultValue;
         }
     }
