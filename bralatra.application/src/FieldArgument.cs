@@ -51,7 +51,7 @@ namespace bralatra.application
             {
                 if (HasArgument)
                 {
-                    // Converts the text with the ln.type To extension to the field's type.
+                    // Converts the text with the bralatra.type To extension to the field's type.
                     FieldInfo.SetValue(Instance, value.To(FieldInfo.FieldType));
                 }
                 else

@@ -52,7 +52,7 @@ namespace bralatra.application
             {
                 if (HasArgument)
                 {
-                    // Converts the text with the ln.type To extension to the property's type.
+                    // Converts the text with the bralatra.type To extension to the property's type.
                     PropertyInfo.SetValue(Instance, value.To(PropertyInfo.PropertyType));
                 }
                 else
