@@ -264,8 +264,7 @@ namespace bralatra.application
             FieldInfo staticFieldInfo = Type.GetType(typeName).GetField(fieldname, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
             // Uses Convert.ChangeType, so only IConvertible target types work, unlike the To
             // conversion used by option setters.
-            object convertedValue = Convert.ChangeType(value, staticFieldInfo.FieldType);
-            staticFieldInfo.SetValue(null, convertedValue);
+            staticFieldInfo.SetValue(null, Convert.ChangeType(value, staticFieldInfo.FieldType));
         }
         
     }
