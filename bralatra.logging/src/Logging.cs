@@ -22,7 +22,7 @@ namespace bralatra.logging
         {
             // The stack trace is null for an exception that was never thrown; it then formats as
             // an empty string.
-            Log(LogLevel.ERROR, "Exception: {0} / {1}\n{2}", e.GetType().Name, e.Message, e.StackTrace?.ToString());
+            Log(LogLevel.ERROR, "Exception: {0} / {1}\n{2}", e.GetType().Name, e.Message, e.StackTrace);
         }
 
 
