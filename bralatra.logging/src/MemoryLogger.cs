@@ -100,10 +100,10 @@ namespace bralatra.logging
         {
             get
             {
-                Int32 clientPointer = CurrentLogPointer;
-                clientPointer--;
-                if (clientPointer < 0) clientPointer = Entries.Length - 1;
-                return clientPointer;
+                Int32 pointer = CurrentLogPointer;
+                pointer--;
+                if (pointer < 0) pointer = Entries.Length - 1;
+                return pointer;
             }
         }
 
@@ -111,10 +111,10 @@ namespace bralatra.logging
         {
             get
             {
-                Int32 clientPointer = CurrentLogPointer;
-                clientPointer++;
-                if (clientPointer >= Entries.Length) clientPointer = 0;
-                return clientPointer;
+                Int32 pointer = CurrentLogPointer;
+                pointer++;
+                if (pointer >= Entries.Length) pointer = 0;
+                return pointer;
             }
         }
 
