@@ -96,9 +96,7 @@ namespace bralatra.logging
             var sb = new StringBuilder();
             // Ends with '\n', so the split in Log yields a trailing empty, indented line.
             sb.AppendFormat("Exception {0} [{1}]\n", exception.GetType().Name, exception.Message);
-            var stackTrace = new StackTrace(exception, true);
-            var stackFrames = stackTrace.GetFrames();
-            foreach (var stackFrame in stackFrames)
+            foreach (var stackFrame in new StackTrace(exception, true).GetFrames())
             {
                 var mb = stackFrame.GetMethod();
                 var mBody = mb.GetMethodBody();

@@ -29,8 +29,7 @@ namespace bralatra.logging
         {
             // Splits on both '\r' and '\n', so "\r\n" produces an empty line between the two
             // parts.
-            var lines = String.Format(message, p).Split(new char[] { '\n', '\r' });
-            Message(logLevel, lines);
+            Message(logLevel, String.Format(message, p).Split(new char[] { '\n', '\r' }));
         }
 
     }
