@@ -80,16 +80,16 @@ namespace bralatra.threading
                         bool pulsed;
                         lock (writeWait)
                         {
-                            System.Threading.Monitor.Exit(this);
-                            pulsed = System.Threading.Monitor.Wait(writeWait, timeout);
+                            Monitor.Exit(this);
+                            pulsed = Monitor.Wait(writeWait, timeout);
                         }
-                        System.Threading.Monitor.Enter(this);
+                        Monitor.Enter(this);
                         if (!pulsed)
                         {
                             // On timeout the lock returns to READ and the threads blocked in
                             // WaitForRead are woken.
                             State = CCAState.READ;
-                            System.Threading.Monitor.PulseAll(this);
+                            Monitor.PulseAll(this);
                             throw new TimeoutException();
                         }
                     }
@@ -112,7 +112,7 @@ namespace bralatra.threading
             while (State != CCAState.READ)
             {
                 waiting.Add(lck);
-                if (!System.Threading.Monitor.Wait(this, timeout))
+                if (!Monitor.Wait(this, timeout))
                 {
                     throw new TimeoutException();
                 }
@@ -133,7 +133,7 @@ namespace bralatra.threading
                 {
                     lock (writeWait)
                     {
-                        System.Threading.Monitor.Pulse(writeWait);
+                        Monitor.Pulse(writeWait);
                     }
                     return;
                 }
@@ -147,7 +147,7 @@ namespace bralatra.threading
                     }
                     writeWait = null;
                     State = CCAState.READ;
-                    System.Threading.Monitor.PulseAll(this);
+                    Monitor.PulseAll(this);
                 }
             }
         }

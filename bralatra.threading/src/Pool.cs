@@ -441,7 +441,7 @@ namespace bralatra.threading
                 PoolThread poolThread = this.Pool.FindPoolThread(this);
                 if (poolThread != null)
                 {
-                    if (poolThread.Thread.ThreadState == System.Threading.ThreadState.WaitSleepJoin)
+                    if (poolThread.Thread.ThreadState == ThreadState.WaitSleepJoin)
                     {
                         poolThread.Thread.Interrupt();
                     }
