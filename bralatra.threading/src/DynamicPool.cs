@@ -58,8 +58,7 @@ namespace bralatra.threading
                 Monitor.Wait(waitingThreads, Timeout);
                 waitingThreads.Remove(poolThread);
 
-                job = Dequeue(poolThread);
-                return job;
+                return Dequeue(poolThread);
             }
         }
 

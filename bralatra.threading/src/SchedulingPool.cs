@@ -101,8 +101,7 @@ namespace bralatra.threading
 
                     // The wait is cut short whenever enqueue or dequeue pulses, so a job added
                     // with an earlier time is noticed.
-                    var waitTime = (int)(schedule.First - now);
-                    Monitor.Wait(this, waitTime);
+                    Monitor.Wait(this, (int)(schedule.First - now));
                 }
             }
         }
