@@ -133,18 +133,18 @@ namespace bralatra.threading
         /// interval, and the job's current next run time is kept. The dictionary is used without a
         /// lock.
         /// </summary>
-        public void Schedule(Action action, double scheduledIntervall)
+        public void Schedule(Action action, double scheduledInterval)
         {
             ScheduledJob job;
 
             if (!scheduledJobs.TryGetValue(action, out job))
             {
-                job = new ScheduledJob(action, scheduledIntervall);
+                job = new ScheduledJob(action, scheduledInterval);
                 scheduledJobs.Add(action, job);
             }
             else
             {
-                job.ScheduledInterval = scheduledIntervall;
+                job.ScheduledInterval = scheduledInterval;
             }
 
             enqueue(job);
