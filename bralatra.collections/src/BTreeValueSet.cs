@@ -20,7 +20,7 @@ namespace bralatra.collections {
 
         public IEnumerable<V> this[K key] {
             get { 
-                if (TryGet(key,out var list)) return list;
+                if (TryGet(key,out var set)) return set;
                 throw new KeyNotFoundException();
             }
         }
@@ -32,22 +32,22 @@ namespace bralatra.collections {
         public void Remove(K key) { if (!TryRemove(key)) throw new KeyNotFoundException(); }
         
         public bool TryAdd(K key, V value) {
-            if (!bTree.TryGet(key,out HashSet<V> list)) {
-                list = new HashSet<V>();
-                bTree.Add(key, list);
+            if (!bTree.TryGet(key,out HashSet<V> set)) {
+                set = new HashSet<V>();
+                bTree.Add(key, set);
             }
-            return list.Add(value);
+            return set.Add(value);
         }
         public bool TryGet(K key, out IEnumerable<V> values) { 
-            if (!bTree.TryGet(key,out var list)) {
-                values = list;
+            if (!bTree.TryGet(key,out var set)) {
+                values = set;
                 return false;
             }
-            if (list.Count == 0) { 
-                values = list; 
+            if (set.Count == 0) { 
+                values = set; 
                 return false; 
             }
-            values = list;
+            values = set;
             return true;
         }
         public bool TryRemove(K key) => bTree.TryRemove(key);
@@ -55,16 +55,16 @@ namespace bralatra.collections {
         /// Removing the last value also removes the key from the tree.
         /// </summary>
         public bool TryRemove(K key, V value) { 
-            if(bTree.TryGet(key,out var list)) {
-                var removed = list.Remove(value);
-                if(list.Count==0) bTree.Remove(key);
+            if(bTree.TryGet(key,out var set)) {
+                var removed = set.Remove(value);
+                if(set.Count==0) bTree.Remove(key);
                 return removed;
             }
             return false; 
         }
         public bool ContainsKey(K key) {
-            if(!bTree.TryGet(key,out var list)) return false;
-            return list.Count > 0;
+            if(!bTree.TryGet(key,out var set)) return false;
+            return set.Count > 0;
         }
         public bool ContainsValue(V value) {
             foreach(var values in bTree.Values) {
@@ -76,8 +76,8 @@ namespace bralatra.collections {
         }
 
         public int Count(K key) { 
-            if (!bTree.TryGet(key,out var list) || list.Count==0) return 0;
-            return list.Count;
+            if (!bTree.TryGet(key,out var set) || set.Count==0) return 0;
+            return set.Count;
         }
         public void Clear() => bTree.Clear();
         public K First => bTree.First();
