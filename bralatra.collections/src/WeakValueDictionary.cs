@@ -113,7 +113,7 @@ namespace bralatra.collections
         /// Iterator
         /// </summary>
         /// <returns>The enumerator.</returns>
-        public IEnumerator<System.Collections.Generic.KeyValuePair<K, V>> GetEnumerator()
+        public IEnumerator<KeyValuePair<K, V>> GetEnumerator()
         {
             foreach (var item in keyValues)
             {
