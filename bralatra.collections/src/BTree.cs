@@ -568,10 +568,10 @@ namespace bralatra.collections {
             while(node!=null) {
                 var parent = node.Parent;
                 
-                var db = node.LeftDepth - node.RightDepth;
+                var depthDifference = node.LeftDepth - node.RightDepth;
 
-                if (db + limBalance < 0) RotateLeft(node);
-                else if (db - limBalance > 0) RotateRight(node);
+                if (depthDifference + limBalance < 0) RotateLeft(node);
+                else if (depthDifference - limBalance > 0) RotateRight(node);
                 
                 node = parent;
             }
