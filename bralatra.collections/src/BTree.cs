@@ -617,7 +617,8 @@ namespace bralatra.collections {
                     node = Next(node);
                 }
             }
-        } public IEnumerable<V> Values
+        }
+        public IEnumerable<V> Values
         {
             get {
                 var node = First(headNode);

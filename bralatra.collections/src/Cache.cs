@@ -72,9 +72,9 @@ namespace bralatra.collections {
         /// </summary>
         void Forget(LinkedListItem<K> item) { 
             if (item == null) return;
-                values.Remove(item.Value);
-                itemTree.Remove(item.Value);
-                items.Remove(item);
+            values.Remove(item.Value);
+            itemTree.Remove(item.Value);
+            items.Remove(item);
         }
         /// <summary>
         /// Adds a missing key with value; an existing key keeps its old value and only moves to the
