@@ -17,7 +17,7 @@ namespace bralatra.json
         /// Target of the mapping: this object itself, or the object passed to the two-argument
         /// constructor.
         /// </summary>
-        private object o;
+        private object target;
 
 
 
@@ -31,7 +31,7 @@ namespace bralatra.json
         public JSONMappedObject(string jsonFile)
         {
             jsonFileName = jsonFile;
-            o = this;
+            target = this;
 
             watcher = new FileSystemWatcher(Path.GetDirectoryName(Path.GetFullPath(jsonFile)));
             watcher.Filter = Path.GetFileName(jsonFile);
@@ -56,7 +56,7 @@ namespace bralatra.json
         public JSONMappedObject(string jsonFile, object o)
         {
             jsonFileName = jsonFile;
-            this.o = o;
+            target = o;
 
             watcher = new FileSystemWatcher(Path.GetDirectoryName(Path.GetFullPath(jsonFile)));
             watcher.Filter = Path.GetFileName(jsonFile);
@@ -103,7 +103,7 @@ namespace bralatra.json
                 if (JSONParser.ParseFile(jsonFileName) is JSONObject jsonObject)
                 {
                     JSONMapper mapper = new JSONMapper();
-                    mapper.Apply(jsonObject, o);
+                    mapper.Apply(jsonObject, target);
                 }
             }
         }
