@@ -33,8 +33,7 @@ namespace bralatra.json.mapping
             // Each item is boxed so the mapper chooses a mapping by its runtime type.
             foreach(T item in enumerable)
             {
-                object o = item;
-                jsonArray.Add(mapper.ToJson(o));
+                jsonArray.Add(mapper.ToJson(item));
             }
             return jsonArray;
         }
