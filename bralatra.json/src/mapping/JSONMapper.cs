@@ -313,8 +313,8 @@ namespace bralatra.json.mapping
                 {
                     Type numberType = oType.GetEnumUnderlyingType();
                     o = Convert.ChangeType(o, numberType);
-                    var cnstr = typeof(JSONNumber).GetConstructor(new Type[] { numberType });
-                    json = (JSONNumber)cnstr.Invoke(new object[] { o });
+                    var constructor = typeof(JSONNumber).GetConstructor(new Type[] { numberType });
+                    json = (JSONNumber)constructor.Invoke(new object[] { o });
                 }
                 else
                 {
