@@ -252,7 +252,7 @@ namespace bralatra.json.mapping
                 if (generic.Equals(typeof(Dictionary<,>)))
                 {
                     mapping = (JSONMapping)Activator.CreateInstance(typeof(JSONDictionaryMapping<,>).MakeGenericType(nativeType.GetGenericArguments()));
-                      return true;
+                    return true;
                 }
             }
 

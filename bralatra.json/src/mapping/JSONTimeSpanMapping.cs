@@ -3,7 +3,7 @@ using System;
 namespace bralatra.json.mapping {
     public class JSONTimeSpanMapping : JSONMapping
     {
-        public JSONTimeSpanMapping() : base((typeof(TimeSpan)))
+        public JSONTimeSpanMapping() : base(typeof(TimeSpan))
         {
         }
 
