@@ -4,6 +4,6 @@ namespace bralatra.build
     /// <summary>
     /// Raised with the job once it has finished.
     /// </summary>
-    public delegate void CIJobCompleted(CIJob cIJob);
+    public delegate void CIJobCompleted(CIJob job);
     
 }

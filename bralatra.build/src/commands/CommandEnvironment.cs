@@ -26,11 +26,11 @@ namespace bralatra.build.commands
             set => secretStorage = value;
         }
 
-        CIJob cIJob = default;
+        CIJob ciJob = default;
         public CIJob CIJob
         {
-            get => cIJob ?? Parent?.CIJob;
-            set => cIJob = value;
+            get => ciJob ?? Parent?.CIJob;
+            set => ciJob = value;
         }
 
         public CommandEnvironment(CommandEnvironment parent)
