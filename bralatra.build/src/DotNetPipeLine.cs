@@ -62,8 +62,8 @@ namespace bralatra.build
 
             job.Logger.Log(LogLevel.NOTICE, "filterPackageFilenames(): started");
             
-            string lastSteperrContent = Encoding.UTF8.GetString(logStream.ReadToEnd());
-            MatchCollection packageMatches = regexPackages.Matches(lastSteperrContent);
+            string logContent = Encoding.UTF8.GetString(logStream.ReadToEnd());
+            MatchCollection packageMatches = regexPackages.Matches(logContent);
 
             foreach (Match packageMatch in packageMatches)
             {

@@ -63,9 +63,9 @@ namespace bralatra.build.pipeline
         {
             // Direct commands win over a child container of the same name; an empty arguments
             // array throws.
-            if (commands.TryGetValue(arguments[0], out Action<Stage, string[]> commandPath))
+            if (commands.TryGetValue(arguments[0], out Action<Stage, string[]> commandAction))
             {
-                commandPath(stage, arguments.Slice(1));
+                commandAction(stage, arguments.Slice(1));
             } else if (children.TryGetValue(arguments[0], out StageCommandContainer stageCommandContainer))
             {
                 stageCommandContainer.Run(stage, arguments.Slice(1));
