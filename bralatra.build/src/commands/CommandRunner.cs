@@ -189,14 +189,14 @@ namespace bralatra.build.commands
 
             environment.Logger.Log(LogLevel.INFORMATION, "Executing: {0} {1}",processStartInfo.FileName,string.Join(' ',GetArguments(environment,true)));
 
-            Process com = Process.Start(processStartInfo);
-            com.StandardInput.Close();
+            Process process = Process.Start(processStartInfo);
+            process.StandardInput.Close();
 
             MemoryStream stderrBuffer = new MemoryStream();
-            Task stderrCopy = com.StandardError.BaseStream.CopyToAsync(stderrBuffer);
-            com.StandardOutput.BaseStream.CopyTo(stdout ?? Stream.Null);
+            Task stderrCopy = process.StandardError.BaseStream.CopyToAsync(stderrBuffer);
+            process.StandardOutput.BaseStream.CopyTo(stdout ?? Stream.Null);
             stderrCopy.Wait();
-            com.WaitForExit();
+            process.WaitForExit();
 
             if (stderr != null)
             {
@@ -205,14 +205,14 @@ namespace bralatra.build.commands
             }
 
 
-            environment.Logger.Log(LogLevel.INFORMATION, "Result: {0}",com.ExitCode);
+            environment.Logger.Log(LogLevel.INFORMATION, "Result: {0}",process.ExitCode);
 
-            if ((TestExitCode != null && !TestExitCode(com.ExitCode)) || ((Throw == CRThrow.NEGATIVE && com.ExitCode < 0) || (Throw == CRThrow.NONZERO && com.ExitCode != 0)))
+            if ((TestExitCode != null && !TestExitCode(process.ExitCode)) || ((Throw == CRThrow.NEGATIVE && process.ExitCode < 0) || (Throw == CRThrow.NONZERO && process.ExitCode != 0)))
             {
-                throw new Exception(string.Format("{0} execution gave result {1}", processStartInfo.FileName, com.ExitCode));
+                throw new Exception(string.Format("{0} execution gave result {1}", processStartInfo.FileName, process.ExitCode));
             }
 
-            return com.ExitCode;
+            return process.ExitCode;
 
         }
 
