@@ -210,8 +210,7 @@ namespace bralatra.build
 
         public string FindHostName()
         {
-            IPHostEntry localhost = System.Net.Dns.GetHostEntry("LocalHost");       
-            return localhost.HostName;
+            return Dns.GetHostEntry("LocalHost").HostName;
         }
     }
 }

@@ -61,8 +61,7 @@ namespace bralatra.build.repositories.gitea
 
                 foreach (JSONObject release in jsonValue.Children)
                 {
-                    GiteaRelease gl = new GiteaRelease(this,release);
-                    releases.Add(gl);
+                    releases.Add(new GiteaRelease(this,release));
                 }
                 return releases.ToArray();
             }
