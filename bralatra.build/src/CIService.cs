@@ -43,7 +43,7 @@ namespace bralatra.build
         public string HostName { get; set; }
 
         [StaticArgument( LongOption = "context-directory")]
-        public string ContextDirectory { get; set; } = System.AppContext.BaseDirectory;
+        public string ContextDirectory { get; set; } = AppContext.BaseDirectory;
 
         public string ReportsDirectory { get; set; }
 
@@ -75,10 +75,10 @@ namespace bralatra.build
             if (ReportsDirectory == null)
                 ReportsDirectory = Path.Combine(BaseDirectory, "builds");
 
-            ReportsDirectory = System.IO.Path.GetFullPath(ReportsDirectory);
+            ReportsDirectory = Path.GetFullPath(ReportsDirectory);
 
-            Logging.Log(LogLevel.NOTICE, "Commandline: {0}", System.Environment.CommandLine);
-            Logging.Log(LogLevel.NOTICE, "Working Directory: {0}", System.Environment.CurrentDirectory);
+            Logging.Log(LogLevel.NOTICE, "Commandline: {0}", Environment.CommandLine);
+            Logging.Log(LogLevel.NOTICE, "Working Directory: {0}", Environment.CurrentDirectory);
             Logging.Log(LogLevel.NOTICE, "Base Directory: {0}", BaseDirectory);
             Logging.Log(LogLevel.NOTICE, "Reports Directory: {0}", ReportsDirectory);
 
