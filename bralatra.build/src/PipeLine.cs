@@ -37,7 +37,7 @@ namespace bralatra.build
             {
                 if( step.Run(job) != 0)
                 {
-                    break;;
+                    break;
                 }
             }
             job.Logger.Log(LogLevel.NOTICE, "PipeLine [{0}] ended", this.GetType().Name);
