@@ -163,7 +163,6 @@ namespace bralatra.build.semver
 
         /// <summary>
         /// A null string casts to null rather than throwing, so callers can test the result with ?.
-        /// .
         /// </summary>
         public static explicit operator SemVersion(string versionString)
         {
