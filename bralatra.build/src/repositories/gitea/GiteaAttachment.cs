@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using bralatra.json;
 
@@ -81,7 +82,7 @@ namespace bralatra.build.repositories.gitea
                     
                 JSONValue response;
                 // Only 201 Created counts as success; the name is also passed in the query.
-                if (201 != (int) GiteaRelease.GiteaRepository.Client.PostContent(form, out response, "repos",
+                if (HttpStatusCode.Created != GiteaRelease.GiteaRepository.Client.PostContent(form, out response, "repos",
                     GiteaRelease.GiteaRepository.Owner, GiteaRelease.GiteaRepository.Name, "releases",GiteaRelease.Id.ToString(),$"assets?name={Name}"))
                 {
                     throw new Exception($"could not create attachment to release: {localPath}");

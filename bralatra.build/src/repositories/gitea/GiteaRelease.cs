@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Http;
 using System.IO;
 
@@ -44,7 +45,7 @@ namespace bralatra.build.repositories.gitea
                 MultipartFormDataContent multipartContent = new MultipartFormDataContent();
                 multipartContent.Add(content, "attachment", remoteFileName);
 
-                if( 201 != (int)GiteaRepository.Client.PostContent(multipartContent, out JSONValue responseAttachment, "repos", GiteaRepository.Owner, GiteaRepository.Name, "releases", this.Id.ToString(), $"assets?name={remoteFileName}") )
+                if( HttpStatusCode.Created != GiteaRepository.Client.PostContent(multipartContent, out JSONValue responseAttachment, "repos", GiteaRepository.Owner, GiteaRepository.Name, "releases", this.Id.ToString(), $"assets?name={remoteFileName}") )
                 {
                     throw new Exception($"could not create attachment to release: {localPath}");
                 }
