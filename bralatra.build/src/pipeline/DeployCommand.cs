@@ -31,44 +31,44 @@ namespace bralatra.build.pipeline
 
                 // Throws FormatException if RELEASE_VERSION is set but not a valid version; unset
                 // gives null and skips releasing.
-                var ci_release_version = (semver.SemVersion) stage.CommandEnvironment.Get("RELEASE_VERSION");
+                var releaseVersion = (semver.SemVersion) stage.CommandEnvironment.Get("RELEASE_VERSION");
 
                 // Prerelease versions never produce a release.
-                if (ci_release_version?.IsRelease == true)
+                if (releaseVersion?.IsRelease == true)
                 {
-                    var giteaRelease = repo.GetRelease(ci_release_version.ToString());
+                    var giteaRelease = repo.GetRelease(releaseVersion.ToString());
 
                     // An existing release with this tag makes the command a no-op, so reruns do
                     // not duplicate it.
                     if (giteaRelease != null)
                     {
-                        stage.CommandEnvironment.Logger.Log(StageJobLogLevel.DEBUGLOG,$"source repository already has release {ci_release_version}");
+                        stage.CommandEnvironment.Logger.Log(StageJobLogLevel.DEBUGLOG,$"source repository already has release {releaseVersion}");
                         return;
                     }
 
                     string body = $"automatic release by ln.build.server";
                     
                     // create release
-                    string ref_sha = stage.CommandEnvironment.Get("REPO_REF");
+                    string refSha = stage.CommandEnvironment.Get("REPO_REF");
 
                     // Without REPO_REF no target commit is known, so nothing is created.
-                    if (ref_sha == null)
+                    if (refSha == null)
                     {
                         stage.CommandEnvironment.Logger.Log(StageJobLogLevel.DEBUGLOG, $"release: no source repository reference found. can't create release!");
                         return;
                     }
                     
                     
-                    giteaRelease = repo.CreateRelease(ci_release_version, $"CI Release {ci_release_version.ToString()}", body, ref_sha);
+                    giteaRelease = repo.CreateRelease(releaseVersion, $"CI Release {releaseVersion.ToString()}", body, refSha);
                     
                     // create attachment
                     
-                    var var_ReleaseArtefacts = stage.CommandEnvironment.Get("RELEASE_ARTEFACTS","");
+                    var releaseArtefacts = stage.CommandEnvironment.Get("RELEASE_ARTEFACTS","");
                     
                     // Artefacts are a colon-separated list; empty entries are dropped.
-                    foreach (var release in var_ReleaseArtefacts.Split(':', StringSplitOptions.RemoveEmptyEntries))
+                    foreach (var artefact in releaseArtefacts.Split(':', StringSplitOptions.RemoveEmptyEntries))
                     {
-                        giteaRelease.CreateOrReplaceAttachment(release, Path.GetFileName(release));
+                        giteaRelease.CreateOrReplaceAttachment(artefact, Path.GetFileName(artefact));
                     }
                 }
 
