@@ -11,7 +11,7 @@ namespace bralatra.build.pipeline
         public static void ShellCommand(Stage stage,params string[] arguments)
         {
             // Arguments are joined with spaces into one bash -c script.
-            var shellCMD = new CommandRunner(@"/bin/bash", $"-c", String.Join(' ', arguments));
+            var shellCMD = new CommandRunner(@"/bin/bash", "-c", String.Join(' ', arguments));
             // Failures are not thrown by the runner so output gets logged first; the exit code is
             // checked below.
             shellCMD.Throw = CRThrow.NEVER;

@@ -46,7 +46,7 @@ namespace bralatra.build.pipeline
                         return;
                     }
 
-                    string body = $"automatic release by ln.build.server";
+                    string body = "automatic release by ln.build.server";
                     
                     // create release
                     string refSha = stage.CommandEnvironment.Get("REPO_REF");
@@ -54,7 +54,7 @@ namespace bralatra.build.pipeline
                     // Without REPO_REF no target commit is known, so nothing is created.
                     if (refSha == null)
                     {
-                        stage.CommandEnvironment.Logger.Log(StageJobLogLevel.DEBUGLOG, $"release: no source repository reference found. can't create release!");
+                        stage.CommandEnvironment.Logger.Log(StageJobLogLevel.DEBUGLOG, "release: no source repository reference found. can't create release!");
                         return;
                     }
                     
@@ -75,7 +75,7 @@ namespace bralatra.build.pipeline
             }
             else
             {
-                stage.CommandEnvironment.Logger.Log(StageJobLogLevel.DEBUGLOG, $"release: no repository interface attached to CIJob");
+                stage.CommandEnvironment.Logger.Log(StageJobLogLevel.DEBUGLOG, "release: no repository interface attached to CIJob");
             }
         }
     }
