@@ -161,8 +161,8 @@ namespace bralatra.templates {
 				var indexEvaluated = index.Evaluate(context);
 				var type = indexEvaluated.GetType();
 				var parent = Parent.Evaluate(context);
-				if (parent is System.Array) {
-					var array = parent as System.Array;
+				if (parent is Array) {
+					var array = parent as Array;
 					return array.GetValue((int)indexEvaluated);
 				}
 				else {

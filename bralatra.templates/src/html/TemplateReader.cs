@@ -36,7 +36,7 @@ namespace bralatra.templates.html
 
                     pos += 2;
                     trackStart = text.IndexOf("}}", pos);
-                    if (trackStart == -1) throw new System.FormatException("missing }}");
+                    if (trackStart == -1) throw new FormatException("missing }}");
                     string inner = text.Substring(pos, trackStart - pos);
                     trackStart += 2;
 

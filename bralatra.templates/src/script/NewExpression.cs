@@ -14,7 +14,7 @@ namespace bralatra.templates.script {
 		/// A fresh engine per call, so script globals never carry over between evaluations.
 		/// </summary>
 		public virtual object Resolve(IScriptContext scriptContext) {
-			var engine = new Jint.Engine();
+			var engine = new Engine();
 			
 			foreach (var name in scriptContext.ScriptObjectNames)
 				engine.SetValue(name, scriptContext.GetScriptObject(name));
