@@ -374,9 +374,9 @@ namespace bralatra.type
         /// </summary>
         /// <param name="ip">IPv6 Address to convert</param>
         /// <returns>System.Net.IPAddress from ip</returns>
-        public static implicit operator System.Net.IPAddress(IPv6 ip)
+        public static implicit operator IPAddress(IPv6 ip)
         {
-            return new System.Net.IPAddress(ip.ToPackedBytes());
+            return new IPAddress(ip.ToPackedBytes());
         }
         
         /// <summary>
@@ -384,7 +384,7 @@ namespace bralatra.type
         /// </summary>
         /// <param name="ip">System.Net.IPAddress to convert</param>
         /// <returns>IPv6 Address from IP</returns>
-        public static implicit operator IPv6(System.Net.IPAddress ip)
+        public static implicit operator IPv6(IPAddress ip)
         {
             return new IPv6(ip.GetAddressBytes());
         }
