@@ -72,8 +72,7 @@ namespace bralatra.templates {
 		}
 		
 		public string Generate(bool unframed) {
-			Context context = new Context(this);
-			return Generate(context, unframed);
+			return Generate(new Context(this), unframed);
 		}
 		
 		public string Generate(Context context) {

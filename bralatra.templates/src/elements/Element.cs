@@ -95,8 +95,7 @@ namespace bralatra.templates.elements
 
         public override void Generate(TextWriter writer, Template.Context context)
         {
-            object v = Expression.Evaluate(context.ExpressionContext);
-            context.ExpressionContext.SetMappedValue(SetName, v);
+            context.ExpressionContext.SetMappedValue(SetName, Expression.Evaluate(context.ExpressionContext));
         }
     }
 
@@ -114,8 +113,7 @@ namespace bralatra.templates.elements
         {
             Template t = context.Provider.FindTemplate(templatePath);
             Template.Context tt = new Template.Context(context, null);
-            string val = t.Generate(tt);
-            writer.Write(val);
+            writer.Write(t.Generate(tt));
         }
 
         public override void Generate(TextWriter writer, Template.Context context)

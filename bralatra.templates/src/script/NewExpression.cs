@@ -19,9 +19,7 @@ namespace bralatra.templates.script {
 			foreach (var name in scriptContext.ScriptObjectNames)
 				engine.SetValue(name, scriptContext.GetScriptObject(name));
 				
-			var result = engine.Evaluate(ExpressionText);
-
-			return result.ToObject();
+			return engine.Evaluate(ExpressionText).ToObject();
 		}
 		
 		public virtual bool IsTrue(IScriptContext scriptContext) {
