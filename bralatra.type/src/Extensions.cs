@@ -375,8 +375,7 @@ namespace bralatra.type
 		
 		public static T[] Slice<T>(this T[] me, ref int offset)
         {
-			T[] ret = Slice(me, ref offset, offset < 0 ? -offset : me.Length - offset);
-			return ret;
+			return Slice(me, ref offset, offset < 0 ? -offset : me.Length - offset);
         }
         
 		public static T[] Slice<T>(this T[] me, int offset, int length)

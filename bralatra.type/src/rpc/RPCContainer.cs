@@ -168,8 +168,7 @@ namespace bralatra.type.rpc
         public void Add( string moduleName, object moduleInstance )
         {
             if(modules.ContainsKey(moduleName)) throw new ArgumentOutOfRangeException(nameof(moduleName),"Module with same name already added");            
-            RPCModule service = new RPCModule(this,moduleName,moduleInstance);
-            modules.Add(moduleName,service);
+            modules.Add(moduleName,new RPCModule(this,moduleName,moduleInstance));
         }
         
         /// <summary>
