@@ -187,9 +187,9 @@ namespace bralatra.templates {
 			private Eval[] Parameters;
 			private string Name;
 		
-			public MethodCall(Eval parent, string name, params Eval[] p) : base(parent) {
+			public MethodCall(Eval parent, string name, params Eval[] parameters) : base(parent) {
 				this.Name = name;
-				this.Parameters = p;
+				this.Parameters = parameters;
 			}
 			
 			/// <summary>
@@ -434,18 +434,18 @@ namespace bralatra.templates {
 		}
 	
 		private void ReadNumber(TextReader reader, List<Token> tokens) {
-			var name = new System.Text.StringBuilder();
+			var number = new System.Text.StringBuilder();
 			// Digits and dots are collected without checking their count, so the text is validated
 			// later by Number.
 			while (char.IsDigit((char)reader.Peek()) | reader.Peek()=='.')
-				name.Append((char)reader.Read());
+				number.Append((char)reader.Read());
 			
-			tokens.Add(new Token(TokenType.NUMBER, name.ToString()));
+			tokens.Add(new Token(TokenType.NUMBER, number.ToString()));
 		}
 	
 
 		private void ReadString(TextReader reader, List<Token> tokens) {
-			var name = new System.Text.StringBuilder();
+			var text = new System.Text.StringBuilder();
 			int c = 0;
 			
 			reader.Read(); // consume opening "
@@ -459,20 +459,20 @@ namespace bralatra.templates {
 					reader.Read(); // consume \
 					var escaped = (char)reader.Read();
 					switch (escaped) {
-						case 'n': name.Append('\n'); break;
-						case 'r': name.Append('\r'); break;
-						case 't': name.Append('\t'); break;
-						default: name.Append(escaped); break;
+						case 'n': text.Append('\n'); break;
+						case 'r': text.Append('\r'); break;
+						case 't': text.Append('\t'); break;
+						default: text.Append(escaped); break;
 					}
 				}
 				else {
-					name.Append((char)reader.Read());
+					text.Append((char)reader.Read());
 				}
 			}
 			
 			reader.Read(); // consume closing "
 			
-			tokens.Add(new Token(TokenType.STRING, name.ToString()));
+			tokens.Add(new Token(TokenType.STRING, text.ToString()));
 		}
 	
 	

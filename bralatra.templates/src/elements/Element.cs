@@ -111,9 +111,9 @@ namespace bralatra.templates.elements
 
         public void Generate(TextWriter writer, Template.Context context, string templatePath)
         {
-            Template t = context.Provider.FindTemplate(templatePath);
-            Template.Context tt = new Template.Context(context, null);
-            writer.Write(t.Generate(tt));
+            Template template = context.Provider.FindTemplate(templatePath);
+            Template.Context includeContext = new Template.Context(context, null);
+            writer.Write(template.Generate(includeContext));
         }
 
         public override void Generate(TextWriter writer, Template.Context context)

@@ -75,8 +75,8 @@ namespace bralatra.templates.html {
 				throw new FileNotFoundException();
 			
 			var reader = new TemplateReader();
-			using (var reader2 = new StreamReader(fullFileName)) {
-				reader.Read(reader2);
+			using (var streamReader = new StreamReader(fullFileName)) {
+				reader.Read(streamReader);
 			}
 			
 			reader.TemplateDocument.TemplateVersion = File.GetLastWriteTime(fullFileName).Ticks;

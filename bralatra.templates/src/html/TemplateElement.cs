@@ -71,7 +71,7 @@ namespace bralatra.templates.html
 
         private void RenderElement(RenderContext renderContext)
         {
-            if (!checkConditions(renderContext))
+            if (!CheckConditions(renderContext))
                 return;
 
             if (includeExpression!=null)
@@ -89,8 +89,8 @@ namespace bralatra.templates.html
                 if (!hideTag)
                 {
                     renderContext.ContentWriter.Write("<{0}", Name);
-                    foreach (KeyValuePair<string, string> attributes in Attributes)
-                        renderContext.ContentWriter.Write(" {0}=\"{1}\"", attributes.Key, attributes.Value);
+                    foreach (KeyValuePair<string, string> attribute in Attributes)
+                        renderContext.ContentWriter.Write(" {0}=\"{1}\"", attribute.Key, attribute.Value);
                     foreach (KeyValuePair<string, NewExpression> expression in expressions)
                     {
                         object output = expression.Value.Resolve(renderContext);
@@ -118,7 +118,7 @@ namespace bralatra.templates.html
             }
         }
 
-        private bool checkConditions(RenderContext renderContext)
+        private bool CheckConditions(RenderContext renderContext)
         {
             foreach (NewExpression conditionExpression in conditions)
                 if (!conditionExpression.IsTrue(renderContext))
