@@ -450,7 +450,7 @@ namespace bralatra.templates {
 			
 			reader.Read(); // consume opening "
 			
-			while ((c=reader.Peek())!= (int)'\"') {
+			while ((c=reader.Peek())!= '\"') {
 				if (c == -1)
 					throw new FormatException("Unterminated string literal");
 				// Besides \n, \r and \t, a backslash keeps the next character as is, e.g. \"
