@@ -280,13 +280,13 @@ namespace bralatra.type
         /// </summary>
         public static IPv6 Parse(string source)
         {
-            int networkBytes = 128;
+            int netmask = 128;
             ushort[] words = new ushort[ 8 ];
-            int mask = source.IndexOf('/');
-            if( mask != -1 )
+            int slashIndex = source.IndexOf('/');
+            if( slashIndex != -1 )
             {
-                networkBytes = int.Parse(source.Substring(mask+1));
-                source = source.Substring(0,mask);
+                netmask = int.Parse(source.Substring(slashIndex+1));
+                source = source.Substring(0,slashIndex);
             }
 
             bool hasColon = source.Contains(':');
@@ -297,7 +297,7 @@ namespace bralatra.type
                 byte[] qip4 = source.Split('.').Select((s)=>byte.Parse(s)).ToArray();
                 if(qip4.Length != 4) throw new FormatException();
                 
-                if(networkBytes != 128) networkBytes += 96;
+                if(netmask != 128) netmask += 96;
                 words[5] = 0xffff;
                 words[6] = qip4.GetUShort(true);
                 words[7] = qip4.GetUShort(2,true);
@@ -309,7 +309,7 @@ namespace bralatra.type
                 if(String.Empty.Equals(cells[0])) cells = cells.Slice(1);
                 if(String.Empty.Equals(cells[cells.Length-1])) cells = cells.Slice(0,cells.Length-1);
 
-                if(cells.Length == 1 && cells[0].Equals(String.Empty) && networkBytes == 0)
+                if(cells.Length == 1 && cells[0].Equals(String.Empty) && netmask == 0)
                 {
                     return ANY;
                 }
@@ -333,7 +333,7 @@ namespace bralatra.type
                 }
             }
             
-            return new IPv6(words,(uint)networkBytes);
+            return new IPv6(words,(uint)netmask);
         }
 
     
@@ -412,12 +412,12 @@ namespace bralatra.type
         /// </summary>
         public override int GetHashCode()
         {
-            int a = 0;
+            int hashCode = 0;
             for(int i=0;i<8;i++)
             {
-                a = ((a<<4)|value[i]);
+                hashCode = ((hashCode<<4)|value[i]);
             }
-            return a;            
+            return hashCode;            
         }
     }
 }

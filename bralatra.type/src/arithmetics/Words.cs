@@ -11,9 +11,9 @@ namespace bralatra.type.arithmetics
         /// </summary>
         public static ushort[] Add(ushort[] a, ushort b)
         {
-            ushort[] bbb = new ushort[a.Length];
-            bbb[0] = b;
-            return Add(a,bbb);
+            ushort[] bWords = new ushort[a.Length];
+            bWords[0] = b;
+            return Add(a,bWords);
         }
 
         /// <summary>
@@ -22,47 +22,47 @@ namespace bralatra.type.arithmetics
         /// </summary>
         public static ushort[] Add(ushort[] a, int b)
         {
-            ushort[] bbb = new ushort[a.Length];
-            bbb[0] = (ushort)(b & 0xffff);
-            if (bbb.Length > 1)
-                bbb[1] = (ushort)((b >> 16) & 0xffff);
-            return Add(a, bbb);
+            ushort[] bWords = new ushort[a.Length];
+            bWords[0] = (ushort)(b & 0xffff);
+            if (bWords.Length > 1)
+                bWords[1] = (ushort)((b >> 16) & 0xffff);
+            return Add(a, bWords);
         }
 
         public static ushort[] Add(ushort[] a, ushort[] b)
         {
 
-            ushort[] erg = new ushort[a.Length > b.Length ? a.Length : b.Length];
+            ushort[] result = new ushort[a.Length > b.Length ? a.Length : b.Length];
             int transient = 0;
             // Any carry out of the top word is dropped, so the sum wraps at the longer length:
             // [0xffff] + [1] gives [0].
-            for (int i = 0; i < erg.Length; i++)
+            for (int i = 0; i < result.Length; i++)
             {
                 transient = transient +
                   ((i >= a.Length ? 0 : a[i]) +
                    (i >= b.Length ? 0 : b[i]));
-                erg[i] = (ushort)(transient & 0xffff);
+                result[i] = (ushort)(transient & 0xffff);
                 // Carry is 0 or 1 here, since two words plus a carry never exceed 0x1ffff.
                 transient >>= 16;
             }
-            return erg;
+            return result;
         }
 
 
         public static ushort[] Del(ushort[] a, ushort b)
         {
-            ushort[] bbb = new ushort[a.Length];
-            bbb[0] = b;
-            return Del(a, bbb);
+            ushort[] bWords = new ushort[a.Length];
+            bWords[0] = b;
+            return Del(a, bWords);
         }
 
         public static ushort[] Del(ushort[] a, int b)
         {
-            ushort[] bbb = new ushort[a.Length];
-            bbb[0] = (ushort)(b & 0xffff);
-            if (bbb.Length > 1)
-                bbb[1] = (ushort)((b >> 16) & 0xffff);
-            return Del(a, bbb);
+            ushort[] bWords = new ushort[a.Length];
+            bWords[0] = (ushort)(b & 0xffff);
+            if (bWords.Length > 1)
+                bWords[1] = (ushort)((b >> 16) & 0xffff);
+            return Del(a, bWords);
         }
 
         /// <summary>
@@ -70,19 +70,19 @@ namespace bralatra.type.arithmetics
         /// </summary>
         public static ushort[] Del(ushort[] a, ushort[] b)
         {
-            ushort[] erg = new ushort[a.Length > b.Length ? a.Length : b.Length];
+            ushort[] result = new ushort[a.Length > b.Length ? a.Length : b.Length];
             int transient = 0;
-            for (int i = 0; i < erg.Length; i++)
+            for (int i = 0; i < result.Length; i++)
             {
                 transient = transient +
                   ((i >= a.Length ? 0 : a[i]) -
                    (i >= b.Length ? 0 : b[i]));
-                erg[i] = (ushort)(transient & 0xffff);
+                result[i] = (ushort)(transient & 0xffff);
                 // Arithmetic shift turns a negative partial result into a borrow of -1 for the
                 // next word.
                 transient >>= 16;
             }
-            return erg;
+            return result;
         }
 
         public static ushort[] And(ushort[] a, ushort[] b)
