@@ -477,9 +477,9 @@ namespace bralatra.type
 			// decimal range are clamped instead of throwing. NaN still throws in the decimal
 			// constructor.
 			if (v <= -7.922816251426434E+28)
-				return new decimal(unchecked((int)0xffffffff), unchecked((int)0xffffffff), unchecked((int)0xffffffff), true, 0);
+				return decimal.MinValue;
 			if (v >= 7.922816251426434E+28)
-				return new decimal(unchecked((int)0xffffffff), unchecked((int)0xffffffff), unchecked((int)0xffffffff), false, 0);
+				return decimal.MaxValue;
 
 			return new decimal(v);
 		}
