@@ -95,8 +95,7 @@ namespace bralatra.templates.elements
 
         public override void Generate(TextWriter writer, Template.Context context)
         {
-            object v = Expression.Evaluate(context.ExpressionContext);
-            context.ExpressionContext.SetMappedValue(SetName, v);
+            context.ExpressionContext.SetMappedValue(SetName, Expression.Evaluate(context.ExpressionContext));
         }
     }
 
@@ -112,10 +111,9 @@ namespace bralatra.templates.elements
 
         public void Generate(TextWriter writer, Template.Context context, string templatePath)
         {
-            Template t = context.Provider.FindTemplate(templatePath);
-            Template.Context tt = new Template.Context(context, null);
-            string val = t.Generate(tt);
-            writer.Write(val);
+            Template template = context.Provider.FindTemplate(templatePath);
+            Template.Context includeContext = new Template.Context(context, null);
+            writer.Write(template.Generate(includeContext));
         }
 
         public override void Generate(TextWriter writer, Template.Context context)
